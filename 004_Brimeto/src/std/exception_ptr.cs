@@ -1,0 +1,22 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+#nullable disable
+namespace std
+{
+    /// <summary>
+    /// Opaque 16-byte native exception holder; Destroy must run once for each instance.
+    /// </summary>
+    [NativeCppClass]
+    [StructLayout(LayoutKind.Sequential, Size = 16)]
+    internal struct exception_ptr
+    {
+        private long _storage;
+
+        [SpecialName]
+        public static unsafe void Destroy(exception_ptr* A_0)
+        {
+            NativeMethods.__ExceptionPtrDestroy((void*)A_0);
+        }
+    }
+}

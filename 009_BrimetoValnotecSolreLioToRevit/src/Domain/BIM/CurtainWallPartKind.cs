@@ -1,0 +1,11 @@
+namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM;
+
+/// <summary>
+/// Kind of piece within a curtain wall.
+/// </summary>
+public enum CurtainWallPartKind
+{
+  Panel,
+  Bar,
+  Opening,
+}

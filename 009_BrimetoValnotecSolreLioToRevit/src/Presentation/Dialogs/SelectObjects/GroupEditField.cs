@@ -1,0 +1,10 @@
+namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dialogs.SelectObjects;
+
+/// <summary>
+/// Group field being edited.
+/// </summary>
+public enum GroupEditField
+{
+  Category,
+  ShapeType,
+}
