@@ -63,7 +63,7 @@ public class WorkspaceAPIClientWebView2 : WorkspaceAPIClient<WebView2>
         var handled = await HandleReceivedMessage(args.WebMessageAsJson, _sender.Source, container.WindowId);
         // Only API responses are posted back to the sender; other handled message types produce no
         // reply here.
-        if (handled.HasValue && handled.Value.MessageType == MessageType.API_RESPONSE)
+        if (handled.HasValue && handled.Value.MessageType == MessageType.FunctionRequest)
         {
             var response = handled.Value.Response;
             if (response != null)

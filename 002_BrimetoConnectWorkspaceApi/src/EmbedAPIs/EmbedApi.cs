@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Brimeto.Connect.WorkspaceApi.APIs;
-using static Brimeto.Connect.WorkspaceApi.QueryWorkspaceApi;
 
 namespace Brimeto.Connect.WorkspaceApi.EmbedAPIs
 {

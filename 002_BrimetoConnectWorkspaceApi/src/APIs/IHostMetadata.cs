@@ -1,0 +1,7 @@
+namespace Brimeto.Connect.WorkspaceApi.APIs
+{
+    public interface IHostMetadata
+    {
+        string Name { get; set; }
+    }
+}
