@@ -1,0 +1,110 @@
+// Plain stand-in for the native functions that 001 (InteropDx) calls from its partial class Module1; not the
+// native code itself. In the original they are compiled into the mixed-mode image; here they are only declared,
+// under a library name that does not exist, so a call throws DllNotFoundException.
+// This file is compiled into 001 (its csproj includes it): the callers name these functions without a
+// qualifier, so they must be members of the same partial class, and that needs the same assembly.
+using System.Runtime.InteropServices;
+using N = Brimeto.Technology.ModelViewerCore.InteropDx.Native;
+
+internal unsafe partial class Module1
+{
+    private const string Lib = "InteropDx.Native (stand-in: not available)";
+
+    [DllImport(Lib)] internal static extern void delete(void* A_0, ulong A_1);
+    [DllImport(Lib)] internal static extern void eea();
+    [DllImport(Lib)] internal static extern void eik(ulong A_0);
+    [DllImport(Lib)] internal static extern void eps();
+    [DllImport(Lib)] internal static extern void ept(std.ew* A_0, ulong A_1);
+    [DllImport(Lib)] internal static extern ulong epv(std.ew* A_0);
+    [DllImport(Lib)] internal static extern void* etb(ulong A_0);
+    [DllImport(Lib)] internal static extern void evc(N.GraphicsManager* A_0);
+    [DllImport(Lib)] internal static extern void eyb(N.pb* A_0);
+    [DllImport(Lib)] internal static extern void eyf(N.pc* A_0);
+    [DllImport(Lib)] [return: MarshalAs(UnmanagedType.U1)] internal static extern bool fck(std.od* A_0);
+    [DllImport(Lib)] internal static extern void feh(std.oi* A_0, RenderInterface.Texture* A_1);
+    [DllImport(Lib)] internal static extern void feo(std.oj* A_0, double* A_1, double* A_2, double* A_3, double* A_4, double* A_5, double* A_6);
+    [DllImport(Lib)] internal static extern void feu(std.ol* A_0, uint* A_1, RenderInterface.EffectFlags* A_2, RenderInterface.Material* A_3, std.ok* A_4, std.oj* A_5, RenderInterface.Topology* A_6);
+    [DllImport(Lib)] internal static extern void few(std.om* A_0, std.df* A_1);
+    [DllImport(Lib)] internal static extern void fey(std.bw* A_0, int* A_1);
+    [DllImport(Lib)] internal static extern void fez(std.oo* A_0, long A_1, std.df* A_2);
+    [DllImport(Lib)] internal static extern void ffi(std.mw* A_0, SolreLio.EntityIndex_t* A_1, uint* A_2);
+    [DllImport(Lib)] internal static extern void ffk(std.oi* A_0, uint* A_1, std.my* A_2);
+    [DllImport(Lib)] internal static extern void ffm(std.oi* A_0, uint* A_1, std.my* A_2);
+    [DllImport(Lib)] internal static extern void ffn(std.bw* A_0, uint* A_1);
+    [DllImport(Lib)] internal static extern void ffw(std.oi* A_0, RenderInterface.Texture* A_1);
+    [DllImport(Lib)] internal static extern void fgc(std.ow* A_0, RenderInterface.vector2_t* A_1, RenderInterface.vector2_t* A_2, RenderInterface.vector2_t* A_3, RenderInterface.vector2_t* A_4, RenderInterface.vector3_t* A_5, RenderInterface.vector3_t* A_6);
+    [DllImport(Lib)] internal static extern void fgh(std.ea* A_0, uint* A_1, RenderInterface.EffectFlags* A_2, double* A_3, int* A_4, uint* A_5, std.ow* A_6);
+    [DllImport(Lib)] internal static extern void fgj(std.ox* A_0, RenderInterface.vector2_t* A_1, RenderInterface.vector2_t* A_2);
+    [DllImport(Lib)] internal static extern void fgn(std.oy* A_0, uint* A_1, RenderInterface.EffectFlags* A_2, RenderInterface.vector4_t* A_3, RenderInterface.vector4_t* A_4, ushort* A_5, RenderInterface.vector3_t* A_6, double* A_7, int* A_8, std.ox* A_9);
+    [DllImport(Lib)] internal static extern void fgp(std.oz* A_0, RenderInterface.vector3_t* A_1, RenderInterface.vector3_t* A_2);
+    [DllImport(Lib)] internal static extern void fgr(std.dz* A_0, uint* A_1, RenderInterface.EffectFlags* A_2, RenderInterface.vector4_t* A_3, RenderInterface.vector4_t* A_4, ushort* A_5, uint* A_6, std.oz* A_7);
+    [DllImport(Lib)] internal static extern void fgv(std.pa* A_0, uint* A_1, RenderInterface.EffectFlags* A_2, int* A_3, RenderInterface.vector3_t* A_4, RenderInterface.vector3_t* A_5, int* A_6, RenderInterface.Point** A_7);
+    [DllImport(Lib)] internal static extern void fgy(std.qg* A_0, std.ra* A_1);
+    [DllImport(Lib)] internal static extern long fhd(std.ee* A_0, uint* A_1);
+    [DllImport(Lib)] internal static extern long fho(std.os* A_0, std.oq* A_1);
+    [DllImport(Lib)] internal static extern void fhp(std.qe* A_0, std.rg* A_1);
+    [DllImport(Lib)] internal static extern void fhr(std.ob* A_0, std.op* A_1, SolreLio.LayerIndex_t* A_2);
+    [DllImport(Lib)] internal static extern void fjf(std.bw* A_0, uint* A_1);
+    [DllImport(Lib)] internal static extern void fjg(std.bw* A_0, uint* A_1);
+    [DllImport(Lib)] internal static extern void fkd(std.pd* A_0);
+    [DllImport(Lib)] internal static extern void fke(std.rz* A_0);
+    [DllImport(Lib)] internal static extern void fkl(std.pg* A_0);
+    [DllImport(Lib)] internal static extern void fkn(std.ph* A_0);
+    [DllImport(Lib)] internal static extern void fko(std.ph* A_0, std.ph* A_1);
+    [DllImport(Lib)] internal static extern void fkw(std.oo* A_0);
+    [DllImport(Lib)] internal static extern void fkx(std.om* A_0);
+    [DllImport(Lib)] internal static extern void flg(std.pl* A_0);
+    [DllImport(Lib)] internal static extern void flh(std.pm* A_0);
+    [DllImport(Lib)] internal static extern void fll(std.mw* A_0);
+    [DllImport(Lib)] internal static extern void flm(std.po* A_0);
+    [DllImport(Lib)] internal static extern void fms(std.os* A_0, std.os* A_1);
+    [DllImport(Lib)] internal static extern void fmt(std.ps* A_0);
+    [DllImport(Lib)] internal static extern void fni(std.ob* A_0, std.ob* A_1);
+    [DllImport(Lib)] internal static extern void fnn(std.oi* A_0);
+    [DllImport(Lib)] internal static extern void fnq(std.ol* A_0);
+    [DllImport(Lib)] internal static extern void fns(std.pa* A_0);
+    [DllImport(Lib)] internal static extern void fnx(std.dz* A_0);
+    [DllImport(Lib)] internal static extern void fob(std.oy* A_0);
+    [DllImport(Lib)] internal static extern void fog(std.ea* A_0);
+    [DllImport(Lib)] internal static extern void foj(std.px* A_0);
+    [DllImport(Lib)] internal static extern void fok(std.ow* A_0);
+    [DllImport(Lib)] internal static extern void fom(std.oz* A_0);
+    [DllImport(Lib)] internal static extern void foq(std.ox* A_0);
+    [DllImport(Lib)] internal static extern void fov(std.oj* A_0);
+    [DllImport(Lib)] internal static extern void foz(std.my* A_0);
+    [DllImport(Lib)] internal static extern void fpa(std.ok* A_0);
+    [DllImport(Lib)] internal static extern void fpg(std.qc* A_0);
+    [DllImport(Lib)] internal static extern char* fpi(std.ft* A_0);
+    [DllImport(Lib)] [return: MarshalAs(UnmanagedType.U1)] internal static extern bool fpm(std.df* A_0, std.df* A_1);
+    [DllImport(Lib)] internal static extern byte* fqg(byte* A_0, byte* A_1, byte* A_2);
+    [DllImport(Lib)] internal static extern void FreePpBuffer(std.pp* A_0);
+    [DllImport(Lib)] internal static extern void FreePtBuffer(std.pt* A_0);
+    [DllImport(Lib)] internal static extern void fsj(std.dz* A_0, RenderInterface.Lines3D* A_1);
+    [DllImport(Lib)] internal static extern void fsl(std.ea* A_0, RenderInterface.Billboards* A_1);
+    [DllImport(Lib)] internal static extern void gcd(std.nm* A_0);
+    [DllImport(Lib)] internal static extern ulong hdn(SolreLio.LayerIndex_t* A_0);
+    [DllImport(Lib)] internal static extern void hgt(ulong A_0);
+    [DllImport(Lib)] internal static extern ulong hjq(uint* A_0);
+    [DllImport(Lib)] internal static extern RenderInterface.camera_s* hkv(std.py* A_0, ulong A_1);
+    [DllImport(Lib)] internal static extern byte* hkw(std.pz* A_0, ulong A_1);
+    [DllImport(Lib)] internal static extern void hqw(long A_0);
+    [DllImport(Lib)] internal static extern uint hqx(ulong A_0);
+    [DllImport(Lib)] internal static extern void hrc(RenderInterface.TriangleMesh* A_0, RenderInterface.TriangleMesh* A_1);
+    [DllImport(Lib)] internal static extern void hrd(RenderInterface.Billboards* A_0);
+    [DllImport(Lib)] internal static extern void hre(RenderInterface.Lines25D* A_0);
+    [DllImport(Lib)] internal static extern void hrf(RenderInterface.Lines3D* A_0);
+    [DllImport(Lib)] internal static extern void hrg(RenderInterface.PointSet* A_0);
+    [DllImport(Lib)] internal static extern void hrh(RenderInterface.TriangleMesh* A_0);
+    [DllImport(Lib)] internal static extern long hrj(ulong A_0);
+    [DllImport(Lib)] internal static extern void htn(RenderInterface.Material* A_0);
+    [DllImport(Lib)] internal static extern void htp(RenderInterface.Texture* A_0);
+    [DllImport(Lib)] internal static extern void htx(N.ViewCamera* A_0);
+    [DllImport(Lib)] internal static extern void jbo(RenderInterface.PointSet* A_0, RenderInterface.PointSet* A_1);
+    [DllImport(Lib)] internal static extern void jbp(RenderInterface.Lines3D* A_0, RenderInterface.Lines3D* A_1);
+    [DllImport(Lib)] internal static extern void jbq(RenderInterface.Lines25D* A_0, RenderInterface.Lines25D* A_1);
+    [DllImport(Lib)] internal static extern void jbr(RenderInterface.Billboards* A_0, RenderInterface.Billboards* A_1);
+    [DllImport(Lib)] internal static extern void jbs(RenderInterface.TriangleMesh* A_0, RenderInterface.TriangleMesh* A_1);
+    [DllImport(Lib)] internal static extern void memmove(void* A_0, void* A_1, ulong A_2);
+    [DllImport(Lib)] internal static extern void* @new(ulong A_0);
+    [DllImport(Lib)] internal static extern int wmemcmp(char* A_0, char* A_1, nuint A_2);
+}
