@@ -48,7 +48,20 @@ namespace WelleVia.Utils
             /// <summary>
             /// Log Debug + Verbose + Detailed + Normal + Mandatory
             /// </summary>
-            DebugLog_Debug
+            DebugLog_Debug,
+
+            // The translator's names for the same levels.
+            None = DebugLog_None,
+            Low = DebugLog_Normal,
+            Medium = DebugLog_Detailed,
+            High = DebugLog_Verbose,
+            Max = DebugLog_Debug,
+            DEBUG_DETAIL = DebugLog_Detailed,
+            DEBUG_ELABORATION = DebugLog_Detailed,
+            DEBUG_VERBOSE = DebugLog_Verbose,
+            Debug3 = DebugLog_Verbose,
+            DEBUG_TIMING = DebugLog_Debug,
+            Debug4 = DebugLog_Debug
         };
 
         private TextWriter textWriter;

@@ -57,7 +57,7 @@ namespace Brimeto.Technology.RevitTrbTranslator.Core
 
         internal GTCPropertySets PropertySetHandler { get; private set; }
 
-        protected BrimetoConnect.UploadFilesDictionary<BrimetoConnect.UploadFileItem> mUploadFiles = new BrimetoConnect.UploadFilesDictionary<BrimetoConnect.UploadFileItem>();
+        protected UploadFilesDictionary<UploadFileItem> mUploadFiles = new UploadFilesDictionary<UploadFileItem>();
 
         private readonly double SqFtTosqMeters = Math.Pow(0.3048, 2);
 
@@ -120,7 +120,7 @@ namespace Brimeto.Technology.RevitTrbTranslator.Core
         /// Merges every exporter's file set into the shared upload dictionary each time it is
         /// called.
         /// </summary>
-        public BrimetoConnect.UploadFilesDictionary<BrimetoConnect.UploadFileItem> GetExportedFiles()
+        public UploadFilesDictionary<UploadFileItem> GetExportedFiles()
         {
             foreach (var exp in mExporters)
             {
@@ -753,7 +753,7 @@ namespace Brimeto.Technology.RevitTrbTranslator.Core
                         }
                         if (ret != -1)
                         {
-                            if (TranslationManager.Configuration.PSetInclusionLevel != PsetGenerationType.None)
+                            if (TranslationManager.Configuration.PSetInclusionLevel != TranslationPsetLevel.None)
                             {
                                 PropertySetHandler.ProcessElementPropertySet(e, product_guid, ifctype);
                             }

@@ -11,6 +11,7 @@ using System.Diagnostics;
 using WelleVia.Utils.BrimetoConnect;
 using WelleVia.Utils.Enums;
 using WelleVia.Utils.Revit;
+using Color = System.Drawing.Color;
 
 namespace Brimeto.Technology.RevitTrbTranslator.Exporters
 {

@@ -16,6 +16,7 @@ using Brimeto.Technology.SolreLio.Builder;
 using Brimeto.Technology.SolreLio.Builder.FlatBuffers;
 using WelleVia.Utils;
 using WelleVia.Utils.Revit;
+using WelleVia.Utils.BrimetoConnect;
 
 namespace Brimeto.Technology.RevitTrbTranslator.Exporters
 {

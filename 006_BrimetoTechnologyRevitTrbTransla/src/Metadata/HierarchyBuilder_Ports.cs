@@ -10,6 +10,7 @@ using Brimeto.Technology.RevitTrbTranslator.Exporters;
 using Brimeto.Technology.SolreLio;
 using Brimeto.Technology.SolreLio.Builder;
 using Localizations = WelleVia.Localizations;
+using Color = System.Drawing.Color;
 
 namespace Brimeto.Technology.RevitTrbTranslator.Metadata
 {
@@ -209,7 +210,7 @@ namespace Brimeto.Technology.RevitTrbTranslator.Metadata
         // create a 0-level Psets for the Port
         bool levelRefExists = false;
         // When a level is found, the port gets the level property set under its own GUID.
-        Autodesk.Revit.DB.Element levelRef = ExporterObject.Translator.GetLevel(element, out levelRefExists);
+        Autodesk.Revit.DB.Element levelRef = ExporterObject.Translator.GetLevel(element, ref levelRefExists);
         if (levelRef != null)
         {
           ExporterObject.Translator.PropertySetHandler.GenerateLevelPropertySet(levelRef, portGuid.ToString());

@@ -38,9 +38,9 @@ public class TranslationConfiguration
     set
     {
       _document = value;
-      // Setting Document also computes DocumentGuid, with applyGuid true, so assignment may write
-      // a GUID into the document.
-      DocumentGuid = StoredProjectInfo.GetDocumentGuid(_document, applyGuid: true);
+      // Setting Document also computes DocumentGuid, with createIfMissing true, so assignment may
+      // give the document a GUID.
+      DocumentGuid = StoredProjectInfo.GetDocumentGuid(_document, createIfMissing: true);
     }
   }
 

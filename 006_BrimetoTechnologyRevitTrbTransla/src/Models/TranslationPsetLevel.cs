@@ -7,6 +7,7 @@ namespace Brimeto.Technology.RevitTrbTranslator.Models
     {
         None,       // No properties translated
         Essentials, // Write essential properties into predefined IfcPropertySet
-        All         // Write all possible properties
+        All,        // Write all possible properties
+        DescribingOnly // Write only the describing identity property set
     }
 }

@@ -1,0 +1,24 @@
+// Stand-in for the Revit host API (Autodesk.Revit.DB), written from this project's callers; not the API itself.
+
+namespace Autodesk.Revit.DB
+{
+    public static class ElementTransformUtils
+    {
+        /// <summary>Moves the element's stored geometry.</summary>
+        public static void MoveElement(Document document, ElementId elementId, XYZ translation) =>
+            TransformElement(document, elementId, Transform.CreateTranslation(translation));
+
+        /// <summary>Rotates the element's stored geometry about the axis line.</summary>
+        public static void RotateElement(Document document, ElementId elementId, Line axis, double angle) =>
+            TransformElement(document, elementId, Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin));
+
+        private static void TransformElement(Document document, ElementId elementId, Transform transform)
+        {
+            Element element = document.GetElement(elementId)
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not in the document.");
+            List<GeometryObject> old = element.StoredGeometry;
+            document.Changed(() => element.StoredGeometry = old);
+            element.StoredGeometry = old?.Select(o => o.Transformed(transform)).ToList();
+        }
+    }
+}

@@ -1,0 +1,28 @@
+// Stand-in for the Revit host API (Autodesk.Revit.UI), written from this project's callers; not the API itself.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public class UIApplication
+    {
+        /// <summary>Stand-in: the host hands this to add-ins; here a test makes it.</summary>
+        public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
+
+        public Autodesk.Revit.ApplicationServices.Application Application { get; }
+
+        /// <summary>Stand-in setup: the document the user works in.</summary>
+        public UIDocument ActiveUIDocument { get; set; }
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+
+        public Document Document { get; }
+
+        /// <summary>Stand-in setup: the view the user works in.</summary>
+        public View ActiveView { get; set; }
+
+        public View ActiveGraphicalView => ActiveView;
+    }
+}

@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Autodesk.Revit.DB;
+using Brimeto.Technology.RevitTrbTranslator.Core;
+using Brimeto.Technology.RevitTrbTranslator.Exporters;
+using Brimeto.Technology.RevitTrbTranslator.Models;
+using Brimeto.Technology.SolreLio;
+using Brimeto.Technology.SolreLio.Components.Properties;
+using Brimeto.Technology.SolreLio.Tools.AttributeStorage;
+using WelleVia.Localizations.Resources;
+using Xunit;
+
+namespace Brimeto.Tests.Translator
+{
+    /// <summary>
+    /// The translator keeps its configuration in the static TranslationManager, so every test that
+    /// runs it belongs to this one collection and none run at the same time.
+    /// </summary>
+    [Collection("RevitTrbTranslator")]
+    public class RevitTrbTranslatorTests
+    {
+        private static readonly string MappingFile = Path.Combine(AppContext.BaseDirectory, "IfcTypeMapping.txt");
+
+        [Fact]
+        public async Task Publishes_a_document_as_trb_with_ifc_classes_storeys_and_identity_data()
+        {
+            var document = new Document("Office.rvt");
+            Categories categories = document.Settings.Categories;
+            Level level = document.Add(new Level { Name = "Level 1", Category = categories[BuiltInCategory.OST_Levels] });
+            ElementType wallType = document.Add(new ElementType { Name = "Generic - 200mm", FamilyName = "Basic Wall" });
+            FamilySymbol doorType = document.Add(new FamilySymbol { Name = "0915 x 2134mm", FamilyName = "Single-Flush" });
+            Element Place(Element element, BuiltInCategory category, ElementId typeId, params GeometryObject[] geometry)
+            {
+                element.Category = categories[category];
+                element.LevelId = level.Id;
+                element.TypeId = typeId;
+                document.Add(element).SetGeometry(geometry);
+                return element;
+            }
+            Element southWall = Place(new Element { Name = "Generic - 200mm" }, BuiltInCategory.OST_Walls, wallType.Id, Box(0, 0, 0, 10, 0.66, 10));
+            Element eastWall = Place(new Element { Name = "Generic - 200mm" }, BuiltInCategory.OST_Walls, wallType.Id, Box(10, 0, 0, 10.66, 10, 10));
+            Element floor = Place(new Element { Name = "Concrete 300" }, BuiltInCategory.OST_Floors, ElementId.InvalidElementId, Box(0, 0, -1, 10, 10, 0));
+            Transform doorPlacement = Transform.Identity;
+            doorPlacement.Origin = new XYZ(4, 0, 0);
+            Element door = Place(new FamilyInstance { Name = "0915 x 2134mm" }, BuiltInCategory.OST_Doors, doorType.Id,
+                new Autodesk.Revit.DB.GeometryInstance(doorType.Id, new GeometryElement(new[] { Box(0, 0, 0, 3, 0.66, 7) }), doorPlacement));
+            View3D view = document.Add(new View3D { Name = "{3D}" });
+
+            string outputDirectory = Path.Combine(Path.GetTempPath(), "RevitTrbTranslatorTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(outputDirectory);
+            var configuration = new TranslationConfiguration
+            {
+                Document = document,
+                SelectedView = view,
+                Application = new Autodesk.Revit.ApplicationServices.Application(),
+                LodConfiguration = new LodConfiguration(),
+                OwnerInfo = new OwnerInfo { TcUserId = string.Empty, FirstName = string.Empty, LastName = string.Empty },
+                OutputPath = outputDirectory,
+                UploadFileName = "office.trb",
+                ApplicationInfo = new ApplicationInfo { Name = "Tests", Version = "1.0" },
+                PSetInclusionLevel = TranslationPsetLevel.DescribingOnly,
+                ProgressReporter = new TrbTranslatorProgressReporter(p => { }),
+            };
+            var translator = new GTCTranslator(configuration, new IfcTypeMapper(MappingFile));
+            var exporter = new Exporter_SolreLio(translator);
+
+            int result;
+            using (var transaction = new Transaction(document, "Publish"))
+            {
+                transaction.Start();
+                result = await translator.Process();
+                transaction.Commit();
+            }
+            byte[] trb = exporter.GetByteRepresentation();
+            Directory.Delete(outputDirectory, true);
+
+            Assert.Equal(1, result);
+            Assert.True(Model.TryParse(trb, out IModel model));
+            IReadOnlyList<EntityInformation> entities = model.Entities.EntityInformations;
+            int IndexOf(Element element) =>
+                entities.ToList().FindIndex(e => e.Identifier.Guid == GTCTranslator.GetGuidFromUniqueId(element.UniqueId));
+            int storey = IndexOf(level);
+            Assert.Equal("IFCBUILDINGSTOREY", entities[storey].ClassName);
+            Assert.Contains(model.Entities.HierarchyNodes, n => n.ChildId == storey && n.Type == HierarchyType.Spatial
+                && entities[(int)n.ParentId].ClassName == "IFCBUILDING");
+
+            var propertySets = new AttributeStorageSolreLio(model);
+            foreach ((Element element, string ifcClass, string familyName) in new[]
+            {
+                (southWall, "IfcWall", "Basic Wall"), (eastWall, "IfcWall", "Basic Wall"),
+                (floor, "IfcSlab", Strings.STR_DEFAULT_PROPERTY_VALUE), (door, "IfcDoor", "Single-Flush"),
+            })
+            {
+                int entity = IndexOf(element);
+                Assert.Equal(ifcClass.ToUpperInvariant(), entities[entity].ClassName);
+                Assert.Contains(model.Entities.HierarchyNodes, n => n.ParentId == storey && n.ChildId == entity && n.Type == HierarchyType.Structural);
+                IPropertySet identity = Assert.Single(propertySets.GetPropertySets((uint)entity));
+                Assert.Equal("Brimeto Connect Identity Data", identity.Name);
+                Dictionary<string, string> values = identity.Properties.OfType<PropertyStringValue>().ToDictionary(p => p.Name, p => p.StringValue);
+                Assert.Equal(element.Name, values["Name"]);
+                Assert.Equal(ifcClass, values["Type"]);
+                Assert.Equal(familyName, values["Family Name"]);
+                Assert.Equal(element.Id.ToString(), values["Revit ID"]);
+            }
+            Assert.Contains(model.Geometry.Instances, i => i.EntityId == IndexOf(door));
+        }
+
+        [Fact]
+        public void A_missing_mapping_file_stops_the_translator_before_it_starts()
+        {
+            string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "-IfcTypeMapping.txt");
+
+            Assert.Throws<FileNotFoundException>(() => new IfcTypeMapper(missing));
+        }
+
+        /// <summary>A closed box of six faces, two outward triangles each.</summary>
+        private static Solid Box(double x0, double y0, double z0, double x1, double y1, double z1)
+        {
+            XYZ Corner(int i) => new XYZ((i & 1) == 0 ? x0 : x1, (i & 2) == 0 ? y0 : y1, (i & 4) == 0 ? z0 : z1);
+            int[][] quads = { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 }, new[] { 2, 6, 7, 3 }, new[] { 0, 4, 6, 2 }, new[] { 1, 3, 7, 5 } };
+            return new Solid(quads.Select(q => new Face(new Mesh(q.Select(Corner).ToList(), new[] { 0, 1, 2, 0, 2, 3 }))));
+        }
+    }
+}
