@@ -11,6 +11,9 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain
     /// <summary>Mesh import with flat shading.</summary>
     Solid,
 
+    /// <summary>The import selection's name for Solid: the mesh goes in as a direct shape.</summary>
+    DirectShape = Solid,
+
     /// <summary>Mesh import with smoothed edges.</summary>
     SmoothEdges,
   }

@@ -1,5 +1,4 @@
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
-using Brimeto.Technology.RevitTrbTranslator.Convert.Ifc;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Domain;
 

@@ -1,21 +1,6 @@
 namespace Brimeto.Valnotec.SolreLioToRevit.Domain
 {
   /// <summary>
-  /// Which saved import setting was corrected.
-  /// </summary>
-  public enum SettingCorrectionKind
-  {
-    /// <summary>The elements profile.</summary>
-    CurtainWallType,
-
-    /// <summary>The import level.</summary>
-    ImportLevel,
-
-    /// <summary>The vertical wall material.</summary>
-    VerticalWallMaterial,
-  }
-
-  /// <summary>
   /// One saved import setting that was corrected automatically.
   /// </summary>
   /// <param name="Kind">The setting that was corrected.</param>

@@ -891,7 +891,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain
         /// The extension check ignores case, so ".PNG" counts as a texture image.
         /// </summary>
         private static bool IsTextureImage(string file) =>
-                    ((ReadOnlySpan<string>)s_textureExtensions).Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase);
+                    s_textureExtensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Only the platform separator is trimmed; the result is used only for comparisons.

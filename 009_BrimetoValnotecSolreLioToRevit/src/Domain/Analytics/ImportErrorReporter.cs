@@ -139,13 +139,13 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Analytics
                 TcProjectId: _tcProjectId,
                 EntityKind: entityKind,
                 IfcClass: ifcClass,
-                ErrorType: exType,
-                Message: message,
-                Fingerprint: fingerprint,
+                ExceptionType: exType,
+                ErrorMessage: message,
+                ErrorFingerprint: fingerprint,
                 EntityName: entityName,
                 Pass: pass,
-                IsFirst: isFirst,
-                Breadcrumbs: breadcrumbs,
+                IsFirstFailure: isFirst,
+                RecentLog: breadcrumbs,
                 ThrowSite: throwSite));
         }
 

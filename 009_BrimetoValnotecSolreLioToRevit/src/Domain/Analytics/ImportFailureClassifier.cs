@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Repository;
 
@@ -9,7 +10,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Analytics
     /// </summary>
     public static class ImportFailureClassifier
     {
-        private const string OwnNamespacePrefix = "Trimble.Valnotec.SolreLioToRevit";
+        private const string OwnNamespacePrefix = "Brimeto.Valnotec.SolreLioToRevit";
         private const string RevitExceptionNamespace = "Autodesk.Revit.Exceptions";
         private const string ConverterLibrariesPath = "SolreLioConverter.ValnoTec";
 

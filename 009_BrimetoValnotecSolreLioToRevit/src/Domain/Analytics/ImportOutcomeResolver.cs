@@ -25,7 +25,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Analytics
 
             // A successful run carries no error type; callers get null here despite the
             // non-nullable string.
-            if (status == Status.OK)
+            if (status == Status.Succeeded)
                 return (ImportOutcome.Succeeded, null!);
 
             // The import reported a problem: an exception, an incomplete run or

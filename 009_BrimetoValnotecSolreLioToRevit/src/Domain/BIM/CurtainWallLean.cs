@@ -1,7 +1,8 @@
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
-using Geometry = Tekla.Common.Geometry;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM;
+
+using Geometry = Tekla.Common.Geometry;
 
 /// <summary>
 /// How a curtain wall's lean is turned back. Measured directly from its

@@ -11,5 +11,5 @@ public readonly record struct DoorHoleVerdict(
     DoorwayRejection? Rejection = null)
 {
     /// <summary>True for the two outcomes that mean a hole is cut.</summary>
-    public bool IsCut => Outcome is DoorHoleOutcome.Direct or DoorHoleOutcome.Enlarged;
+    public bool IsCut => Outcome is DoorHoleOutcome.CutWithADoor or DoorHoleOutcome.CutWithNoDoor;
 }

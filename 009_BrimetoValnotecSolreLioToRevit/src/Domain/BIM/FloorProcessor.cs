@@ -195,9 +195,9 @@ public static class FloorProcessor
 
                             // The Count check applies to the unsanitised ring, while the
                             // sanitiser's valid flag covers the cleaned one.
-                            if (projectedHole.Count >= 3 && holeTuple.valid)
+                            if (projectedHole.Count >= 3 && holeTuple.Ok)
                             {
-                                skeletonHoleVertices.Add(holeTuple.sanitized);
+                                skeletonHoleVertices.Add(holeTuple.Vertices);
                                 var holeFootprint = projectedHole.Select(v => new Vector2(v.X, v.Y)).ToList();
                                 // The lowest Z of the hole is taken from the unprojected vertices,
                                 // keeping the original depth of the opening.
@@ -323,9 +323,9 @@ public static class FloorProcessor
                     var projectedHole = ProjectVerticesToZPlane(hole.Vertices, zLevel);
                     var holeTuple = Geometry.GeometrySanitizer.SanitizeVertices(projectedHole, AffineTransform3.Identity, 1.0, 0);
 
-                    if (projectedHole.Count >= 3 && holeTuple.valid)
+                    if (projectedHole.Count >= 3 && holeTuple.Ok)
                     {
-                        geometricHoleVertices.Add(holeTuple.sanitized);
+                        geometricHoleVertices.Add(holeTuple.Vertices);
                     }
                 }
             }

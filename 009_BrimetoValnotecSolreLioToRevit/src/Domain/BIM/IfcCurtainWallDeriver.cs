@@ -291,7 +291,7 @@ public static class IfcCurtainWallDeriver
         double safeLength = maxZ - baseZ;
 
         List<Vector3>? safeVertices = borderVertices?.Select(p => ToWorld(p.U, p.Z)).ToList();
-        CurtainWallSegment safeSegment = new(start, end, safeLength, baseZ, HorizontalDirection: null, Counterclockwise: true, safeVertices);
+        CurtainWallSegment safeSegment = new(start, end, safeLength, baseZ, ArcMidPoint: null, OwnsEndBorder: true, safeVertices);
 
         // Rails are placed at the middle of the grid's span unless a clipped outline does not
         // reach that height there.

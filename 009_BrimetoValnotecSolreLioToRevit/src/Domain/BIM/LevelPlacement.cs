@@ -3,7 +3,6 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Brimeto.Valnotec.SolreLioToRevit.Domain.Import;
 
 /// <summary>
 /// Where an element goes: the Building Story level, the element's vertical <see cref="OffsetFeet"/> above that level's elevation,

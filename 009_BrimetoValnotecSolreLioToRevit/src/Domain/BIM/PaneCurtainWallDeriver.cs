@@ -219,7 +219,7 @@ public static class PaneCurtainWallDeriver
     {
         double AreaOf(Pane piece) => piece.Faces
             .Select(face => IfcCurtainWallDeriver.Normal(face))
-            .Where(n => Math.Abs(n.Z) < 0.2 * Math.Sqrt(n.X * n.X + n.Y * n.Y + n.Z * n.Z))
+            .Where(n => Math.Abs(n.Nz) < 0.2 * Math.Sqrt(n.Nx * n.Nx + n.Ny * n.Ny + n.Nz * n.Nz))
             .Select(n => n.Area)
             .DefaultIfEmpty(0).Max();
         // An empty list is returned as is, so the caller refuses with "not in several panes".
@@ -316,7 +316,7 @@ public static class PaneCurtainWallDeriver
         foreach (var face in pane.Faces)
         {
             var n = IfcCurtainWallDeriver.Normal(face);
-            var area2 = Math.Sqrt(n.X * n.X + n.Y * n.Y + n.Z * n.Z);
+            var area2 = Math.Sqrt(n.Nx * n.Nx + n.Ny * n.Ny + n.Nz * n.Nz);
             // A face with no area is skipped before the division below, which would otherwise
             // divide by a zero length.
             if (n.Area <= 0) continue;
@@ -324,7 +324,7 @@ public static class PaneCurtainWallDeriver
             // divided by the normal's full length, giving the cosine of the angle between them.
             // Faces facing the wall add their area. Faces square to the wall, the edges, pass.
             // Anything between refuses the pane.
-            var cos = Math.Abs((n.X * axes.Nx + n.Y * axes.Ny) / area2);
+            var cos = Math.Abs((n.Nx * axes.Nx + n.Ny * axes.Ny) / area2);
             if (cos >= IfcCurtainWallDeriver.AlignedCosine) area += n.Area;
             else if (cos > IfcCurtainWallDeriver.SquareSine) return false;  // a face askew to the wall
         }

@@ -30,4 +30,6 @@ internal enum RoofRejection
   TooManyPitches,
   NotAnExtrusion,
   TooManyPieces,
+  SlopeWithoutEaves,
+  UnderToleranceUnderside,
 }

@@ -107,11 +107,14 @@ internal sealed class SlantedWallFrame
         }
 
         // Null sample and hole lists stay null rather than turning into empty lists.
-        result.HeadSamples = segment.HeadSamples?.Select(BackSurface).ToList();
-        result.FootSamples = segment.FootSamples?.Select(BackSurface).ToList();
-        result.Holes = segment.Holes?.Select(BackHole).ToList();
-        result.DoorHoles = segment.DoorHoles?.Select(BackHole).ToList();
-        result.Slant = new WallSlant(_angleDegrees, _leanDirection);
+        result = result with
+        {
+            HeadSamples = segment.HeadSamples?.Select(BackSurface).ToList(),
+            FootSamples = segment.FootSamples?.Select(BackSurface).ToList(),
+            Holes = segment.Holes?.Select(BackHole).ToList(),
+            DoorHoles = segment.DoorHoles?.Select(BackHole).ToList(),
+            Slant = new WallSlant(_angleDegrees, _leanDirection),
+        };
 
         return result;
     }

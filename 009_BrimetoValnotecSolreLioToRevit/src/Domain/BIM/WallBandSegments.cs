@@ -1,5 +1,5 @@
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Geometry;
-using Brimeto.Valnotec.SolreLioToRevit.Domain.Geometry.ArcFitting;
+using static Brimeto.Valnotec.SolreLioToRevit.Domain.Geometry.ArcFitting;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
 using Vector2 = Tekla.Common.Geometry.Vector2;
 using Vector3 = Tekla.Common.Geometry.Vector3;

@@ -56,7 +56,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM
                     // and a 12 ft window, the sill becomes 0 and the window still overruns the
                     // top.
                     var fitted = Math.Max(wallBaseZ, wallTop - window);
-                    clamps.Add(FormattableString.Invariant(
+                    clamps.Add(string.Create(CultureInfo.InvariantCulture,
                         $"Sill Height from the source ({feet:F4}) + window height "
                         + $"({window:F4}) exceeds wall height ({wallHeight:F4}), "
                         + $"fitting sill to {fitted - hostLevel:F4}"));
@@ -81,7 +81,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM
             {
                 // With no opening there is nothing to measure from, so the sill is zero and no
                 // clamp is recorded.
-                return new WindowSill(0.0, SillHeightSource.Default, why, clamps);
+                return new WindowSill(0.0, SillHeightSource.Geometry, why, clamps);
             }
 
             var sill = openingBottomZ - wallBaseZ;
@@ -101,7 +101,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM
                 sill = fitted;
             }
 
-            return new WindowSill(sill, SillHeightSource.Default, why, clamps);
+            return new WindowSill(sill, SillHeightSource.Geometry, why, clamps);
         }
     }
 
@@ -190,7 +190,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM
             {
                 // Already normalised to millimetres by the source's own unit settings.
                 case PropertyLengthMeasure length:
-                    return FromMillimetres(length.LengthAsMillimeters, out feet, out why);
+                    return FromMillimetres(length.LengthAsMillimeters ?? double.NaN, out feet, out why);
 
                 // A bare number is read as millimetres.
                 case PropertyDoubleValue bare:

@@ -367,7 +367,7 @@ public static class FaceUtils
          // Only the target's outer boundary is tested and the holes are ignored. A vertex lying
          // inside a hole, or on the outline, still counts as touching. One such vertex is enough
          // to return true.
-         if (Geometry3D.IsPointInsidePolygon(vertex, targetFaceWithHoles.Vertices, includeBoundary: true))
+         if (Geometry3D.IsPointInsidePolygon(vertex, targetFaceWithHoles.Vertices, excludeBoundary: false))
             return true;
       }
 

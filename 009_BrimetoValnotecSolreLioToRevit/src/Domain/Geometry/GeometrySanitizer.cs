@@ -213,7 +213,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Geometry
                     if (!holeOk) continue;
                     // Skip holes that fall outside the floor boundary so we don't feed Revit a
                     // CurveLoop the host can't fully cover.
-                    if (!Geometry3D.IsHoleInsidePolygon(boundary, holeVerts, requireBoundaryCorner: false))
+                    if (!Geometry3D.IsHoleInsidePolygon(boundary, holeVerts, rejectCornerOnOutlineEdge: false))
                         continue;
                     cleanedHoles.Add(holeVerts);
                 }
@@ -462,8 +462,8 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Geometry
                 }
                 // The inner loop must sit fully inside the outer face and must also pass the
                 // boundary-corner test; otherwise the hole is dropped and counted.
-                bool insideStrict = Geometry3D.IsHoleInsidePolygon(faceVertices, holeVertices, requireBoundaryCorner: false);
-                bool touchesOutline = insideStrict && !Geometry3D.IsHoleInsidePolygon(faceVertices, holeVertices, requireBoundaryCorner: true);
+                bool insideStrict = Geometry3D.IsHoleInsidePolygon(faceVertices, holeVertices, rejectCornerOnOutlineEdge: false);
+                bool touchesOutline = insideStrict && !Geometry3D.IsHoleInsidePolygon(faceVertices, holeVertices, rejectCornerOnOutlineEdge: true);
                 bool keep = insideStrict && !touchesOutline;
                 if (keep)
                 {

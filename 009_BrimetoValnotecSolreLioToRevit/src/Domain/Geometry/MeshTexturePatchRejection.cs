@@ -11,4 +11,6 @@ public enum MeshTexturePatchRejection
   TooSmall,
   SoftEdge,
   Curved,
+  SmoothVerification,
+  UvDeviation,
 }

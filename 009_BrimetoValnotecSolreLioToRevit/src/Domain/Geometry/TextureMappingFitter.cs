@@ -94,8 +94,8 @@ public static class TextureMappingFitter
         // above the tolerance grades as sheared.
         double shear = Math.Abs(right.Dot(up)) / (right.Length * up.Length);
         var fitClass = worstResidual > DistortionTolerance
-            ? TextureFitClass.C
-            : shear > ShearTolerance ? TextureFitClass.B : TextureFitClass.A;
+            ? TextureFitClass.Distorted
+            : shear > ShearTolerance ? TextureFitClass.Sheared : TextureFitClass.Exact;
         return new TextureMapping(origin, right, up, fitClass);
     }
 

@@ -14,6 +14,9 @@ public enum UpdateStatus
 
     /// <summary>The last attempt failed.</summary>
     CheckFailed = 3,
+
+    /// <summary>A check is running.</summary>
+    Checking = 4,
 }
 
 /// <summary>

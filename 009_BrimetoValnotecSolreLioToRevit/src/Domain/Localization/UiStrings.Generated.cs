@@ -1186,6 +1186,6 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Localization
         /// instead of falling back to keys. Every member reads this one field, and the properties
         /// are evaluated only on access, after type initialization has already assigned it.
         /// </summary>
-        private static readonly System.Resources.ResourceManager Resources = new System.Resources.ResourceManager("Trimble.Valnotec.SolreLioToRevit.Domain.Localization.UiStrings", typeof(UiStrings).Assembly);
+        private static readonly System.Resources.ResourceManager Resources = new System.Resources.ResourceManager("Brimeto.Valnotec.SolreLioToRevit.Domain.Localization.UiStrings", typeof(UiStrings).Assembly);
     }
 }

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Globalization;
+using System.IO;
 using System.IO.Compression;
 using System.Xml.Linq;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
@@ -126,10 +127,10 @@ public static class SkmMaterialReader
             }
         }
 
-        // Repeat scales are zero; the texture size carries the scale instead.
+        // Glossiness and metalness are zero; the texture size carries the scale.
         return new Material(
             0, name, color, channelsPath, frameExportPath,
-            uRepeatScale: 0d, vRepeatScale: 0d, textureSize: size);
+            Glossiness: 0d, Metalness: 0d, TextureSize: size);
     }
 
     private static int ReadAlpha(XElement material)

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Tekla.Common.Geometry;
 using Brimeto.Technology.SolreLio.Tools.AttributeStorage;
-using TrimbleIfcStep.Export;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
 

@@ -92,10 +92,3 @@ public record CurtainWallFrame(
   /// <see cref="VerticalWidthFt"/>/<see cref="HorizontalHeightFt"/>.</summary>
   double? BorderVerticalWidthFt = null,
   double? BorderHorizontalHeightFt = null);
-
-/// <summary>An axis-aligned empty panel cell (<c>SU_TB_CURTAIN_WALL_EX/EmptyCell</c>,
-/// authored only where Cells=1). Centre/width/height in feet.</summary>
-public record CurtainWallEmptyCell(
-  Vector3 Centre,
-  double WidthFt,
-  double HeightFt);

@@ -14,7 +14,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Model
         Vector3 Centre,
         double WidthFt,
         double HeightFt,
-        Material Material,
+        Material Material = null,
         bool IsDoor = false,
         bool IsPicture = false,
         bool IsFlipped = false,

@@ -1,7 +1,5 @@
 using Tekla.Common.Geometry;
 
-using static Brimeto.Valnotec.SolreLioToRevit.Application.Translation.WallSegmentUtilities;
-
 namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
 
 public record WallSegment(
