@@ -90,7 +90,6 @@ namespace Tekla.Common.Geometry
         public static UnitVector3 UnitY => new(0, 1, 0);
         public static UnitVector3 UnitZ => new(0, 0, 1);
 
-        public double Dot(Vector3 v) => X * v.X + Y * v.Y + Z * v.Z;
         public UnitVector3 UnitCross(UnitVector3 u) => ((Vector3)this).Cross(u).GetNormalized();
 
         public static implicit operator Vector3(UnitVector3 u) => new(u.X, u.Y, u.Z);

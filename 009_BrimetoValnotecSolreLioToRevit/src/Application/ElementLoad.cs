@@ -8,11 +8,6 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Application
     internal static class ElementLoad
     {
         /// <summary>
-        /// An element load that reports its status through a ref parameter.
-        /// </summary>
-        public delegate void ElementLoadAction(ref Status status);
-
-        /// <summary>
         /// Runs an element load inside an ObjectLoadScope and records the outcome:
         /// a failed object with geometry is recorded as incomplete, one without
         /// geometry as missing, and the elements created under it are recorded.

@@ -152,7 +152,7 @@ public static class TrbImporter
         if (!isSkp)
         {
             // A TRB source needs no conversion. It resolves to itself, marked as not cached.
-            return _ => SkpConversionResult.Ok(sourcePath, cached: false);
+            return _ => SkpConversionResult.Ok(sourcePath, isTemporary: false);
         }
 
         // The converter is resolved once, outside the lambda, so every resolve the dialog triggers
@@ -308,7 +308,7 @@ public static class TrbImporter
                 try
                 {
                     Log.Info($"PROGRESS: Initializing import process for '{fileName}'...");
-                    progressReporter.SetProgressMessage(UiStrings.ImportInitializing, isBold: false);
+                    progressReporter.SetProgressMessage(UiStrings.ImportInitializing, forceUpdate: false);
 
                     ISourceRepository sourceParser = serviceProvider.GetRequiredService<ISourceRepository>();
                     sourceParser.Init(progressReporter);
@@ -361,7 +361,7 @@ public static class TrbImporter
                     // dialog returns ErrorOccurred instead of throwing out of ShowWithOperation.
                     topException = innerEx;
                     Log.Error("Import failed: ", innerEx);
-                    progressReporter.SetProgressMessage(UiStrings.CommonMessageWithDetails(UiStrings.ProgressImportFailed, innerEx.Message), isBold: false);
+                    progressReporter.SetProgressMessage(UiStrings.CommonMessageWithDetails(UiStrings.ProgressImportFailed, innerEx.Message), forceUpdate: false);
                     status = Status.ErrorOccurred;
                 }
 
@@ -778,14 +778,14 @@ public static class TrbImporter
             // SucceededCount is the processed elements minus the reported failures, e.g. 120
             // processed with 7 failed gives 113.
             analytics.TrackImportFinished(new ImportFinished(
-                Id: importId,
+                ImportId: importId,
                 Source: source,
-                TeamworkProjectId: tcProjectId,
+                TcProjectId: tcProjectId,
                 Outcome: outcome,
                 DurationMs: durationMs,
-                ElementCount: elementCount,
-                SucceededCount: elementCount - remainingErrors,
-                FailedCount: remainingErrors,
+                ElementsTotal: elementCount,
+                ElementsSucceeded: elementCount - remainingErrors,
+                ElementsFailed: remainingErrors,
                 ErrorType: errorType,
                 FailureStage: failureStage,
                 ExceptionType: exceptionType,
@@ -793,7 +793,7 @@ public static class TrbImporter
                 Health: health,
                 FailedByKind: errorReporter.FailedByKind,
                 SucceededByKind: errorReporter.SucceededByKind,
-                FingerprintCounts: errorReporter.TopFingerprints()));
+                TopFingerprints: errorReporter.TopFingerprints()));
         }
         catch (Exception)
         {

@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
 
-        public FilteredElementCollector WherePasses(ElementClassFilter filter) => Where(filter.Passes);
+        public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.Passes);
 
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
 
@@ -49,7 +49,22 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ElementClassFilter
+    public abstract class ElementFilter
+    {
+        internal abstract bool Passes(Element element);
+    }
+
+    /// <summary>The elements on a level: the level itself and what stands on it.</summary>
+    public class ElementLevelFilter : ElementFilter
+    {
+        private readonly ElementId levelId;
+
+        public ElementLevelFilter(ElementId levelId) { this.levelId = levelId; }
+
+        internal override bool Passes(Element element) => element.Id == levelId || element.LevelId == levelId;
+    }
+
+    public class ElementClassFilter : ElementFilter
     {
         private readonly Type type;
         private readonly bool inverted;
@@ -60,6 +75,6 @@ namespace Autodesk.Revit.DB
             this.inverted = inverted;
         }
 
-        internal bool Passes(Element element) => type.IsInstanceOfType(element) != inverted;
+        internal override bool Passes(Element element) => type.IsInstanceOfType(element) != inverted;
     }
 }

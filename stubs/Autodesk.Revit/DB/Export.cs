@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
     public class ExportDWGSettings : Element
     {
         public static ExportDWGSettings Create(Document document, string name) =>
-            document.Create(new ExportDWGSettings { Name = name });
+            document.AddCreated(new ExportDWGSettings { Name = name });
 
         public static ExportDWGSettings FindByName(Document document, string name) =>
             document.Elements.OfType<ExportDWGSettings>().FirstOrDefault(s => s.Name == name);

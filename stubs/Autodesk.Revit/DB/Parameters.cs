@@ -5,7 +5,7 @@ using System.Globalization;
 namespace Autodesk.Revit.DB
 {
     /// <summary>A parameter keeps the value it was given or last set; a value of the wrong storage is refused.</summary>
-    public class Parameter
+    public partial class Parameter
     {
         private readonly Element element;
         private object value;
@@ -49,6 +49,9 @@ namespace Autodesk.Revit.DB
             ElementId id => element.Document?.GetElement(id)?.Name ?? id.ToString(),
             _ => value.ToString(),
         };
+
+        /// <summary>This parameter with its value, for another element (a copied type).</summary>
+        internal Parameter CopyFor(Element owner) => new Parameter(owner, Definition, StorageType, value) { IsReadOnly = IsReadOnly, UnitTypeId = UnitTypeId };
 
         public bool Set(double newValue) => SetValue(StorageType.Double, newValue);
 
@@ -147,7 +150,7 @@ namespace Autodesk.Revit.DB
         public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
     }
 
-    public static class SpecTypeId
+    public static partial class SpecTypeId
     {
         public static ForgeTypeId Angle { get; } = new("spec:angle");
         public static ForgeTypeId Area { get; } = new("spec:area");
@@ -182,9 +185,17 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public static class UnitTypeId
+    public static partial class GroupTypeId
+    {
+        public static ForgeTypeId IdentityData { get; } = new("group:identityData");
+    }
+
+    public static partial class UnitTypeId
     {
         public static ForgeTypeId Percentage { get; } = new("unit:percentage");
+        public static ForgeTypeId Feet { get; } = new("unit:feet");
+        public static ForgeTypeId Inches { get; } = new("unit:inches");
+        public static ForgeTypeId Millimeters { get; } = new("unit:millimeters");
     }
 
     public static class LabelUtils

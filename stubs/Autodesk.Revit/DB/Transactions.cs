@@ -35,11 +35,30 @@ namespace Autodesk.Revit.DB
             return status = TransactionStatus.Started;
         }
 
+        /// <summary>Stand-in: what loading a family runs under (the host loads in a transaction of its own).</summary>
+        internal static Transaction Loading { get; } = new Transaction(null, "Load Family");
+
+        private FailureHandlingOptions failureHandlingOptions = new FailureHandlingOptions();
+
+        public FailureHandlingOptions GetFailureHandlingOptions() => failureHandlingOptions;
+
+        public void SetFailureHandlingOptions(FailureHandlingOptions options) => failureHandlingOptions = options;
+
+        /// <summary>
+        /// Shows the failures posted in the transaction (none are posted here) to the preprocessor;
+        /// a preprocessor that asks for a roll back gets one.
+        /// </summary>
         public TransactionStatus Commit()
         {
             EnsureStarted();
             if (document.OpenSubTransactions > 0)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("A sub-transaction is still open.");
+            var accessor = new FailuresAccessor(document, new List<FailureMessageAccessor>(), failureHandlingOptions);
+            if (failureHandlingOptions.Preprocessor?.PreprocessFailures(accessor) == FailureProcessingResult.ProceedWithRollBack)
+            {
+                RollBack();
+                return status;
+            }
             document.ClearJournal();
             return End(TransactionStatus.Committed);
         }
@@ -124,5 +143,73 @@ namespace Autodesk.Revit.DB
             document.OpenSubTransactions--;
             return status = endStatus;
         }
+    }
+
+    /// <summary>Groups transactions: Assimilate keeps what they did, RollBack undoes them all.</summary>
+    public class TransactionGroup : IDisposable
+    {
+        private readonly Document document;
+        private TransactionStatus status = TransactionStatus.Uninitialized;
+        private readonly List<Action> undo = new();
+
+        public TransactionGroup(Document document, string name)
+        {
+            this.document = document;
+        }
+
+        public TransactionStatus Start()
+        {
+            if (document.OpenTransaction != null)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("A group cannot start inside a transaction.");
+            document.OpenGroups.Add(undo);
+            return status = TransactionStatus.Started;
+        }
+
+        public TransactionStatus GetStatus() => status;
+
+        public TransactionStatus Assimilate() => End(TransactionStatus.Committed, rollBack: false);
+
+        public TransactionStatus Commit() => End(TransactionStatus.Committed, rollBack: false);
+
+        public TransactionStatus RollBack() => End(TransactionStatus.RolledBack, rollBack: true);
+
+        public void Dispose()
+        {
+            if (status == TransactionStatus.Started)
+                RollBack();
+        }
+
+        private TransactionStatus End(TransactionStatus endStatus, bool rollBack)
+        {
+            if (status != TransactionStatus.Started)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The group has not been started.");
+            if (document.OpenTransaction != null)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction of the group is still open.");
+            document.OpenGroups.Remove(undo);
+            if (rollBack)
+                for (int i = undo.Count - 1; i >= 0; i--)
+                    undo[i]();
+            else if (document.OpenGroups.Count > 0)
+                document.OpenGroups[^1].AddRange(undo);
+            return status = endStatus;
+        }
+    }
+
+    /// <summary>An edit of a sketch: transactions inside it are kept by Commit and undone by Cancel.</summary>
+    public class SketchEditScope : IDisposable
+    {
+        private readonly TransactionGroup group;
+
+        public SketchEditScope(Document document, string transactionName) { group = new TransactionGroup(document, transactionName); }
+
+        public bool IsActive => group.GetStatus() == TransactionStatus.Started;
+
+        public void Start(ElementId sketchId) => group.Start();
+
+        public void Commit(IFailuresPreprocessor failuresPreprocessor) => group.Assimilate();
+
+        public void Cancel() => group.RollBack();
+
+        public void Dispose() => group.Dispose();
     }
 }

@@ -3,7 +3,7 @@
 namespace Autodesk.Revit.DB
 {
     /// <summary>A view keeps its detail level and the elements hidden in it.</summary>
-    public class View : Element
+    public partial class View : Element
     {
         private ViewDetailLevel detailLevel = ViewDetailLevel.Coarse;
 
@@ -38,6 +38,11 @@ namespace Autodesk.Revit.DB
             List<ElementId> removed = elementIds.Where(HiddenElementIds.Remove).ToList();
             Document?.Changed(() => removed.ForEach(id => HiddenElementIds.Add(id)));
         }
+    }
+
+    public class ViewPlan : View
+    {
+        public override ViewType ViewType { get; set; } = ViewType.FloorPlan;
     }
 
     public class View3D : View

@@ -16,4 +16,19 @@ namespace Autodesk.Revit.Exceptions
     {
         public ArgumentException(string message) : base(message) { }
     }
+
+    public class ArgumentsInconsistentException : ArgumentException
+    {
+        public ArgumentsInconsistentException(string message) : base(message) { }
+    }
+
+    public class InvalidObjectException : InvalidOperationException
+    {
+        public InvalidObjectException(string message) : base(message) { }
+    }
+
+    public class FileNotFoundException : ApplicationException
+    {
+        public FileNotFoundException(string message) : base(message) { }
+    }
 }

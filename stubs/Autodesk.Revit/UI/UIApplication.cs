@@ -3,7 +3,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
 {
-    public class UIApplication
+    public partial class UIApplication
     {
         /// <summary>Stand-in: the host hands this to add-ins; here a test makes it.</summary>
         public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
@@ -12,9 +12,12 @@ namespace Autodesk.Revit.UI
 
         /// <summary>Stand-in setup: the document the user works in.</summary>
         public UIDocument ActiveUIDocument { get; set; }
+
+        /// <summary>The host shows no dialogs here, so the event is never raised.</summary>
+        public event EventHandler<Autodesk.Revit.UI.Events.DialogBoxShowingEventArgs> DialogBoxShowing;
     }
 
-    public class UIDocument
+    public partial class UIDocument
     {
         public UIDocument(Document document) { Document = document; }
 
@@ -24,5 +27,23 @@ namespace Autodesk.Revit.UI
         public View ActiveView { get; set; }
 
         public View ActiveGraphicalView => ActiveView;
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class DialogBoxShowingEventArgs : EventArgs
+    {
+        internal DialogBoxShowingEventArgs(string dialogId) { DialogId = dialogId; }
+
+        public string DialogId { get; }
+
+        internal int Result { get; private set; }
+
+        public bool OverrideResult(int resultCode)
+        {
+            Result = resultCode;
+            return true;
+        }
     }
 }

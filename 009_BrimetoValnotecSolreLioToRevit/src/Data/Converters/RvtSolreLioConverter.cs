@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
-using Brimeto.Valnotec.SolreLioToRevit.Helpers;
 
 using Brimeto.Technology.RevitTrbTranslator.Core;
 using Brimeto.Technology.RevitTrbTranslator.Exporters;

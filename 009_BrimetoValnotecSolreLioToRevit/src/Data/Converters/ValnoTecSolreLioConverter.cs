@@ -37,7 +37,7 @@ public sealed class ValnoTecSolreLioConverter : IValnoTecToSolreLioConverter
         {
             File.WriteAllBytes(tempPath, attempt.Buffer);
             // Marked temporary so the caller owns the file and knows to delete it after import.
-            return SkpConversionResult.Ok(tempPath, isTemporaryFile: true);
+            return SkpConversionResult.Ok(tempPath, isTemporary: true);
         }
         catch (Exception e)
         {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Wall = Autodesk.Revit.DB.Wall;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Tekla.Common.Geometry;
@@ -20,12 +21,13 @@ using Brimeto.Valnotec.SolreLioToRevit.Domain.Analytics;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;
 using Face = Brimeto.Valnotec.SolreLioToRevit.Domain.Model.Face;
 using Material = Brimeto.Valnotec.SolreLioToRevit.Domain.Model.Material;
+using FacetedBRepWithTexture = Brimeto.Valnotec.SolreLioToRevit.Domain.Model.FacetedBRepWithTexture;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit
 {
     class RevitRepository : ITargetRepository
     {
-        private readonly Application _application;
+        private readonly Autodesk.Revit.ApplicationServices.Application _application;
         private readonly Document _activeDocument;
         private readonly UIApplication _uiApplication;
         private readonly BrepRepository _brepRepository;

@@ -326,14 +326,14 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
                 var textureSize = texturePath is null ? (TextureSize?)null : _textureSizes.UsualSizeFor(i);
 
                 _materials.Add(new Material(
-                    index: i,
-                    name: materialName,
-                    color: material.Color,
-                    texturePathOrNull: texturePath,
-                    textureNameOrNull: textureFileName,
-                    roughness: roughness,
-                    metallic: metallic,
-                    textureSize: textureSize));
+                    Id: i,
+                    Name: materialName,
+                    Color: material.Color,
+                    TexturePath: texturePath,
+                    CutoutPath: textureFileName,
+                    Glossiness: roughness,
+                    Metalness: metallic,
+                    TextureSize: textureSize));
             }
 
             Log.Info($"  Stored {texturesWritten} textures in: {_textureStore.Root}");
@@ -576,10 +576,10 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
 
         private bool IsMeshShapeOverride(int entityId)
         {
-            // Only an explicit override to FaceMesh or MeshPieces counts. A mesh shape type that
+            // Only an explicit override to Mesh or MeshFamily counts. A mesh shape type that
             // comes from the resolver does not count here.
             bool forced = _importSelection.TryGetOverride(entityId, out var selection) &&
-                          selection.ShapeType is ImportShapeType.FaceMesh or ImportShapeType.MeshPieces;
+                          selection.ShapeType is ImportShapeType.Mesh or ImportShapeType.MeshFamily;
             return forced;
         }
 
@@ -588,7 +588,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
         private string? NativeClassForOverride(int entityId, string ifcName)
         {
             if (!_importSelection.TryGetOverride(entityId, out var selection)) return null;
-            if (selection.ShapeType != ImportShapeType.NativeGeometry || selection.NativeIfcClass is null) return null;
+            if (selection.ShapeType != ImportShapeType.Native || selection.NativeIfcClass is null) return null;
             // Returns null when the chosen class is the one the file already declares, so only a
             // real change of class is reported as an override.
             return NativeIfcFamilies.FamilyOf(ifcName) == selection.NativeIfcClass ? null : selection.NativeIfcClass;
@@ -1009,11 +1009,11 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
                 entityName,
                 ifcClassName,
                 entityGuid,
-                placement: entityPlacement,
-                properties: properties,
-                children: new List<IElement>(),
-                geometries: geometries,
-                entityProductInformation: entityProductInformation);
+                GlobalPlacement: entityPlacement,
+                Properties: properties,
+                Children: new List<IElement>(),
+                Geometries: geometries,
+                EntityInformation: entityProductInformation);
 
             // Slanted walls return without a deferred fallback entity.
             if (geometries.Any(geometry => geometry.WallSegments.Any(segment => segment.Slant is not null)) ||
@@ -1055,16 +1055,16 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
                     cut = cut with { Geometry = lean.WithSlant(cut.Geometry) };
                     var children = new List<IElement>();
                     return new CurtainWall(
-                        entityId: entityId,
-                        name: entityName,
-                        ifcClassName: ifcClassName,
-                        guid: entityGuid,
-                        placement: entityPlacement,
-                        properties: properties,
-                        children: children,
-                        geometries: new List<CurtainWallGeometry> { cut.Geometry },
-                        entityProductInformation: entityProductInformation,
-                        fallback: CreateEntity(entityId, _shortCurveTolerance, properties, entityProductInformation) with { Children = children });
+                        Id: entityId,
+                        Name: entityName,
+                        IfcClassName: ifcClassName,
+                        ObjectType: entityGuid,
+                        GlobalPlacement: entityPlacement,
+                        Properties: properties,
+                        Children: children,
+                        Geometries: new List<CurtainWallGeometry> { cut.Geometry },
+                        EntityInformation: entityProductInformation,
+                        Fallback: CreateEntity(entityId, _shortCurveTolerance, properties, entityProductInformation) with { Children = children });
                 }
                 Log.Info($"[CURTAIN] entity '{entityName}': instances={instances.Count}; built as a generic entity: {paneFaultfinding}{SlantNote(lean)}");
                 return null;
@@ -1109,15 +1109,15 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
                     {
                         Log.Info($"{summaryLine}; built as a native curtain wall from its parts: {rebuildDetail}");
                         return new CurtainWall(
-                            entityId: entityId,
-                            name: entityName,
-                            ifcClassName: ifcClassName,
-                            guid: entityGuid,
-                            placement: entityPlacement,
-                            properties: properties,
-                            children: new List<IElement>(),
-                            geometries: new List<CurtainWallGeometry> { rebuilt },
-                            entityProductInformation: entityProductInformation);
+                            Id: entityId,
+                            Name: entityName,
+                            IfcClassName: ifcClassName,
+                            ObjectType: entityGuid,
+                            GlobalPlacement: entityPlacement,
+                            Properties: properties,
+                            Children: new List<IElement>(),
+                            Geometries: new List<CurtainWallGeometry> { rebuilt },
+                            EntityInformation: entityProductInformation);
                     }
                     Log.Info($"{summaryLine}; built as a generic entity: no geometry of its own, and not rebuilt from its parts: {rebuildDetail}");
                     return null;
@@ -1131,15 +1131,15 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
             Log.Info(summaryLine);
 
             return new CurtainWall(
-                entityId: entityId,
-                name: entityName,
-                ifcClassName: ifcClassName,
-                guid: entityGuid,
-                placement: entityPlacement,
-                properties: properties,
-                children: new List<IElement>(),
-                geometries: geometries,
-                entityProductInformation: entityProductInformation);
+                Id: entityId,
+                Name: entityName,
+                IfcClassName: ifcClassName,
+                ObjectType: entityGuid,
+                GlobalPlacement: entityPlacement,
+                Properties: properties,
+                Children: new List<IElement>(),
+                Geometries: geometries,
+                EntityInformation: entityProductInformation);
         }
 
 		// The entity's meshes in the wall's own frame when they form panes and a frame; null
@@ -1275,15 +1275,15 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
             {
                 // Unlike other floors, an empty floor carries no product information.
                 var floor = new Floor(
-					entityId: entityId,
-					name: entityName,
-					ifcClassName: ifcClassName,
-					guid: entityGuid,
-					placement: entityPlacement,
-					properties: properties,
-					children: new List<IElement>(),
-					geometries: new List<FloorGeometry>(),
-					entityProductInformation: null);
+					Id: entityId,
+					Name: entityName,
+					IfcClassName: ifcClassName,
+					ObjectType: entityGuid,
+					GlobalPlacement: entityPlacement,
+					Properties: properties,
+					Children: new List<IElement>(),
+					Geometries: new List<FloorGeometry>(),
+					EntityInformation: null);
 
 				return floor;
             }
@@ -1294,15 +1294,15 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
             var geometry = SolreLioToDomainMapper.ToFloorGeometry(instances, _model!, _materials);
 
 			var floorResult = new Floor(
-				entityId: entityId,
-				name: entityName,
-				ifcClassName: ifcClassName,
-				guid: entityGuid,
-				placement: entityPlacement,
-				properties: properties,
-				children: new List<IElement>(),
-				geometries: geometry == null ? new List<FloorGeometry>() : new List<FloorGeometry> { geometry },
-				entityProductInformation: entityProductInformation);
+				Id: entityId,
+				Name: entityName,
+				IfcClassName: ifcClassName,
+				ObjectType: entityGuid,
+				GlobalPlacement: entityPlacement,
+				Properties: properties,
+				Children: new List<IElement>(),
+				Geometries: geometry == null ? new List<FloorGeometry>() : new List<FloorGeometry> { geometry },
+				EntityInformation: entityProductInformation);
 
 			return floorResult;
         }
@@ -1347,15 +1347,15 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
                          : "."));
 
             return new Ceiling(
-                entityId: entityId,
-                name: entityName,
-                ifcClassName: ifcClassName,
-                guid: entityGuid,
-                placement: entityPlacement,
-                properties: properties,
-                children: new List<IElement>(),
-                geometries: new List<CeilingGeometry> { geometry },
-                entityProductInformation: entityProductInformation);
+                Id: entityId,
+                Name: entityName,
+                IfcClassName: ifcClassName,
+                ObjectType: entityGuid,
+                GlobalPlacement: entityPlacement,
+                Properties: properties,
+                Children: new List<IElement>(),
+                Geometries: new List<CeilingGeometry> { geometry },
+                EntityInformation: entityProductInformation);
         }
 
         // Shared face-budget guard for the planar element kinds (floor, ceiling)
@@ -1401,18 +1401,17 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
             }
 
             var windowResult = new WindowElement(
-                entityId: entityId,
-                name: entityName,
-                ifcClassName: "IFCWINDOW",
-                guid: entityGuid,
-                placement: entityPlacement,
-                properties: properties,
-                children: new List<IElement>(),
-                boundingBox: CombineBoundingBoxes(instances, _model!),
-                geometries: sanitizedGeometries,
-                entityProductInformation: entityProductInformation,
-                usageType: null,
-                sillHeight: WindowSillHeightReader.Read(properties));
+                Id: entityId,
+                Name: entityName,
+                IfcClassName: "IFCWINDOW",
+                ObjectType: entityGuid,
+                GlobalPlacement: entityPlacement,
+                Properties: properties,
+                Children: new List<IElement>(),
+                CombinedBoundingBox: CombineBoundingBoxes(instances, _model!),
+                Geometries: sanitizedGeometries,
+                EntityInformation: entityProductInformation,
+                SillHeight: WindowSillHeightReader.Read(properties));
 
 			return windowResult;
         }
@@ -1438,17 +1437,16 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
             }
 
             return new DoorElement(
-                entityId: entityId,
-                name: entityName,
-                ifcClassName: "IFCDOOR",
-                guid: entityGuid,
-                placement: entityPlacement,
-                properties: properties,
-                children: new List<IElement>(),
-                boundingBox: CombineBoundingBoxes(instances, _model!),
-                geometries: sanitizedGeometries,
-                entityProductInformation: entityProductInformation,
-                usageType: null);
+                Id: entityId,
+                Name: entityName,
+                IfcClassName: "IFCDOOR",
+                ObjectType: entityGuid,
+                GlobalPlacement: entityPlacement,
+                Properties: properties,
+                Children: new List<IElement>(),
+                CombinedBoundingBox: CombineBoundingBoxes(instances, _model!),
+                Geometries: sanitizedGeometries,
+                EntityInformation: entityProductInformation);
         }
 
         // Create generic Entity element
@@ -1479,15 +1477,15 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
                 ? sanitized.Select(geometry => GeometryRoutingPolicy.ForMeshPlacement(geometry, ifcClassName)).ToList()
                 : sanitized.Select(WithTextureMaterials).ToList();
             var entityResult = new Entity(
-                entityId: entityId,
-                name: entityName,
-                ifcClassName: ifcClassName,
-                guid: entityGuid,
-                placement: entityPlacement,
-                properties: properties,
-                children: new List<IElement>(),
-                geometries: placedGeometries,
-                entityProductInformation: entityProductInformation);
+                Id: entityId,
+                Name: entityName,
+                IfcClassName: ifcClassName,
+                ObjectType: entityGuid,
+                GlobalPlacement: entityPlacement,
+                Properties: properties,
+                Children: new List<IElement>(),
+                Geometries: placedGeometries,
+                EntityInformation: entityProductInformation);
 
             LogRoofDiagnostics(entityResult, entityId);
             return entityResult;

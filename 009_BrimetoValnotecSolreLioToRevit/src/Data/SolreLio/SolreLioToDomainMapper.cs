@@ -128,14 +128,14 @@ public static class SolreLioToDomainMapper
                 // complete ones are merged with the detected door holes.
                 var merged = WallProcessor.MergeUniqueDoorHoles(
                     WallProcessor.GroupHolesIntoCompleteAndPartial(
-                        openings.partialHolesWithDoorDimension, tolerance: 0.1).completeHoles,
+                        openings.doorHoles, parallelTolerance: 0.1).PairedHole,
                     doorHoles);
 
                 // Holes and door holes are written only into the first segment.
                 wallProperties[0] = wallProperties[0] with
                 {
                     Holes = WallProcessor.GroupHolesIntoCompleteAndPartial(
-                        openings.fullHoles, tolerance: 0.1).completeHoles,
+                        openings.windowHoles, parallelTolerance: 0.1).PairedHole,
                     DoorHoles = merged.Count > 0 ? merged : null
                 };
 

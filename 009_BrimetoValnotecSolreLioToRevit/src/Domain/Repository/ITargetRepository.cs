@@ -54,4 +54,44 @@ public interface ITargetRepository
     void CreateFreeform(IFamilyDocument familyDocument, ISolidGeometry solid, string layer, Material material, ref Status status);
 
     bool CreateTexturedShell(IFamilyDocument familyDoc, FacetedBRepWithTexture geometry, ref Status status);
+
+    // What the process-all use case drives beside the element loads: the templates and bindings
+    // checked up front, families built and placed, mesh direct shapes, the pass-3 openings and
+    // roof fitting, and the pass summaries.
+
+    /// <summary>Throws FamilyTemplateMissingException for the first template that is not there.</summary>
+    void EnsureFamilyTemplatesExist();
+
+    void EnsureEntityProductInformationBindings();
+
+    ITransaction StartNewTransaction(string transactionName, IFamilyDocument familyDoc);
+
+    IFamilyDocument GetActiveFamilyDocument();
+
+    string GetUniqueFamilyName(IFamilyDocument familyDoc, string baseName);
+
+    IFamilyDocument NewFamilyDocument(string name, string ifcClassName = null);
+
+    void SetCategory(IFamilyDocument domainFamilyDoc, string ifcClassName, string guid, long? revitCategoryOverride = null);
+
+    FamilySymbolRef? CreateFamilySymbol(IFamilyDocument hostFamilyDoc, IFamilyDocument nestedFamilyDoc, string name, string typeName, ref Status status);
+
+    void PlaceFamilyInstance(IFamilyDocument hostFamilyDoc, FamilySymbolRef symbolRef, AffineTransform3 placement, EntityProductInformation entityInformation, ref Status status);
+
+    void PlaceFamilyInstancesBatch(
+        IFamilyDocument hostFamilyDoc,
+        IReadOnlyList<(FamilySymbolRef symbolRef, AffineTransform3 placement, EntityProductInformation entityInformation, double? baseElevationFeet, long sourceEntityId)> placements,
+        ref Status status);
+
+    bool CreateMeshDirectShape(IFamilyDocument familyDoc, Entity entity, ref Status status);
+
+    bool CreateMeshDirectShapes(Entity entity, string typeName, string typeKey, long? categoryOverride, ref Status status);
+
+    void CreateWallOpeningsForUnmatchedHoles(ref Status status);
+
+    void FitWallsToRoofs(IProgressReporter progressReporter);
+
+    void LogHoleRegistrySummary(string phase);
+
+    void LogLevelSummary();
 }

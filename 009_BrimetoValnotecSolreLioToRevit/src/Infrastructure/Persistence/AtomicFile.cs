@@ -1,5 +1,6 @@
 namespace Brimeto.Valnotec.SolreLioToRevit.Infrastructure.Persistence;
 
+using System.IO;
 using Domain;
 
 /// <summary>

@@ -16,7 +16,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Commands;
 /// Opens the Info window: the add-in build, license, and a check for newer releases.
 /// </summary>
 [Transaction(TransactionMode.Manual)]
-public class BuildInfoCommand : IExternalCommand
+public partial class BuildInfoCommand : IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
@@ -34,41 +34,14 @@ public class BuildInfoCommand : IExternalCommand
     private static InfoWindow CreateWindow()
     {
         var services = ServiceContainer.AuthenticationServiceProvider();
-        // Missing login or license services fall back to a logged-out status with no plan name
-        // rather than blocking the window.
-        var license = LicenseDisplay.For(
-            TryGetOptional<ILoginService>(services)?.IsLoggedIn ?? false,
-            TryGetOptional<ILicenseInfo>(services)?.PlanName);
-
-        var facts = new InfoWindowFacts(
-            Version: Assembly.GetExecutingAssembly().GetName().Version ?? new Version(),
-            Build: Utils.GetBuildNumber(),
-            LicenseStatus: license.Text,
-            LogFolder: Utils.GetTempPath(),
-            LicenseDetail: license.Detail);
+        var facts = GatherFacts(services);
 
         // Unlike the license services, the update service is required, so its absence throws and
         // the window does not open.
         return new InfoWindow(new InfoWindowViewModel(
             facts,
-            updateService: services.GetRequiredService<IUpdateService>(),
+            updates: services.GetRequiredService<IUpdateService>(),
             telemetry: new InfoTelemetry(TryGetOptional<Domain.Analytics.IAnalyticsService>(services)),
             shell: new InfoShell()));
-    }
-
-    /// <summary>
-    /// Resolves an optional service, logging rather than throwing when it is unavailable
-    /// so the window still opens, just without that one detail.
-    /// </summary>
-    private static T? TryGetOptional<T>(IServiceProvider services) where T : class
-    {
-        // A null return means the service is not registered; the catch covers services whose
-        // construction throws.
-        try { return services.GetService<T>(); }
-        catch (Exception ex)
-        {
-            Domain.Log.Warning($"[INFO] {typeof(T).Name} is not available to the Info window: {ex.Message}");
-            return null;
-        }
     }
 }

@@ -15,6 +15,7 @@ using Brimeto.Valnotec.SolreLioToRevit.Domain.BIM;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;
 using Brimeto.Valnotec.SolreLioToRevit.Presentation.Localization;
 using Brimeto.Valnotec.SolreLioToRevit.Presentation.Theme;
+using Visibility = System.Windows.Visibility;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dialogs
 {

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Wall = Autodesk.Revit.DB.Wall;
 using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository;
-using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository.Loader;
-using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository.SolrelioHost;
 using Brimeto.Valnotec.SolreLioToRevit.Domain;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.BIM;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
@@ -508,8 +507,7 @@ internal static class HostingDiagnostics
                 return;
             }
 
-            IReadOnlyList<(double Dist, Vector3 Centroid, Vector3 Normal, bool Reversed, bool DoorOnly, string Hash)>
-                nearest = registry.FindNearestHoles(queryCentroid, MaxNearestHolesLogged);
+            var nearest = registry.FindNearestHoles(queryCentroid, MaxNearestHolesLogged).ToList();
         });
     }
 
@@ -744,8 +742,7 @@ internal static class HostingDiagnostics
         {
             // A mismatch here means the placement Z is no longer the opening's lower
             // boundary on screen, even though the solids are right.
-            Log.Warning(Inv($"[SILL] Window '{audit.Name}': Revit reports a Sill Height of {revitFt * FeetToMm:F0}mm, " +
-                            $"but {expectedFt * FeetToMm:F0}mm was asked for"));
+            Log.Warning(Inv($"[SILL] Window '{audit.Name}': Revit reports a Sill Height of {revitFt * FeetToMm:F0}mm, but {expectedFt * FeetToMm:F0}mm was asked for"));
         }
     }
 
@@ -949,9 +946,7 @@ internal static class HostingDiagnostics
     private static string DescribeBox(XYZ min, XYZ max)
     {
         return Inv(
-            $"x=[{min.X:F3},{max.X:F3}] " +
-            $"y=[{min.Y:F3},{max.Y:F3}] " +
-            $"z=[{min.Z:F3},{max.Z:F3}]");
+            $"x=[{min.X:F3},{max.X:F3}] y=[{min.Y:F3},{max.Y:F3}] z=[{min.Z:F3},{max.Z:F3}]");
     }
 
     private static bool IsMarkedAsImported(Wall wall)

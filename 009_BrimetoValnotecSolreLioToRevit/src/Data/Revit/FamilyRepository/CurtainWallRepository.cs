@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Wall = Autodesk.Revit.DB.Wall;
 using Autodesk.Revit.UI;
 using Tekla.Common.Geometry;
 using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Extensions;

@@ -171,9 +171,9 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
                     new(start.X, start.Y, start.Z),
                     new(end.X, end.Y, end.Z),
                     wall.Width,
-                    zMin: box.Min.Z,
-                    zMax: box.Max.Z,
-                    hasImporterProvenance: HasImporterProvenance(wall));
+                    ZMin: box.Min.Z,
+                    ZMax: box.Max.Z,
+                    HasImporterProvenance: HasImporterProvenance(wall));
             }
             catch (System.Exception)
             {

@@ -2,15 +2,11 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Tekla.Common.Geometry;
-using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Loading;
-using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Loading.Contracts;
 using Brimeto.Valnotec.SolreLioToRevit.Domain;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.BIM;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
-using Brimeto.Valnotec.SolreLioToRevit.Domain.Options;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Registry;
-using Brimeto.Valnotec.SolreLioToRevit.Utilities;
 using Face = Brimeto.Valnotec.SolreLioToRevit.Domain.Model.Face;
 using Material = Brimeto.Valnotec.SolreLioToRevit.Domain.Model.Material;
 namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository

@@ -1,19 +1,17 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Tekla.Common.Geometry;
-using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Loading;
 using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Transactions;
 using Brimeto.Valnotec.SolreLioToRevit.Domain;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Analytics;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.BIM;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
-using Brimeto.Valnotec.SolreLioToRevit.Json;
-using Brimeto.Valnotec.SolreLioToRevit.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Material = Brimeto.Valnotec.SolreLioToRevit.Domain.Model.Material;
+using Floor = Autodesk.Revit.DB.Floor;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
 {
@@ -199,7 +197,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
         {
             // The type the user picked on the floor-selection page, or the generated "<material> - <mm>mm" name when
             // none was picked.
-            var floorName = preferredTypeName ?? $"{material.Name} - {thickness * 1000:0}mm Floor";
+            var floorName = preferredTypeName ?? $"{material.Name} - {thickness * 304.8:0}mm Floor";
 
             List<FloorType> floorTypes;
             using (var collector = new FilteredElementCollector(_activeDocument).OfClass(typeof(FloorType)))

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Wall = Autodesk.Revit.DB.Wall;
 using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Diagnostics;
 using Brimeto.Valnotec.SolreLioToRevit.Domain;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.BIM;

@@ -196,11 +196,9 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
         var hand = instance.HandOrientation;
         var facing = instance.FacingOrientation;
         flags = FormattableString.Invariant(
-                    $"handFlipped={instance.HandFlipped} facingFlipped={instance.FacingFlipped} " +
-                    $"mirrored={instance.Mirrored} ") +
+                    $"handFlipped={instance.HandFlipped} facingFlipped={instance.FacingFlipped} mirrored={instance.Mirrored} ") +
                 FormattableString.Invariant(
-                    $"det={t.Determinant:F1} hand=({hand.X:F3},{hand.Y:F3}) " +
-                    $"facing=({facing.X:F3},{facing.Y:F3})");
+                    $"det={t.Determinant:F1} hand=({hand.X:F3},{hand.Y:F3}) facing=({facing.X:F3},{facing.Y:F3})");
       }
       catch (Exception e)
       {
@@ -209,8 +207,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
       }
 
       return FormattableString.Invariant(
-                 $"before {FormatAxes(before)}; flipped hand={flippedHand} facing={flippedFacing}; " +
-                 $"after {FormatAxes(after)}; {flags}");
+                 $"before {FormatAxes(before)}; flipped hand={flippedHand} facing={flippedFacing}; after {FormatAxes(after)}; {flags}");
     }
 
     internal static string FormatAxes((Vector3 BasisX, Vector3 Facing)? axes)

@@ -1,6 +1,5 @@
 using Brimeto.Valnotec.SolreLioToRevit.Domain;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
-using Brimeto.Valnotec.SolreLioToRevit.Extensions;
 using Tekla.Common.Geometry;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository;

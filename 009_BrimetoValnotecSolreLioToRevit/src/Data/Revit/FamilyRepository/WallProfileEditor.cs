@@ -1,5 +1,4 @@
 using System.Globalization;
-using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Geometry;
 using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Transactions;
 using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Transactions.FailuresPreprocessor;
 using Brimeto.Valnotec.SolreLioToRevit.Domain;
@@ -59,7 +58,7 @@ internal sealed class WallProfileEditor
         // Close may turn a success into a refusal when Revit does not keep the group, so the
         // outcome is read again after it.
         result = Close(group, wall, result);
-        if (result.Outcome is WallProfileOutcome.Changed or WallProfileOutcome.Approximated)
+        if (result.Outcome is WallProfileOutcome.Shaped or WallProfileOutcome.Approximated)
         {
             // Joins that were undone are only logged when the edit is kept. After a rollback they
             // are back in place.
@@ -81,7 +80,7 @@ internal sealed class WallProfileEditor
             return result;
         }
 
-        bool assimilate = result.Outcome is WallProfileOutcome.Changed or WallProfileOutcome.Approximated;
+        bool assimilate = result.Outcome is WallProfileOutcome.Shaped or WallProfileOutcome.Approximated;
         try
         {
             if (!assimilate)
@@ -269,7 +268,7 @@ internal sealed class WallProfileEditor
         }
 
         return new WallProfileResult(
-            built.Approximated ? WallProfileOutcome.Approximated : WallProfileOutcome.Changed,
+            built.Approximated ? WallProfileOutcome.Approximated : WallProfileOutcome.Shaped,
             null,
             built.Corners.Count,
             moved);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB;
+using Wall = Autodesk.Revit.DB.Wall;
 using Autodesk.Revit.UI;
 using Tekla.Common.Geometry;
 using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Extensions;
@@ -561,11 +562,11 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
                 _activeDocument,
                 start,
                 end,
-                typeName: null,
-                curveKind: "wall segment",
+                arcMid: null,
+                subject: "wall segment",
                 wallName: wallName,
-                refuseShortLine: true,
-                onShortLine: minLength =>
+                skipInconsistentLine: true,
+                onTooShort: minLength =>
                 {
                     ImportDiagnostics.Current?.RecordShortWallSegment(minLength, entityInformation?.Name);
                 });
@@ -732,11 +733,11 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
                 _activeDocument,
                 plan.Start,
                 plan.End,
-                typeName: null,
-                curveKind: "wall segment",
+                arcMid: null,
+                subject: "wall segment",
                 wallName: wallName,
-                refuseShortLine: true,
-                onShortLine: minLength =>
+                skipInconsistentLine: true,
+                onTooShort: minLength =>
                 {
                     ImportDiagnostics.Current?.RecordShortWallSegment(minLength, entityInformation?.Name);
                 });

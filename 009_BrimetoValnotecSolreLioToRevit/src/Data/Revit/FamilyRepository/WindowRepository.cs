@@ -1,6 +1,7 @@
 #region Imports
 
 using Autodesk.Revit.DB;
+using Wall = Autodesk.Revit.DB.Wall;
 using Autodesk.Revit.UI;
 using System;
 using System.Collections.Generic;

@@ -16,6 +16,7 @@ using Brimeto.Valnotec.SolreLioToRevit.Domain.Analytics;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
 
 using Brimeto.Technology.SolreLio;
+using GeometryType = Brimeto.Technology.SolreLio.GeometryType;
 
 using static Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio.SolreLioToDomainMapper;
 
@@ -135,18 +136,18 @@ internal static class SolreLioExtensions
         return def.Type switch
         {
             GeometryType.FacetedBRep =>
-                [..model.GetBRep(def).Faces.Select(f => ToDomain(f, transform, material))],
+                [..model.GetBRep(def).Faces.Select(f => f.ToDomain(transform, material))],
 
             GeometryType.FacetedBRepWithNormals =>
                 [..
                     model.GetBRepWithNormals(def).Faces
-                         .Select(f => ToDomain(f, transform, material))
+                         .Select(f => f.ToDomain(transform, material))
                 ],
 
             GeometryType.FacetedBRepWithTexture =>
                 [..
                     model.GetBRepWithTexture(def).Faces
-                         .Select(f => ToDomain(f, transform, material))
+                         .Select(f => f.ToDomain(transform, material))
                 ],
 
             _ => EmptyFaces(instance.Index)

@@ -10,6 +10,9 @@ using Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio.Extensions;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
 using Brimeto.Technology.SolreLio;
 using Brimeto.Technology.SolreLio.Tools.AttributeStorage;
+using FacetedBRep = Tekla.Common.Geometry.Shapes.FacetedBRep;
+using FacetedBRepWithTexture = Tekla.Common.Geometry.Shapes.FacetedBRepWithTexture;
+using GraphicsContainer = Brimeto.Technology.SolreLio.GraphicsContainer;
 
 public class SolreLioModel {
 	private IModel _model;

@@ -9,6 +9,7 @@ using Brimeto.Valnotec.SolreLioToRevit.Data.Converters;
 using Brimeto.Valnotec.SolreLioToRevit.Domain;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Geometry;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
+using FacetedBRep = Tekla.Common.Geometry.Shapes.FacetedBRep;
 
 /// <summary>
 /// Derives planar texture-to-face mappings from SolreLio texture coordinates.

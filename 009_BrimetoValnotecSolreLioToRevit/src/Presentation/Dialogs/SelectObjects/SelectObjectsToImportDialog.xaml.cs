@@ -20,8 +20,8 @@ using Brimeto.Technology.ModelViewerCore.Data;
 using Brimeto.Technology.ModelViewerCore.Workspace;
 using Brimeto.Technology.ModelViewerCore.Workspace.Graphics;
 using Brimeto.Technology.ModelViewerCore.Workspace.Graphics.Manipulation.Navigation3D;
-using Brimeto.Technology.ModelViewerCore.Workspace.Graphics.Manipulation.Navigation3D.Touch;
 using Tekla.Common.Geometry;
+using Visibility = System.Windows.Visibility;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dialogs.SelectObjects
 {
@@ -285,7 +285,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dialogs.SelectObjects
             {
                 EnsureObjectMap();
                 if (_objectsByEntity.Count == 0) return;
-                if (_viewModel.ColourBy == SelectObjectsToImportViewModel.ColourByMode.None)
+                if (_viewModel.ColourBy == ColourBy.Materials)
                 {
                     _workspace.Objects.SetMaterialDefault(_allReferenceObjects);
                     return;

@@ -223,7 +223,7 @@ public sealed class AppearancePropertyRowViewModel : Presentation.Mvvm.ViewModel
 	/// </summary>
 	public AppearanceEdit ToEdit() => Descriptor.Kind switch
 	{
-		AppearanceKind.Double    => new AppearanceEdit(Descriptor.RevitPropertyName, Descriptor.Kind, NumberValue: DoubleValue / Descriptor.DisplayScale),
+		AppearanceKind.Double    => new AppearanceEdit(Descriptor.RevitPropertyName, Descriptor.Kind, DoubleValue: DoubleValue / Descriptor.DisplayScale),
 		AppearanceKind.Boolean   => new AppearanceEdit(Descriptor.RevitPropertyName, Descriptor.Kind, BoolValue: BoolValue),
 		AppearanceKind.Color4    => new AppearanceEdit(Descriptor.RevitPropertyName, Descriptor.Kind, ColorR: ColorR, ColorG: ColorG, ColorB: ColorB),
 		AppearanceKind.Integer   => new AppearanceEdit(Descriptor.RevitPropertyName, Descriptor.Kind, IntValue: IntValue),

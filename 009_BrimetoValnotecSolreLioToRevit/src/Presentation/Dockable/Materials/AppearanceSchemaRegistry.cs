@@ -33,8 +33,8 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     EnabledPropertyName = null,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("generic_reflectivity_at_0deg",  () => UiStrings.AppearancePropDirect,    AppearancePropertyKind.Double, AppearanceSection.Reflectivity, 0, 0, 100, null, DisplayCentered: true,  DisplayScale: 100.0),
-                        new SchemaPropertyDescriptor("generic_reflectivity_at_90deg", () => UiStrings.AppearancePropOblique,   AppearancePropertyKind.Double, AppearanceSection.Reflectivity, 1, 0, 100, null, DisplayCentered: true,  DisplayScale: 100.0)
+                        new SchemaPropertyDescriptor("generic_reflectivity_at_0deg",  () => UiStrings.AppearancePropDirect,    AppearancePropertyKind.Double, AppearanceSection.Reflectivity, 0, 0, 100, null, ZeroedWhenSectionDisabled: true,  DisplayScale: 100.0),
+                        new SchemaPropertyDescriptor("generic_reflectivity_at_90deg", () => UiStrings.AppearancePropOblique,   AppearancePropertyKind.Double, AppearanceSection.Reflectivity, 1, 0, 100, null, ZeroedWhenSectionDisabled: true,  DisplayScale: 100.0)
                     }
                 },
                 new SchemaSectionDefinition
@@ -44,9 +44,9 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     EnabledPropertyName = null,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("generic_transparency",                () => UiStrings.AppearancePropAmount,       AppearancePropertyKind.Double, AppearanceSection.Transparency, 0, 0, 100, "generic_transparency", DisplayCentered: true,  DisplayScale: 100.0),
-                        new SchemaPropertyDescriptor("generic_transparency_image_fade",     () => UiStrings.AppearancePropImageFade,    AppearancePropertyKind.Double, AppearanceSection.Transparency, 1, 0, 100, null,                   DisplayCentered: false, DisplayScale: 100.0),
-                        new SchemaPropertyDescriptor("generic_refraction_translucency_weight",() => UiStrings.AppearancePropTranslucency, AppearancePropertyKind.Double, AppearanceSection.Transparency, 2, 0, 100, null,                   DisplayCentered: false, DisplayScale: 100.0)
+                        new SchemaPropertyDescriptor("generic_transparency",                () => UiStrings.AppearancePropAmount,       AppearancePropertyKind.Double, AppearanceSection.Transparency, 0, 0, 100, "generic_transparency", ZeroedWhenSectionDisabled: true,  DisplayScale: 100.0),
+                        new SchemaPropertyDescriptor("generic_transparency_image_fade",     () => UiStrings.AppearancePropImageFade,    AppearancePropertyKind.Double, AppearanceSection.Transparency, 1, 0, 100, null,                   ZeroedWhenSectionDisabled: false, DisplayScale: 100.0),
+                        new SchemaPropertyDescriptor("generic_refraction_translucency_weight",() => UiStrings.AppearancePropTranslucency, AppearancePropertyKind.Double, AppearanceSection.Transparency, 2, 0, 100, null,                   ZeroedWhenSectionDisabled: false, DisplayScale: 100.0)
                     }
                 },
                 TextureSection(AppearanceSection.Cutouts, () => UiStrings.AppearanceSectionCutouts, "generic_cutout_opacity"),
@@ -57,7 +57,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     EnabledPropertyName = null,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("generic_bump_amount", () => UiStrings.AppearancePropAmount, AppearancePropertyKind.Double, AppearanceSection.Bump, 0, 0, 100, "generic_bump_map", DisplayCentered: true, DisplayScale: 100.0)
+                        new SchemaPropertyDescriptor("generic_bump_amount", () => UiStrings.AppearancePropAmount, AppearancePropertyKind.Double, AppearanceSection.Bump, 0, 0, 100, "generic_bump_map", ZeroedWhenSectionDisabled: true, DisplayScale: 100.0)
                     }
                 },
                 TintSection()
@@ -85,9 +85,9 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("opaque_albedo",     () => UiStrings.AppearancePropColor,      AppearancePropertyKind.Color4, AppearanceSection.Surface, 0, 0, 100, "opaque_albedo", DisplayCentered: false, DisplayScale: 1.0),
-                        new SchemaPropertyDescriptor("opaque_f0",         () => UiStrings.AppearancePropReflectance,AppearancePropertyKind.Double,  AppearanceSection.Surface, 1, 0, 1,   null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2"),
-                        new SchemaPropertyDescriptor("surface_roughness", () => UiStrings.AppearancePropRoughness,  AppearancePropertyKind.Double,  AppearanceSection.Surface, 2, 0, 1,   null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2")
+                        new SchemaPropertyDescriptor("opaque_albedo",     () => UiStrings.AppearancePropColor,      AppearancePropertyKind.Color4, AppearanceSection.Surface, 0, 0, 100, "opaque_albedo", ZeroedWhenSectionDisabled: false, DisplayScale: 1.0),
+                        new SchemaPropertyDescriptor("opaque_f0",         () => UiStrings.AppearancePropReflectance,AppearancePropertyKind.Double,  AppearanceSection.Surface, 1, 0, 1,   null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2"),
+                        new SchemaPropertyDescriptor("surface_roughness", () => UiStrings.AppearancePropRoughness,  AppearancePropertyKind.Double,  AppearanceSection.Surface, 2, 0, 1,   null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2")
                     }
                 },
                 new SchemaSectionDefinition
@@ -97,8 +97,8 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     EnabledPropertyName = "opaque_translucency",
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("opaque_mfp",          () => UiStrings.AppearancePropDepth,  AppearancePropertyKind.Double, AppearanceSection.Translucency, 0, 0, 1000, null, DisplayCentered: false, DisplayScale: 304.8, DisplayFormat: "F3"),
-                        new SchemaPropertyDescriptor("opaque_mfp_modifier", () => UiStrings.AppearancePropWeight, AppearancePropertyKind.Color4, AppearanceSection.Translucency, 1, 0, 100, "opaque_mfp_modifier", DisplayCentered: false, DisplayScale: 1.0)
+                        new SchemaPropertyDescriptor("opaque_mfp",          () => UiStrings.AppearancePropDepth,  AppearancePropertyKind.Double, AppearanceSection.Translucency, 0, 0, 1000, null, ZeroedWhenSectionDisabled: false, DisplayScale: 304.8, NumberFormat: "F3"),
+                        new SchemaPropertyDescriptor("opaque_mfp_modifier", () => UiStrings.AppearancePropWeight, AppearancePropertyKind.Color4, AppearanceSection.Translucency, 1, 0, 100, "opaque_mfp_modifier", ZeroedWhenSectionDisabled: false, DisplayScale: 1.0)
                     }
                 },
                 new SchemaSectionDefinition
@@ -108,8 +108,8 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     EnabledPropertyName = "opaque_emission",
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("opaque_luminance",          () => UiStrings.AppearancePropLuminance,     AppearancePropertyKind.Double, AppearanceSection.SelfIllumination, 0, 0, 10000, null,                    DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2"),
-                        new SchemaPropertyDescriptor("opaque_luminance_modifier", () => UiStrings.AppearancePropFilterColor,   AppearancePropertyKind.Color4, AppearanceSection.SelfIllumination, 1, 0, 100, "opaque_luminance_modifier", DisplayCentered: false, DisplayScale: 1.0)
+                        new SchemaPropertyDescriptor("opaque_luminance",          () => UiStrings.AppearancePropLuminance,     AppearancePropertyKind.Double, AppearanceSection.SelfIllumination, 0, 0, 10000, null,                    ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2"),
+                        new SchemaPropertyDescriptor("opaque_luminance_modifier", () => UiStrings.AppearancePropFilterColor,   AppearancePropertyKind.Color4, AppearanceSection.SelfIllumination, 1, 0, 100, "opaque_luminance_modifier", ZeroedWhenSectionDisabled: false, DisplayScale: 1.0)
                     }
                 },
                 TextureSection(AppearanceSection.Bump,    () => UiStrings.AppearanceSectionReliefPatternBump, "surface_normal"),
@@ -136,8 +136,8 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("metal_f0",          () => UiStrings.AppearancePropReflectance, AppearancePropertyKind.Color4, AppearanceSection.Surface, 0, 0, 100, "metal_f0", DisplayCentered: false, DisplayScale: 1.0),
-                        new SchemaPropertyDescriptor("surface_roughness", () => UiStrings.AppearancePropRoughness,   AppearancePropertyKind.Double,  AppearanceSection.Surface, 1, 0, 1,   null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2")
+                        new SchemaPropertyDescriptor("metal_f0",          () => UiStrings.AppearancePropReflectance, AppearancePropertyKind.Color4, AppearanceSection.Surface, 0, 0, 100, "metal_f0", ZeroedWhenSectionDisabled: false, DisplayScale: 1.0),
+                        new SchemaPropertyDescriptor("surface_roughness", () => UiStrings.AppearancePropRoughness,   AppearancePropertyKind.Double,  AppearanceSection.Surface, 1, 0, 1,   null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2")
                     }
                 },
                 TextureSection(AppearanceSection.Bump,    () => UiStrings.AppearanceSectionReliefPatternBump, "surface_normal"),
@@ -166,10 +166,10 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("glazing_transmittance_color", () => UiStrings.AppearancePropColor, AppearancePropertyKind.Integer, AppearanceSection.Surface, 0, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F0",
-                            EnumValuesFactory: () => new[] { UiStrings.AppearanceEnumGlazingColorClear, UiStrings.AppearanceEnumGlazingColorGreen, UiStrings.AppearanceEnumGlazingColorGray, UiStrings.AppearanceEnumGlazingColorBlue, UiStrings.AppearanceEnumGlazingColorBluegreen, UiStrings.AppearanceEnumGlazingColorBronze, UiStrings.AppearanceEnumGlazingColorCustom }),
-                        new SchemaPropertyDescriptor("glazing_reflectance",         () => UiStrings.AppearancePropReflectance, AppearancePropertyKind.Double,  AppearanceSection.Surface, 1, 0, 100, null, DisplayCentered: false, DisplayScale: 100.0),
-                        new SchemaPropertyDescriptor("glazing_no_levels",           () => UiStrings.AppearancePropGlazingSheetsOfGlass, AppearancePropertyKind.Integer, AppearanceSection.Surface, 2, 1, 6, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F0")
+                        new SchemaPropertyDescriptor("glazing_transmittance_color", () => UiStrings.AppearancePropColor, AppearancePropertyKind.Integer, AppearanceSection.Surface, 0, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F0",
+                            EnumLabelsFactory: () => new[] { UiStrings.AppearanceEnumGlazingColorClear, UiStrings.AppearanceEnumGlazingColorGreen, UiStrings.AppearanceEnumGlazingColorGray, UiStrings.AppearanceEnumGlazingColorBlue, UiStrings.AppearanceEnumGlazingColorBluegreen, UiStrings.AppearanceEnumGlazingColorBronze, UiStrings.AppearanceEnumGlazingColorCustom }),
+                        new SchemaPropertyDescriptor("glazing_reflectance",         () => UiStrings.AppearancePropReflectance, AppearancePropertyKind.Double,  AppearanceSection.Surface, 1, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 100.0),
+                        new SchemaPropertyDescriptor("glazing_no_levels",           () => UiStrings.AppearancePropGlazingSheetsOfGlass, AppearancePropertyKind.Integer, AppearanceSection.Surface, 2, 1, 6, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F0")
                     }
                 },
                 TintSection()
@@ -196,11 +196,11 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("wallpaint_color",       () => UiStrings.AppearancePropColor,       AppearancePropertyKind.Color4,  AppearanceSection.Surface, 0, 0, 100, "wallpaint_color", DisplayCentered: false, DisplayScale: 1.0),
-                        new SchemaPropertyDescriptor("wallpaint_finish",      () => UiStrings.AppearancePropFinish,      AppearancePropertyKind.Integer, AppearanceSection.Surface, 1, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F0",
-                            EnumValuesFactory: () => new[] { UiStrings.AppearanceEnumWallPaintFinishFlat, UiStrings.AppearanceEnumWallPaintFinishEggshell, UiStrings.AppearanceEnumWallPaintFinishPlatinum, UiStrings.AppearanceEnumWallPaintFinishPearl, UiStrings.AppearanceEnumWallPaintFinishSemigloss, UiStrings.AppearanceEnumWallPaintFinishGloss }),
-                        new SchemaPropertyDescriptor("wallpaint_application", () => UiStrings.AppearancePropApplication,    AppearancePropertyKind.Integer, AppearanceSection.Surface, 2, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F0",
-                            EnumValuesFactory: () => new[] { UiStrings.AppearanceEnumWallPaintApplicationRoller, UiStrings.AppearanceEnumWallPaintApplicationBrush, UiStrings.AppearanceEnumWallPaintApplicationSpray })
+                        new SchemaPropertyDescriptor("wallpaint_color",       () => UiStrings.AppearancePropColor,       AppearancePropertyKind.Color4,  AppearanceSection.Surface, 0, 0, 100, "wallpaint_color", ZeroedWhenSectionDisabled: false, DisplayScale: 1.0),
+                        new SchemaPropertyDescriptor("wallpaint_finish",      () => UiStrings.AppearancePropFinish,      AppearancePropertyKind.Integer, AppearanceSection.Surface, 1, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F0",
+                            EnumLabelsFactory: () => new[] { UiStrings.AppearanceEnumWallPaintFinishFlat, UiStrings.AppearanceEnumWallPaintFinishEggshell, UiStrings.AppearanceEnumWallPaintFinishPlatinum, UiStrings.AppearanceEnumWallPaintFinishPearl, UiStrings.AppearanceEnumWallPaintFinishSemigloss, UiStrings.AppearanceEnumWallPaintFinishGloss }),
+                        new SchemaPropertyDescriptor("wallpaint_application", () => UiStrings.AppearancePropApplication,    AppearancePropertyKind.Integer, AppearanceSection.Surface, 2, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F0",
+                            EnumLabelsFactory: () => new[] { UiStrings.AppearanceEnumWallPaintApplicationRoller, UiStrings.AppearanceEnumWallPaintApplicationBrush, UiStrings.AppearanceEnumWallPaintApplicationSpray })
                     }
                 },
                 TintSection()
@@ -227,10 +227,10 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("transparent_color",     () => UiStrings.AppearancePropColor,     AppearancePropertyKind.Color4, AppearanceSection.Surface, 0, 0, 100, "transparent_color", DisplayCentered: false, DisplayScale: 1.0),
-                        new SchemaPropertyDescriptor("transparent_ior",       () => UiStrings.AppearancePropIor,       AppearancePropertyKind.Double, AppearanceSection.Surface, 1, 1, 3,   null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2"),
-                        new SchemaPropertyDescriptor("transparent_distance",  () => UiStrings.AppearancePropDistance,  AppearancePropertyKind.Double, AppearanceSection.Surface, 2, 0, 1000, null, DisplayCentered: false, DisplayScale: 304.8, DisplayFormat: "F3"),
-                        new SchemaPropertyDescriptor("surface_roughness",     () => UiStrings.AppearancePropRoughness, AppearancePropertyKind.Double, AppearanceSection.Surface, 3, 0, 1,   null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2")
+                        new SchemaPropertyDescriptor("transparent_color",     () => UiStrings.AppearancePropColor,     AppearancePropertyKind.Color4, AppearanceSection.Surface, 0, 0, 100, "transparent_color", ZeroedWhenSectionDisabled: false, DisplayScale: 1.0),
+                        new SchemaPropertyDescriptor("transparent_ior",       () => UiStrings.AppearancePropIor,       AppearancePropertyKind.Double, AppearanceSection.Surface, 1, 1, 3,   null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2"),
+                        new SchemaPropertyDescriptor("transparent_distance",  () => UiStrings.AppearancePropDistance,  AppearancePropertyKind.Double, AppearanceSection.Surface, 2, 0, 1000, null, ZeroedWhenSectionDisabled: false, DisplayScale: 304.8, NumberFormat: "F3"),
+                        new SchemaPropertyDescriptor("surface_roughness",     () => UiStrings.AppearancePropRoughness, AppearancePropertyKind.Double, AppearanceSection.Surface, 3, 0, 1,   null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2")
                     }
                 },
                 TextureSection(AppearanceSection.Bump,    () => UiStrings.AppearanceSectionReliefPatternBump, "surface_normal"),
@@ -259,11 +259,11 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("hardwood_color",       () => UiStrings.MaterialsImageRowLabel,          AppearancePropertyKind.Texture,  AppearanceSection.Surface, 0, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0),
-                        new SchemaPropertyDescriptor("hardwood_finish",      () => UiStrings.AppearancePropFinish,             AppearancePropertyKind.Integer, AppearanceSection.Surface, 1, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F0",
-                            EnumValuesFactory: () => new[] { UiStrings.AppearanceEnumHardwoodFinishGloss, UiStrings.AppearanceEnumHardwoodFinishSemigloss, UiStrings.AppearanceEnumHardwoodFinishSatin, UiStrings.AppearanceEnumHardwoodFinishUnfinished }),
-                        new SchemaPropertyDescriptor("hardwood_application", () => UiStrings.AppearancePropHardwoodUsedFor,       AppearancePropertyKind.Integer, AppearanceSection.Surface, 2, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F0",
-                            EnumValuesFactory: () => new[] { UiStrings.AppearanceEnumHardwoodUsedForFlooring, UiStrings.AppearanceEnumHardwoodUsedForFurniture })
+                        new SchemaPropertyDescriptor("hardwood_color",       () => UiStrings.MaterialsImageRowLabel,          AppearancePropertyKind.Texture,  AppearanceSection.Surface, 0, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0),
+                        new SchemaPropertyDescriptor("hardwood_finish",      () => UiStrings.AppearancePropFinish,             AppearancePropertyKind.Integer, AppearanceSection.Surface, 1, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F0",
+                            EnumLabelsFactory: () => new[] { UiStrings.AppearanceEnumHardwoodFinishGloss, UiStrings.AppearanceEnumHardwoodFinishSemigloss, UiStrings.AppearanceEnumHardwoodFinishSatin, UiStrings.AppearanceEnumHardwoodFinishUnfinished }),
+                        new SchemaPropertyDescriptor("hardwood_application", () => UiStrings.AppearancePropHardwoodUsedFor,       AppearancePropertyKind.Integer, AppearanceSection.Surface, 2, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F0",
+                            EnumLabelsFactory: () => new[] { UiStrings.AppearanceEnumHardwoodUsedForFlooring, UiStrings.AppearanceEnumHardwoodUsedForFurniture })
                     }
                 },
                 new SchemaSectionDefinition
@@ -274,9 +274,9 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("hardwood_imperfections",        () => UiStrings.AppearancePropHardwoodImperfections, AppearancePropertyKind.Integer, AppearanceSection.Bump, 0, 0,    100, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F0",
-                            EnumValuesFactory: () => new[] { UiStrings.AppearanceEnumHardwoodImperfectionsNone, UiStrings.AppearanceEnumHardwoodImperfectionsAutomatic, UiStrings.AppearanceEnumHardwoodImperfectionsCustom }),
-                        new SchemaPropertyDescriptor("hardwood_imperfections_amount", () => UiStrings.AppearancePropAmount,               AppearancePropertyKind.Double,  AppearanceSection.Bump, 1, -10,  10, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2")
+                        new SchemaPropertyDescriptor("hardwood_imperfections",        () => UiStrings.AppearancePropHardwoodImperfections, AppearancePropertyKind.Integer, AppearanceSection.Bump, 0, 0,    100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F0",
+                            EnumLabelsFactory: () => new[] { UiStrings.AppearanceEnumHardwoodImperfectionsNone, UiStrings.AppearanceEnumHardwoodImperfectionsAutomatic, UiStrings.AppearanceEnumHardwoodImperfectionsCustom }),
+                        new SchemaPropertyDescriptor("hardwood_imperfections_amount", () => UiStrings.AppearancePropAmount,               AppearancePropertyKind.Double,  AppearanceSection.Bump, 1, -10,  10, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2")
                     }
                 },
                 new SchemaSectionDefinition
@@ -286,7 +286,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     EnabledPropertyName = "common_Tint_toggle",
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("common_Tint_color", () => UiStrings.AppearancePropTintColor, AppearancePropertyKind.Color4, AppearanceSection.Tint, 0, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0)
+                        new SchemaPropertyDescriptor("common_Tint_color", () => UiStrings.AppearancePropTintColor, AppearancePropertyKind.Color4, AppearanceSection.Tint, 0, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0)
                     }
                 }
             }
@@ -312,10 +312,10 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("metal_color",    () => UiStrings.AppearancePropColor,    AppearancePropertyKind.Color4,  AppearanceSection.Surface, 0, 0, 100, "metal_color", DisplayCentered: false, DisplayScale: 1.0),
-                        new SchemaPropertyDescriptor("metal_finish",   () => UiStrings.AppearancePropFinish,   AppearancePropertyKind.Integer, AppearanceSection.Surface, 1, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F0",
-                            EnumValuesFactory: () => new[] { UiStrings.AppearanceEnumMetalFinishPolished, UiStrings.AppearanceEnumMetalFinishSemiPolished, UiStrings.AppearanceEnumMetalFinishSatin, UiStrings.AppearanceEnumMetalFinishBrushed }),
-                        new SchemaPropertyDescriptor("metal_patina",   () => UiStrings.AppearancePropMetalPatina,      AppearancePropertyKind.Double,  AppearanceSection.Surface, 2, 0, 1,   null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2")
+                        new SchemaPropertyDescriptor("metal_color",    () => UiStrings.AppearancePropColor,    AppearancePropertyKind.Color4,  AppearanceSection.Surface, 0, 0, 100, "metal_color", ZeroedWhenSectionDisabled: false, DisplayScale: 1.0),
+                        new SchemaPropertyDescriptor("metal_finish",   () => UiStrings.AppearancePropFinish,   AppearancePropertyKind.Integer, AppearanceSection.Surface, 1, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F0",
+                            EnumLabelsFactory: () => new[] { UiStrings.AppearanceEnumMetalFinishPolished, UiStrings.AppearanceEnumMetalFinishSemiPolished, UiStrings.AppearanceEnumMetalFinishSatin, UiStrings.AppearanceEnumMetalFinishBrushed }),
+                        new SchemaPropertyDescriptor("metal_patina",   () => UiStrings.AppearancePropMetalPatina,      AppearancePropertyKind.Double,  AppearanceSection.Surface, 2, 0, 1,   null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2")
                     }
                 },
                 new SchemaSectionDefinition
@@ -326,10 +326,10 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("metal_pattern",        () => UiStrings.AppearancePropMetalPattern,         AppearancePropertyKind.Integer, AppearanceSection.Bump, 0, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F0",
-                            EnumValuesFactory: () => new[] { UiStrings.AppearanceEnumMetalPatternNone, UiStrings.AppearanceEnumMetalPatternKnurl, UiStrings.AppearanceEnumMetalPatternDiamondPlate, UiStrings.AppearanceEnumMetalPatternCheckerPlate, UiStrings.AppearanceEnumMetalPatternCustom }),
-                        new SchemaPropertyDescriptor("metal_pattern_height", () => UiStrings.AppearancePropAmount,                       AppearancePropertyKind.Double,  AppearanceSection.Bump, 1, 0, 2,  null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2"),
-                        new SchemaPropertyDescriptor("metal_pattern_scale",  () => UiStrings.AppearancePropScale,                         AppearancePropertyKind.Double,  AppearanceSection.Bump, 2, 0, 10, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2")
+                        new SchemaPropertyDescriptor("metal_pattern",        () => UiStrings.AppearancePropMetalPattern,         AppearancePropertyKind.Integer, AppearanceSection.Bump, 0, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F0",
+                            EnumLabelsFactory: () => new[] { UiStrings.AppearanceEnumMetalPatternNone, UiStrings.AppearanceEnumMetalPatternKnurl, UiStrings.AppearanceEnumMetalPatternDiamondPlate, UiStrings.AppearanceEnumMetalPatternCheckerPlate, UiStrings.AppearanceEnumMetalPatternCustom }),
+                        new SchemaPropertyDescriptor("metal_pattern_height", () => UiStrings.AppearancePropAmount,                       AppearancePropertyKind.Double,  AppearanceSection.Bump, 1, 0, 2,  null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2"),
+                        new SchemaPropertyDescriptor("metal_pattern_scale",  () => UiStrings.AppearancePropScale,                         AppearancePropertyKind.Double,  AppearanceSection.Bump, 2, 0, 10, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2")
                     }
                 },
                 new SchemaSectionDefinition
@@ -340,10 +340,10 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("metal_perforations",        () => UiStrings.AppearancePropMetalPerforations,                AppearancePropertyKind.Integer, AppearanceSection.Cutouts, 0, 0,     100, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F0",
-                            EnumValuesFactory: () => new[] { UiStrings.AppearanceEnumMetalPerforationsNone, UiStrings.AppearanceEnumMetalPerforationsCirclesStaggered, UiStrings.AppearanceEnumMetalPerforationsCirclesStraight, UiStrings.AppearanceEnumMetalPerforationsSquares, UiStrings.AppearanceEnumMetalPerforationsGrecian, UiStrings.AppearanceEnumMetalPerforationsCloverleaf, UiStrings.AppearanceEnumMetalPerforationsHexagon, UiStrings.AppearanceEnumMetalPerforationsCustom }),
-                        new SchemaPropertyDescriptor("metal_perforations_size",   () => UiStrings.AppearancePropMetalPerforationsDiameterSize,    AppearancePropertyKind.Double,  AppearanceSection.Cutouts, 1, 0.0001,      2,  null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2"),
-                        new SchemaPropertyDescriptor("metal_perforations_center", () => UiStrings.AppearancePropMetalPerforationsCenterSpacing,   AppearancePropertyKind.Double,  AppearanceSection.Cutouts, 2, 0.0001,      2,  null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2")
+                        new SchemaPropertyDescriptor("metal_perforations",        () => UiStrings.AppearancePropMetalPerforations,                AppearancePropertyKind.Integer, AppearanceSection.Cutouts, 0, 0,     100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F0",
+                            EnumLabelsFactory: () => new[] { UiStrings.AppearanceEnumMetalPerforationsNone, UiStrings.AppearanceEnumMetalPerforationsCirclesStaggered, UiStrings.AppearanceEnumMetalPerforationsCirclesStraight, UiStrings.AppearanceEnumMetalPerforationsSquares, UiStrings.AppearanceEnumMetalPerforationsGrecian, UiStrings.AppearanceEnumMetalPerforationsCloverleaf, UiStrings.AppearanceEnumMetalPerforationsHexagon, UiStrings.AppearanceEnumMetalPerforationsCustom }),
+                        new SchemaPropertyDescriptor("metal_perforations_size",   () => UiStrings.AppearancePropMetalPerforationsDiameterSize,    AppearancePropertyKind.Double,  AppearanceSection.Cutouts, 1, 0.0001,      2,  null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2"),
+                        new SchemaPropertyDescriptor("metal_perforations_center", () => UiStrings.AppearancePropMetalPerforationsCenterSpacing,   AppearancePropertyKind.Double,  AppearanceSection.Cutouts, 2, 0.0001,      2,  null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2")
                     }
                 },
                 new SchemaSectionDefinition
@@ -353,7 +353,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     EnabledPropertyName = "common_Tint_toggle",
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("common_Tint_color", () => UiStrings.AppearancePropTintColor, AppearancePropertyKind.Color4, AppearanceSection.Tint, 0, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0)
+                        new SchemaPropertyDescriptor("common_Tint_color", () => UiStrings.AppearancePropTintColor, AppearancePropertyKind.Color4, AppearanceSection.Tint, 0, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0)
                     }
                 }
             }
@@ -380,13 +380,13 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     ShowEnabledCheckbox = false,
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("layered_diffuse",          () => UiStrings.AppearancePropColor,                    AppearancePropertyKind.Color4, AppearanceSection.Surface, 0, 0, 100, "layered_diffuse", DisplayCentered: false, DisplayScale: 1.0),
-                        new SchemaPropertyDescriptor("layered_bottom_f0",        () => UiStrings.AppearancePropLayeredBaseColor,         AppearancePropertyKind.Color4, AppearanceSection.Surface, 1, 0, 100, null,             DisplayCentered: false, DisplayScale: 1.0),
-                        new SchemaPropertyDescriptor("layered_f0",               () => UiStrings.AppearancePropLayeredClearcoatReflectance, AppearancePropertyKind.Double,  AppearanceSection.Surface, 2, 0, 1, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2"),
-                        new SchemaPropertyDescriptor("layered_roughness",        () => UiStrings.AppearancePropRoughness,                AppearancePropertyKind.Double,  AppearanceSection.Surface, 3, 0, 1, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2"),
-                        new SchemaPropertyDescriptor("layered_fraction",         () => UiStrings.AppearancePropLayeredFraction,          AppearancePropertyKind.Double,  AppearanceSection.Surface, 4, 0, 1, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2"),
-                        new SchemaPropertyDescriptor("layered_anisotropy",       () => UiStrings.AppearancePropLayeredAnisotropy,        AppearancePropertyKind.Double,  AppearanceSection.Surface, 5, 0, 1, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2"),
-                        new SchemaPropertyDescriptor("layered_rotation",         () => UiStrings.AppearancePropLayeredRotation,          AppearancePropertyKind.Double,  AppearanceSection.Surface, 6, 0, 1, null, DisplayCentered: false, DisplayScale: 1.0, DisplayFormat: "F2")
+                        new SchemaPropertyDescriptor("layered_diffuse",          () => UiStrings.AppearancePropColor,                    AppearancePropertyKind.Color4, AppearanceSection.Surface, 0, 0, 100, "layered_diffuse", ZeroedWhenSectionDisabled: false, DisplayScale: 1.0),
+                        new SchemaPropertyDescriptor("layered_bottom_f0",        () => UiStrings.AppearancePropLayeredBaseColor,         AppearancePropertyKind.Color4, AppearanceSection.Surface, 1, 0, 100, null,             ZeroedWhenSectionDisabled: false, DisplayScale: 1.0),
+                        new SchemaPropertyDescriptor("layered_f0",               () => UiStrings.AppearancePropLayeredClearcoatReflectance, AppearancePropertyKind.Double,  AppearanceSection.Surface, 2, 0, 1, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2"),
+                        new SchemaPropertyDescriptor("layered_roughness",        () => UiStrings.AppearancePropRoughness,                AppearancePropertyKind.Double,  AppearanceSection.Surface, 3, 0, 1, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2"),
+                        new SchemaPropertyDescriptor("layered_fraction",         () => UiStrings.AppearancePropLayeredFraction,          AppearancePropertyKind.Double,  AppearanceSection.Surface, 4, 0, 1, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2"),
+                        new SchemaPropertyDescriptor("layered_anisotropy",       () => UiStrings.AppearancePropLayeredAnisotropy,        AppearancePropertyKind.Double,  AppearanceSection.Surface, 5, 0, 1, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2"),
+                        new SchemaPropertyDescriptor("layered_rotation",         () => UiStrings.AppearancePropLayeredRotation,          AppearancePropertyKind.Double,  AppearanceSection.Surface, 6, 0, 1, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2")
                     }
                 },
                 TextureSection(AppearanceSection.Bump, () => UiStrings.AppearanceSectionReliefPatternBump, "layered_normal")
@@ -595,7 +595,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                 EnabledPropertyName = null,
                 Properties = new[]
                 {
-                    new SchemaPropertyDescriptor(propertyName, () => UiStrings.MaterialsImageRowLabel, AppearancePropertyKind.Texture, section, 0, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0)
+                    new SchemaPropertyDescriptor(propertyName, () => UiStrings.MaterialsImageRowLabel, AppearancePropertyKind.Texture, section, 0, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0)
                 }
             };
         }
@@ -613,7 +613,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                 EnabledPropertyName = "common_Tint_toggle",
                 Properties = new[]
                 {
-                    new SchemaPropertyDescriptor("common_Tint_color", () => UiStrings.AppearancePropTintColor, AppearancePropertyKind.Color4, AppearanceSection.Tint, 0, 0, 100, null, DisplayCentered: false, DisplayScale: 1.0)
+                    new SchemaPropertyDescriptor("common_Tint_color", () => UiStrings.AppearancePropTintColor, AppearancePropertyKind.Color4, AppearanceSection.Tint, 0, 0, 100, null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0)
                 }
             };
         }

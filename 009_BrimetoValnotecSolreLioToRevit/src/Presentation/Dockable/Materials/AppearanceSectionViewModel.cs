@@ -125,7 +125,7 @@ public sealed class AppearanceSectionViewModel : ViewModelBase
             // While disabled, zeroable rows are written as 0 and the shown value stays for later
             // restore; texture rows are never written.
             yield return row.Descriptor.ZeroedWhenSectionDisabled && !Enabled
-                ? new AppearancePropertyEdit(row.Descriptor.RevitPropertyName, row.Descriptor.Kind, NumberValue: 0d)
+                ? new AppearancePropertyEdit(row.Descriptor.RevitPropertyName, row.Descriptor.Kind, DoubleValue: 0d)
                 : row.ToEdit();
         }
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows.Media;
 using Brimeto.Valnotec.SolreLioToRevit.Domain;
+using Brimeto.Valnotec.SolreLioToRevit.Infrastructure.Persistence;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials;
 

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Brimeto.Valnotec.SolreLioToRevit.Domain;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;
-using Brimeto.Valnotec.SolreLioToRevit.Presentation.Docking;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
 {

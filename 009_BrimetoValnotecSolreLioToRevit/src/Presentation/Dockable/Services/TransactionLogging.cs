@@ -13,7 +13,7 @@ internal static class TransactionLogging
     /// with the calling member and line filled in by the compiler.
     /// </summary>
     public static bool CheckCommit(
-        TransactionStatus status,
+        this TransactionStatus status,
         string category,
         string logName,
         [CallerMemberName] string caller = "",

@@ -102,7 +102,7 @@ public sealed class FillPatternPickerHandler : IExternalEventHandler
                     : (IReadOnlyList<double>)Array.Empty<double>();
 
                 gridList.Add(new FillGridData(
-                    AngleDegrees: grid.Angle,
+                    Angle: grid.Angle,
                     Offset: grid.Offset,
                     Shift: grid.Shift,
                     Segments: segments));

@@ -1,0 +1,76 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;
+using Brimeto.Valnotec.SolreLioToRevit.Domain.Materials;
+using Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials;
+using Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials.Services;
+using Xunit;
+
+namespace Brimeto.Tests.Panel
+{
+    [Collection("Panel")]
+    public class MaterialsTests
+    {
+        [Fact]
+        public void A_material_edit_renames_the_material_and_sets_its_identity_fields()
+        {
+            var model = new PanelModel();
+            Material oak = model.AddMaterial("Wood");
+            var handler = new MaterialEditHandler();
+
+            handler.Enqueue(new MaterialEditRequest { MaterialId = oak.Id.Value, Section = MaterialEditSection.Identity, NewMaterialName = "Oak", NewDescription = "Floor boards" });
+            handler.Execute(model.Ui);
+
+            MaterialDetailModel detail = MaterialExtractor.GetMaterialDetail(model.Document, oak.Id);
+            Assert.Equal("Oak", detail.Name);
+            Assert.Equal("Floor boards", detail.Description);
+        }
+
+        [Fact]
+        public void An_appearance_edit_writes_the_generic_colour_and_glossiness_of_the_material_appearance()
+        {
+            var model = new PanelModel();
+            Material brick = model.AddMaterial("Brick");
+            var handler = new AppearanceEditHandler();
+
+            handler.Enqueue(new AppearanceEditRequest { MaterialId = brick.Id.Value, GenericColorR = 200, GenericColorG = 40, GenericColorB = 0, GenericGlossiness = 0.8 });
+            handler.Execute(model.Ui);
+
+            MaterialDetailModel detail = MaterialExtractor.GetMaterialDetail(model.Document, brick.Id);
+            Assert.Equal(new byte[] { 200, 40, 0 }, new[] { detail.AppearGenericColorR, detail.AppearGenericColorG, detail.AppearGenericColorB });
+            Assert.Equal(0.8, detail.AppearGenericGlossiness, 9);
+        }
+
+        [Fact]
+        public void Edits_queued_while_no_document_is_active_are_dropped()
+        {
+            var model = new PanelModel();
+            Material oak = model.AddMaterial("Wood");
+            var handler = new MaterialEditHandler();
+            UIDocument active = model.Ui.ActiveUIDocument;
+            model.Ui.ActiveUIDocument = null;
+
+            handler.Enqueue(new MaterialEditRequest { MaterialId = oak.Id.Value, Section = MaterialEditSection.Rename, NewMaterialName = "Oak" });
+            handler.Execute(model.Ui);
+            model.Ui.ActiveUIDocument = active;
+            handler.Execute(model.Ui);
+
+            Assert.Equal("Wood", oak.Name);
+        }
+
+        [Fact]
+        public void Keywords_are_shown_comma_separated_and_stored_colon_prefixed()
+        {
+            Assert.Equal("brick,red", KeywordsFormatter.ToDisplay(":brick: :red:"));
+            Assert.Equal(":brick:red", KeywordsFormatter.ToStorage(" brick , red ,"));
+            Assert.Equal(string.Empty, KeywordsFormatter.ToStorage(",,"));
+        }
+
+        [Fact]
+        public void Numbers_are_shown_without_trailing_zeros_or_exponent()
+        {
+            Assert.Equal("2400", 2400.0.ToPlainString());
+            Assert.Equal("0" + UiCulture.Format.NumberFormat.NumberDecimalSeparator + "000012", 1.2e-5.ToPlainString());
+        }
+    }
+}

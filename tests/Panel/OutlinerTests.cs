@@ -1,0 +1,109 @@
+using System.Reflection;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Brimeto.Valnotec.SolreLioToRevit.Domain.Outliner;
+using Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Outliner;
+using Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Outliner.Services;
+using Xunit;
+
+namespace Brimeto.Tests.Panel
+{
+    [Collection("Panel")]
+    public class OutlinerTests
+    {
+        /// <summary>
+        /// Starts at the handler's data pipeline: Execute hands the same rows to the panel only
+        /// through a WPF Dispatcher, which the test host does not have.
+        /// </summary>
+        [Fact]
+        public void The_outliner_tree_groups_the_document_by_category_and_by_level()
+        {
+            var model = new PanelModel();
+            List<OutlinerItemModel> rows = OutlinerHandler.BuildOutlinerData(model.Document, model.View);
+            var outliner = new OutlinerViewModel { GroupingMode = OutlinerGroupingMode.Category };
+
+            outliner.OnOutlinerLoaded(rows, isDocumentSwitch: true);
+            var byCategory = outliner.Nodes.OfType<OutlinerGroupViewModel>().ToDictionary(g => g.GroupName, g => g.TotalInstances);
+            outliner.GroupingMode = OutlinerGroupingMode.Level;
+            outliner.OnOutlinerLoaded(rows, isDocumentSwitch: false);
+            var byLevel = outliner.Nodes.OfType<OutlinerGroupViewModel>().ToDictionary(g => g.GroupName, g => g.TotalInstances);
+
+            Assert.Equal(new Dictionary<string, int> { ["Doors"] = 1, ["Furniture"] = 2 }, byCategory);
+            Assert.Equal(new Dictionary<string, int> { ["Level 1"] = 2, ["Level 2"] = 1 }, byLevel);
+        }
+
+        [Fact]
+        public void A_type_row_selects_every_instance_of_the_type_in_the_host()
+        {
+            var model = new PanelModel();
+
+            new OutlinerSelectionHandler { ElementId = 0, TypeName = "chair" }.Execute(model.Ui);
+
+            Assert.Equal(new[] { model.ChairOnLevel1.Id, model.ChairOnLevel2.Id }, model.Ui.ActiveUIDocument.Selection.GetElementIds());
+        }
+
+        [Fact]
+        public void A_level_is_renamed_from_the_context_menu()
+        {
+            var model = new PanelModel();
+
+            ContextOperation("ExecuteRenameLevel", model.Document, "level 2", "Roof");
+
+            Assert.Equal("Roof", model.Level2.Name);
+        }
+
+        [Fact]
+        public void A_name_another_level_has_is_refused_and_the_level_keeps_its_name()
+        {
+            var model = new PanelModel();
+            int shown = TaskDialog.Shown.Count;
+
+            ContextOperation("ExecuteRenameLevel", model.Document, "Level 2", "Level 1");
+
+            Assert.Equal("Level 2", model.Level2.Name);
+            Assert.Contains(TaskDialog.Shown.Skip(shown), d => d.Text.Contains("Level 1"));
+        }
+
+        [Fact]
+        public void Deleting_a_type_from_the_context_menu_erases_its_instances_once_the_user_confirms()
+        {
+            var model = new PanelModel();
+            TaskDialog.Answer = _ => TaskDialogResult.Yes;
+            try
+            {
+                ContextOperation("ExecuteErase", model.Document, null, "Chair", 0L, null);
+            }
+            finally
+            {
+                TaskDialog.Answer = null;
+            }
+
+            Assert.Null(model.Document.GetElement(model.ChairOnLevel1.Id));
+            Assert.Null(model.Document.GetElement(model.ChairOnLevel2.Id));
+            Assert.NotNull(model.Document.GetElement(model.DoorOnLevel1.Id));
+        }
+
+        /// <summary>
+        /// Starts at the context-menu operation itself: the handler's ExecuteOne, which picks the
+        /// operation, also shows its failure message through WPF (Dispatcher, MessageBox), so it cannot be
+        /// compiled in this WPF-less host.
+        /// </summary>
+        private static void ContextOperation(string operation, params object[] arguments) =>
+            typeof(OutlinerContextMenuHandler).GetMethod(operation, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, arguments);
+
+        [Fact]
+        public void The_filter_matches_an_item_only_when_every_restricted_dimension_names_it()
+        {
+            var item = new OutlinerItemModel { Category = "Doors", Source = "Revit", Level = "Level 1", PhaseCreated = "" };
+            var filter = new OutlinerFilterState
+            {
+                Categories = { new FilterItem { Name = "doors" }, new FilterItem { Name = "Walls" } },
+                Levels = { new FilterItem { Name = "Level 1", IsSelected = false } },
+            };
+
+            Assert.False(OutlinerFilterMatcher.Matches(item, filter));
+            filter.Levels[0].IsSelected = true;
+            Assert.True(OutlinerFilterMatcher.Matches(item, filter));
+        }
+    }
+}

@@ -1,0 +1,58 @@
+using System.Linq;
+using Autodesk.Revit.UI;
+using Xunit;
+using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;
+using Brimeto.Valnotec.SolreLioToRevit.Presentation.Ribbon;
+using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
+
+namespace Brimeto.Tests.Startup
+{
+    /// <summary>
+    /// The ribbon the add-in puts into the host at startup, on a stand-in UIControlledApplication.
+    /// ValnoTecRibbon.Create also sets the buttons' blank images, which are WPF bitmaps: here the test
+    /// runs what builds the tab, panels and buttons (RibbonLayout.AddButtons, which Create calls).
+    /// </summary>
+    [Collection("RevitSession")]
+    public class RibbonTests
+    {
+        private const string Commands = "Brimeto.Valnotec.SolreLioToRevit.Presentation.Commands.";
+        private const string Dockable = "Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.";
+
+        [Fact]
+        public void EveryButtonStartsItsCommandFromTheAddInAssembly()
+        {
+            var application = new UIControlledApplication(new UIApplication(new RevitApplication()));
+
+            RibbonLayout.AddButtons(application, signedIn: false);
+
+            var panels = application.GetRibbonPanels(UiStrings.AppName);
+            Assert.Equal(new[] { UiStrings.RibbonImportPanelTitle, UiStrings.RibbonManagePanelTitle }, panels.Select(p => p.Name));
+            var buttons = panels.Select(p => p.GetItems().Cast<PushButton>().Select(b => (b.ItemText, b.ClassName)).ToArray()).ToArray();
+            Assert.Equal(new[]
+            {
+                (UiStrings.RibbonLocalButton, Commands + "LoadFileCommand"),
+                (UiStrings.RibbonTrimbleConnectButton, Dockable + "ToggleTrimbleConnectPanelCommand"),
+                ("3D Warehouse", Commands + "OpenWarehouseCommand"),
+            }, buttons[0]);
+            Assert.Equal(new[]
+            {
+                (UiStrings.RibbonValnoTecPanelButton, Dockable + "ToggleValnoTecPanelCommand"),
+                (UiStrings.RibbonSettingsButton, Commands + "ImportSettingsCommand"),
+                (UiStrings.RibbonInfoButton, Commands + "BuildInfoCommand"),
+                (UiStrings.RibbonLoginButton, Commands + "LoginFileCommand"),
+            }, buttons[1]);
+            string addIn = typeof(RibbonLayout).Assembly.Location;
+            Assert.All(panels.SelectMany(p => p.GetItems()).Cast<PushButton>(), b => Assert.Equal(addIn, b.AssemblyName));
+        }
+
+        [Fact]
+        public void SignedInTheLoginButtonReadsLogout()
+        {
+            var application = new UIControlledApplication(new UIApplication(new RevitApplication()));
+
+            var buttons = RibbonLayout.AddButtons(application, signedIn: true);
+
+            Assert.Equal(UiStrings.RibbonLogoutButton, buttons.Single(b => b.Name == RibbonLayout.LoginButtonName).ItemText);
+        }
+    }
+}
