@@ -12,7 +12,7 @@ namespace Brimeto.Tests.Startup
     /// ValnoTecRibbon.Create also sets the buttons' blank images, which are WPF bitmaps: here the test
     /// runs what builds the tab, panels and buttons (RibbonLayout.AddButtons, which Create calls).
     /// </summary>
-    [Collection("RevitSession")]
+    [Collection("RevitTrbTranslator")]
     public class RibbonTests
     {
         private const string Commands = "Brimeto.Valnotec.SolreLioToRevit.Presentation.Commands.";

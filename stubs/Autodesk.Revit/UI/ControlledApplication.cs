@@ -35,10 +35,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "";
 
         public event EventHandler<Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs> ApplicationInitialized;
-
-        /// <summary>Stand-in only: the host has finished starting.</summary>
-        public void RaiseApplicationInitialized()
-            => ApplicationInitialized?.Invoke(this, new Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs());
     }
 }
 
@@ -70,8 +66,8 @@ namespace Autodesk.Revit.UI
 
     public static class UIThemeManager
     {
-        /// <summary>Set through <see cref="UIControlledApplication.SetTheme"/> here.</summary>
-        public static UITheme CurrentTheme { get; internal set; } = UITheme.Light;
+        /// <summary>Stand-in setup: the host's theme.</summary>
+        public static UITheme CurrentTheme { get; set; } = UITheme.Light;
     }
 
     /// <summary>
@@ -101,13 +97,6 @@ namespace Autodesk.Revit.UI
         {
             add => application.Idling += value;
             remove => application.Idling -= value;
-        }
-
-        /// <summary>Stand-in only: the user switches the host's theme.</summary>
-        public void SetTheme(UITheme theme)
-        {
-            UIThemeManager.CurrentTheme = theme;
-            ThemeChanged?.Invoke(this, new Autodesk.Revit.UI.Events.ThemeChangedEventArgs());
         }
     }
 }

@@ -9,8 +9,5 @@ namespace Autodesk.Revit.UI
         public nint MainWindowHandle { get; set; }
 
         public event EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs> Idling;
-
-        /// <summary>Stand-in only: the host is idle; the subscribers run with this application as sender.</summary>
-        public void RaiseIdling() => Idling?.Invoke(this, new Autodesk.Revit.UI.Events.IdlingEventArgs());
     }
 }

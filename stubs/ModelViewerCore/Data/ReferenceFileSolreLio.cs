@@ -16,15 +16,12 @@ namespace Brimeto.Technology.ModelViewerCore.Data
         {
             if (!Model.TryParse(bytes, out _model))
                 throw new System.IO.InvalidDataException($"'{fileName}' is not a readable SolreLio model.");
-            FileName = fileName;
             // An instance's index is its position in the instance table.
             var instances = _model.Geometry.Instances;
             var byEntity = Enumerable.Range(0, instances.Count).ToLookup(i => instances[i].EntityId, i => (uint)i);
             for (uint entity = 0; entity < _model.Entities.Count; entity++)
-                ReferenceObjects.Add(new ReferenceObject(entity, byEntity[entity].ToList()));
+                ReferenceObjects.Add(new ReferenceObject(byEntity[entity].ToList()));
         }
-
-        public string FileName { get; }
 
         public List<ReferenceObject> ReferenceObjects { get; } = new List<ReferenceObject>();
 

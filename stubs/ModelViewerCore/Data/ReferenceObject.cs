@@ -4,13 +4,10 @@ namespace Brimeto.Technology.ModelViewerCore.Data
     /// <summary>One drawable object of a loaded reference file: the geometry instances of one entity.</summary>
     public class ReferenceObject
     {
-        internal ReferenceObject(uint entityIndex, IReadOnlyList<uint> geometryInstances)
+        internal ReferenceObject(IReadOnlyList<uint> geometryInstances)
         {
-            EntityIndex = entityIndex;
             GeometryInstances = geometryInstances;
         }
-
-        internal uint EntityIndex { get; }
 
         internal IReadOnlyList<uint> GeometryInstances { get; }
     }

@@ -15,11 +15,8 @@ namespace Brimeto.Technology.ModelViewerCore.Workspace
     {
         public Workspace(ViewportType viewportType)
         {
-            ViewportType = viewportType;
             Manipulator = new WorkspaceManipulator(this);
         }
-
-        public ViewportType ViewportType { get; }
 
         public List<object> Behaviors { get; } = new List<object>();
 

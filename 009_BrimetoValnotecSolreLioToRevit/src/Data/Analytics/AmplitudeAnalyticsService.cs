@@ -25,7 +25,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Analytics
         private static readonly System.TimeSpan LogoutSendTimeout = System.TimeSpan.FromSeconds(3);
 
         private readonly HttpClient _httpClient;
-        private readonly BrimetoAuthenticationProvider _authProvider;
+        private readonly TrimbleAuthenticationProvider _authProvider;
         private readonly DeviceIdProvider _deviceIdProvider;
         private readonly AnalyticsEnrichment _enrichment;
         private readonly Anonymizer _anonymizer;
@@ -50,7 +50,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Analytics
         /// Every dependency is required. A null argument throws here, not later on a background
         /// send.
         /// </summary>
-        public AmplitudeAnalyticsService(HttpClient httpClient, BrimetoAuthenticationProvider authProvider, DeviceIdProvider deviceIdProvider, AnalyticsEnrichment enrichment, Anonymizer anonymizer)
+        public AmplitudeAnalyticsService(HttpClient httpClient, TrimbleAuthenticationProvider authProvider, DeviceIdProvider deviceIdProvider, AnalyticsEnrichment enrichment, Anonymizer anonymizer)
         {
             _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
             _authProvider = authProvider ?? throw new ArgumentNullException(nameof(authProvider));
@@ -200,7 +200,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Analytics
             { "Link Name", linkName },
             { "Slide Name", slideName }
         });
-        public void TrackBrimetoProductClicked(string productName, int productPosition, string destinationUrl) => SendEventFireAndForget("Brimeto Product Clicked", new Dictionary<string, object> {
+        public void TrackTrimbleProductClicked(string productName, int productPosition, string destinationUrl) => SendEventFireAndForget("Brimeto Product Clicked", new Dictionary<string, object> {
             { "Product Name", productName },
             { "Product Position", productPosition },
             { "Destination Url", destinationUrl }
@@ -317,7 +317,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Analytics
             // This event always carries the Connect import source, whatever the caller was doing.
             var properties = new Dictionary<string, object>
             {
-                { "Import Source", ImportSource.BrimetoConnect.ToAnalyticsValue() },
+                { "Import Source", ImportSource.TrimbleConnect.ToAnalyticsValue() },
                 { "Operation", operation },
                 { "Exception Type", exceptionType },
                 { "Error Message", errorMessage }

@@ -1,3 +1,4 @@
+using System.IO;
 using Newtonsoft.Json;
 using Brimeto.Connect.Client;
 using Brimeto.Connect.Client.Common;

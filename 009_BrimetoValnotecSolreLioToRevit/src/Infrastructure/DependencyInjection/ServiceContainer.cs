@@ -11,6 +11,7 @@ using Data.Revit;
 using Data.Revit.FamilyRepository;
 using Data.SolreLio;
 using Domain;
+using Domain.Convertors;
 using Domain.Model;
 using Domain.Registry;
 using Domain.Repository;
@@ -28,6 +29,7 @@ public static partial class ServiceContainer
     {
         var services = new ServiceCollection();
         services.AddSingleton<IRvtTrbConverter, RvtSolreLioConverter>();
+        services.AddSingleton<IValnoTecToSolreLioConverter, ValnoTecSolreLioConverter>();
         return services.BuildServiceProvider();
     });
 

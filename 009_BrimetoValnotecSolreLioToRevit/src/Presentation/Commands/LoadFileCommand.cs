@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Analytics;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;
+using System.IO;
 using Microsoft.Win32;
 
 namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Commands;

@@ -4,7 +4,6 @@ using System;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using Brimeto.Valnotec.SolreLioToRevit.Data.Revit.Persistence;
 using Brimeto.Valnotec.SolreLioToRevit.Domain;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Configuration;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;

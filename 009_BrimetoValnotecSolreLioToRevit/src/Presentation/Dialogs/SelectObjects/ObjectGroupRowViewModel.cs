@@ -186,10 +186,10 @@ public sealed class ObjectGroupRowViewModel : ViewModelBase
     }
 
     /// <summary>Raised when the member selection changes.</summary>
-    public event EventHandler? SelectionChanged;
+    public event System.EventHandler? SelectionChanged;
 
     /// <summary>Raised when the group's values are refreshed after a member or group edit.</summary>
-    public event EventHandler? RowChanged;
+    public event System.EventHandler? RowChanged;
 
     /// <summary>
     /// Raised after the group writes one value to its members, carrying exactly what

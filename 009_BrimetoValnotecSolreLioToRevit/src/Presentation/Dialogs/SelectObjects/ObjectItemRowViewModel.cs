@@ -44,10 +44,10 @@ public sealed class ObjectItemRowViewModel : ViewModelBase
     public int PlaneCount => Info.PlaneCount;
 
     /// <summary>Raised on a user toggle only. Programmatic sets go through <see cref="SetSelectedSilently"/>.</summary>
-    public event EventHandler? SelectionChanged;
+    public event System.EventHandler? SelectionChanged;
 
     /// <summary>Raised when category or shape type change.</summary>
-    public event EventHandler? RowChanged;
+    public event System.EventHandler? RowChanged;
 
     public bool IsSelected
     {

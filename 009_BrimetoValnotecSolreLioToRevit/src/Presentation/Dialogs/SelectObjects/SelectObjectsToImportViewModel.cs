@@ -76,12 +76,12 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dialogs.SelectObjects
 
         public ICommand CancelCommand { get; }
 
-        public event EventHandler? ImportRequested;
-        public event EventHandler? CancelRequested;
+        public event System.EventHandler? ImportRequested;
+        public event System.EventHandler? CancelRequested;
         /// <summary>Fired whenever the selection changes at any level, so the 3D highlight updates.</summary>
-        public event EventHandler? SelectionChanged;
+        public event System.EventHandler? SelectionChanged;
         /// <summary>Fired whenever the Colour by choice changes, so the highlight is repainted.</summary>
-        public event EventHandler? ColourByChanged;
+        public event System.EventHandler? ColourByChanged;
 
         /// <summary>Which property the groups are keyed on. Changing it regroups in place.</summary>
         public SelectionGroupBy GroupBy

@@ -267,7 +267,7 @@ public class AppearanceViewModel : ViewModelBase
 		set { if (this.SetProperty(ref this._appearanceKeywords, value)) this.OnAppearanceDataChanged(); }
 	}
 
-	public event EventHandler? AppearanceDataChanged;
+	public event System.EventHandler? AppearanceDataChanged;
 
 	private void OnAppearanceDataChanged()
 	{
