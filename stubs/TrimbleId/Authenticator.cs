@@ -77,12 +77,10 @@ namespace Trimble.ID.Desktop
     public sealed class LocalhostAuthenticator : IAuthenticator, ITokenProvider
     {
         private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
-        private readonly string _clientId;
         private AccessToken _token;
 
         public LocalhostAuthenticator(OpenIdEndpointProvider endpoint, string clientId, string[] scopes, object options)
         {
-            _clientId = clientId;
         }
 
         public LocalhostAuthenticator WithPersistentStorage(EncryptedStorage storage) => this;
@@ -102,7 +100,6 @@ namespace Trimble.ID.Desktop
             {
                 ["sub"] = UserId,
                 ["account_id"] = "account-" + UserId,
-                ["aud"] = _clientId,
                 ["exp"] = expires.ToUnixTimeSeconds(),
             });
             _token = new AccessToken { Token = $"{Base64Url("{\"alg\":\"none\"}")}.{Base64Url(payload)}.", ExpiresOn = expires };

@@ -1,3 +1,5 @@
+using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.Revit.UI;
 using Brimeto.Valnotec.SolreLioToRevit.Data.TID;
@@ -38,6 +40,23 @@ namespace Brimeto.Tests.Cloud
             Assert.Null(services.GetRequiredService<ILicenseInfo>().PlanName);
             lock (TaskDialog.Shown)
                 Assert.Contains((UiStrings.LoginLicenseRequiredTitle, UiStrings.LoginNoLicense), TaskDialog.Shown);
+        }
+
+        private sealed class Unreachable : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                throw new HttpRequestException("no route to the licence server");
+        }
+
+        [Fact]
+        public async Task An_unreachable_licence_server_keeps_the_session_for_a_retry_but_grants_nothing()
+        {
+            var provider = new TrimbleAuthenticationProvider(new HttpClient(new Unreachable()));
+            var login = new TrimbleLoginService(provider);
+
+            Assert.Equal(LoginResult.NetworkError, await login.LoginAsync());
+            Assert.True(provider.IsAuthenticated);
+            Assert.False(login.IsLoggedIn);
         }
     }
 }
