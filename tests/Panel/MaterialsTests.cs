@@ -1,8 +1,12 @@
+using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Materials;
+using Brimeto.Valnotec.SolreLioToRevit.Presentation.Commands;
+using Brimeto.Valnotec.SolreLioToRevit.Presentation.Dialogs;
 using Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials;
+using Brimeto.Valnotec.SolreLioToRevit.Presentation.RevitApi;
 using Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials.Services;
 using Xunit;
 
@@ -39,6 +43,37 @@ namespace Brimeto.Tests.Panel
             MaterialDetailModel detail = MaterialExtractor.GetMaterialDetail(model.Document, brick.Id);
             Assert.Equal(new byte[] { 200, 40, 0 }, new[] { detail.AppearGenericColorR, detail.AppearGenericColorG, detail.AppearGenericColorB });
             Assert.Equal(0.8, detail.AppearGenericGlossiness, 9);
+        }
+
+        /// <summary>
+        /// Starts at the mapping's apply step: MapMaterialsHandler hands the request to
+        /// MaterialMappingRunner.Run, where the user picks the new materials in MaterialManagementDialog
+        /// (a WPF window) and Run reports through MessageBox — neither can be compiled in this WPF-less host.
+        /// </summary>
+        [Fact]
+        public void Material_mapping_assigns_the_chosen_material_to_the_instance_parameter()
+        {
+            var model = new PanelModel();
+            Material oak = model.AddMaterial("Oak");
+            string familyFile = Path.Combine(Path.GetTempPath(), $"chair-{Guid.NewGuid():N}.rfa");
+            File.WriteAllText(familyFile, "category OST_Furniture\ntype Standard\n");
+            FamilyInstance chair;
+            using (var transaction = new Transaction(model.Document, "Load"))
+            {
+                transaction.Start();
+                model.Document.LoadFamily(familyFile, new OverwriteFamilyLoadOptions(), out Family family);
+                chair = model.Document.Add(new FamilyInstance { Category = family.FamilyCategory, TypeId = family.GetFamilySymbolIds().First(), LevelId = model.Level1.Id });
+                transaction.Commit();
+            }
+            File.Delete(familyFile);
+            Parameter finish = chair.AddParameter("Finish", StorageType.ElementId, ElementId.InvalidElementId);
+            var change = new ElementMaterialInfo { ElementId = chair.Id.Value, MaterialLocation = "NativeParam:Finish", NewMaterialName = "Oak" };
+
+            object applied = typeof(MaterialMappingRunner).GetMethod("ApplyMaterialsToFamily", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(new MaterialMappingRunner(), new object[] { model.Document, chair, new List<ElementMaterialInfo> { change } });
+
+            Assert.True((bool)applied);
+            Assert.Equal(oak.Id, finish.AsElementId());
         }
 
         [Fact]

@@ -41,8 +41,13 @@ namespace Brimeto.Tests.Startup
                 (UiStrings.RibbonInfoButton, Commands + "BuildInfoCommand"),
                 (UiStrings.RibbonLoginButton, Commands + "LoginFileCommand"),
             }, buttons[1]);
-            string addIn = typeof(RibbonLayout).Assembly.Location;
-            Assert.All(panels.SelectMany(p => p.GetItems()).Cast<PushButton>(), b => Assert.Equal(addIn, b.AssemblyName));
+            // The host loads each command by class from the named assembly: each must be an external command there.
+            var addIn = typeof(RibbonLayout).Assembly;
+            Assert.All(panels.SelectMany(p => p.GetItems()).Cast<PushButton>(), b =>
+            {
+                Assert.Equal(addIn.Location, b.AssemblyName);
+                Assert.True(typeof(IExternalCommand).IsAssignableFrom(addIn.GetType(b.ClassName)), b.ClassName);
+            });
         }
 
         [Fact]
