@@ -5,10 +5,13 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Brimeto.Connect.Client;
+using Brimeto.Connect.WorkspaceApi.Models;
 using Brimeto.Tests.Import;
 using Brimeto.Valnotec.SolreLioToRevit.Data.Connect;
 using Brimeto.Valnotec.SolreLioToRevit.Data.TID;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Analytics;
+using Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable;
+using Newtonsoft.Json;
 using Xunit;
 using Wall = Autodesk.Revit.DB.Wall;
 
@@ -46,6 +49,21 @@ namespace Brimeto.Tests.Cloud
             Assert.Single(project.All<RoofBase>());
             // The download's own folder goes with the file.
             Assert.False(Directory.Exists(Path.GetDirectoryName(local)));
+        }
+
+        /// <summary>
+        /// The pane imports a file row at once when the embedded explorer's event says the row was opened;
+        /// a plain selection waits for a second click. The event is read as the Workspace API client reads it.
+        /// </summary>
+        [Fact]
+        public void An_open_action_on_a_file_row_is_told_from_a_plain_selection()
+        {
+            static WorkspaceApiEventMessage Event(string row) => JsonConvert.DeserializeObject<WorkspaceApiEventMessage>(
+                "{\"type\":\"event\",\"scope\":\"Brimeto.dispatcher.v1\",\"event\":\"" + CallbackEvent.Embed.OnAction
+                + "\",\"data\":{\"data\":[" + row + "],\"origin\":{\"isSelf\":false}}}");
+
+            Assert.True(EmbedOpenAction.IsOpenLikeEmbedAction(Event("{\"type\":\"FILE\",\"id\":\"f1\",\"action\":\"open\"}")));
+            Assert.False(EmbedOpenAction.IsOpenLikeEmbedAction(Event("{\"type\":\"FILE\",\"id\":\"f1\"}")));
         }
     }
 }

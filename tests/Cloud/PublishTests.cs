@@ -23,12 +23,15 @@ namespace Brimeto.Tests.Cloud
     [Collection("RevitTrbTranslator")]
     public class PublishTests
     {
-        [Fact]
-        public async Task A_published_document_lands_in_the_cloud_project_as_rvt_and_trb_and_the_trb_reads_back()
+        /// <summary>A saved document is saved in place and sent; a never-saved one is first saved under the publish name.</summary>
+        [Theory]
+        [InlineData(true, "Office.rvt")]
+        [InlineData(false, "office-model.rvt")]
+        public async Task A_published_document_lands_in_the_cloud_project_as_rvt_and_trb_and_the_trb_reads_back(bool saved, string rvtName)
         {
             string work = Path.Combine(Path.GetTempPath(), "publish-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
-            var (document, view) = Office(Path.Combine(work, "Office.rvt"));
+            var (document, view) = Office(saved ? Path.Combine(work, "Office.rvt") : "");
             var ui = new UIApplication(new RevitApplication()) { ActiveUIDocument = new UIDocument(document) { ActiveView = view } };
             _ = new UIControlledApplication(ui);
             string projectId = "publish-" + Guid.NewGuid().ToString("N");
@@ -54,18 +57,20 @@ namespace Brimeto.Tests.Cloud
             }
 
             Assert.True(result.Success, result.ErrorMessage);
-            Assert.Equal(projectId + "/Office.rvt", result.UploadedFileId);
-            Assert.Equal(File.ReadAllText(document.PathName), File.ReadAllText(Path.Combine(cloudProject, "Office.rvt")));
+            Assert.Equal(projectId + "/" + rvtName, result.UploadedFileId);
+            // The stand-in writes a document as a line a element: the wall went with it.
+            Assert.Contains("Walls Generic - 200mm", File.ReadAllText(Path.Combine(cloudProject, rvtName)));
             Assert.True(Model.TryParse(File.ReadAllBytes(Path.Combine(cloudProject, "office-model.trb")), out IModel model));
             Assert.Contains(model.Entities.EntityInformations, e => e.ClassName == "IFCWALL");
             Directory.Delete(cloudProject, true);
             Directory.Delete(work, true);
         }
 
-        /// <summary>A saved project with a storey, one wall and a 3D view.</summary>
+        /// <summary>A project with a storey, one wall and a 3D view, saved at the path when one is given.</summary>
         private static (Document, View3D) Office(string path)
         {
-            File.WriteAllText(path, "stand-in Revit project");
+            if (path != "")
+                File.WriteAllText(path, "stand-in Revit project");
             var document = new Document("Office", new RevitApplication()) { PathName = path };
             Categories categories = document.Settings.Categories;
             Level level = document.Add(new Level { Name = "Level 1", Category = categories[BuiltInCategory.OST_Levels] });

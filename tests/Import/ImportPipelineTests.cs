@@ -42,7 +42,9 @@ namespace Brimeto.Tests.Import
             Assert.Equal(6 / 0.3048, ((LocationCurve)groundWall.Location).Curve.Length, 3);
             Assert.Equal("Ground wall", groundWall.LookupParameter(EntityProductInformationParameters.Name)?.AsString());
             var inserts = project.All<FamilyInstance>().Where(i => i.Host == groundWall).ToList();
-            Assert.Single(inserts, i => i.Category.BuiltInCategory == BuiltInCategory.OST_Doors);
+            var door = Assert.Single(inserts, i => i.Category.BuiltInCategory == BuiltInCategory.OST_Doors);
+            // The door's category comes from its family document; the binding holds the project's.
+            Assert.Equal("Front door", door.LookupParameter(EntityProductInformationParameters.Name)?.AsString());
             Assert.Single(inserts, i => i.Category.BuiltInCategory == BuiltInCategory.OST_Windows);
 
             var floor = Assert.Single(project.All<Floor>());

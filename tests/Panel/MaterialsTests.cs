@@ -31,6 +31,22 @@ namespace Brimeto.Tests.Panel
         }
 
         [Fact]
+        public void A_rename_to_a_name_another_material_has_is_refused_and_the_user_told()
+        {
+            var model = new PanelModel();
+            model.AddMaterial("Oak");
+            Material wood = model.AddMaterial("Wood");
+            var handler = new MaterialEditHandler();
+            int shown = TaskDialog.Shown.Count;
+
+            handler.Enqueue(new MaterialEditRequest { MaterialId = wood.Id.Value, Section = MaterialEditSection.Rename, NewMaterialName = "Oak" });
+            handler.Execute(model.Ui);
+
+            Assert.Equal("Wood", wood.Name);
+            Assert.Contains(TaskDialog.Shown.Skip(shown), d => d.Title == UiStrings.MaterialEditFailedTitle && d.Text.Contains(UiStrings.MaterialEditFailedInstruction("Wood")));
+        }
+
+        [Fact]
         public void An_appearance_edit_writes_the_generic_colour_and_glossiness_of_the_material_appearance()
         {
             var model = new PanelModel();

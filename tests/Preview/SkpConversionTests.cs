@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Threading;
 using Brimeto.Valnotec.SolreLioToRevit.Data.Converters;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Localization;
@@ -9,8 +11,8 @@ namespace Brimeto.Tests.Preview
 {
     /// <summary>
     /// ValnoTecSolreLioConverter on the converter stand-in, which starts a conversion and answers that no reader
-    /// for the format is there. The add-in's own loading path runs: the isolated load finds no converter
-    /// assembly beside the add-in and falls back to the referenced one.
+    /// for the format is there. The add-in's own loading path runs: the isolated load finds the referenced
+    /// converter beside the add-in and loads it in a context of its own.
     /// </summary>
     public class SkpConversionTests
     {
@@ -40,6 +42,8 @@ namespace Brimeto.Tests.Preview
             Assert.Null(result.TrbPath);
             Assert.Equal(("converter_plugins_missing", UiStrings.ConverterPluginsMissing), (result.ErrorType, result.UserMessage));
             Assert.Empty(TempTrbsOf(skp));
+            var isolated = (Type)typeof(ValnoTecSolreLioConverter).GetField("_isolatedConverterType", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+            Assert.NotSame(AssemblyLoadContext.Default, AssemblyLoadContext.GetLoadContext(isolated!.Assembly));
         }
 
         [Fact]

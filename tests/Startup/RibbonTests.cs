@@ -50,6 +50,24 @@ namespace Brimeto.Tests.Startup
             });
         }
 
+        /// <summary>
+        /// A file dialog's Filter setter refuses a text that is not "description|pattern" pairs: the Local
+        /// button's dialog and the outliner's family dialogs take these texts.
+        /// </summary>
+        [Fact]
+        public void TheFileDialogFiltersArePairsOfDescriptionAndPatternsOfTheFilesTheDialogsTake()
+        {
+            static string[] Patterns(string filter)
+            {
+                string[] parts = filter.Split('|');
+                Assert.True(parts.Length % 2 == 0 && parts.All(p => p.Trim().Length > 0), filter);
+                return parts.Where((_, i) => i % 2 == 1).SelectMany(p => p.Split(';')).ToArray();
+            }
+
+            Assert.Equal(new[] { "*.skp", "*.trb" }, Patterns(UiStrings.FileFilterValnoTecAndSolreLio));
+            Assert.Equal(new[] { "*.rfa" }, Patterns(UiStrings.OutlinerFamilyFileFilter));
+        }
+
         [Fact]
         public void SignedInTheLoginButtonReadsLogout()
         {

@@ -96,13 +96,14 @@ namespace Autodesk.Revit.DB
 
         public bool Insert(Category category)
         {
-            if (categories.Contains(category))
+            if (Contains(category))
                 return false;
             categories.Add(category);
             return true;
         }
 
-        public bool Contains(Category category) => categories.Contains(category);
+        /// <summary>As in the host, categories are the same when their ids are: a family document's category object counts as the project's.</summary>
+        public bool Contains(Category category) => categories.Any(c => c.Id == category.Id);
 
         public IEnumerator<Category> GetEnumerator() => categories.GetEnumerator();
 

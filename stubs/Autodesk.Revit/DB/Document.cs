@@ -150,9 +150,36 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public void Save() { }
+        /// <summary>Writes the document to its <see cref="PathName"/> (see <see cref="WriteTo"/>).</summary>
+        public void Save() => WriteTo(PathName);
 
-        public void SaveAs(string filepath, SaveAsOptions options) => PathName = filepath;
+        /// <summary>Writes the document to <paramref name="filepath"/>, which becomes its path; a file already there is overwritten only when the options allow it.</summary>
+        public void SaveAs(string filepath, SaveAsOptions options)
+        {
+            if (File.Exists(filepath) && !options.OverwriteExistingFile)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException($"The file '{filepath}' already exists.");
+            WriteTo(filepath);
+            PathName = filepath;
+        }
+
+        /// <summary>
+        /// The stand-in's own plain form, not a Revit file: a family document as the template lines
+        /// that <see cref="Autodesk.Revit.ApplicationServices.Application.OpenDocumentFile(string)"/> reads
+        /// back (category, types, parameters), then every element as a comment line.
+        /// </summary>
+        private void WriteTo(string path)
+        {
+            var lines = new List<string> { $"# Revit stand-in document '{Title}' in the stand-in's plain form: not a Revit file." };
+            if (IsFamilyDocument)
+            {
+                if (OwnerFamily.FamilyCategory is { BuiltInCategory: not BuiltInCategory.INVALID } category)
+                    lines.Add($"category {category.BuiltInCategory}");
+                lines.AddRange(FamilyManager.AllTypes.Select(t => $"type {t.Name}"));
+                lines.AddRange(FamilyManager.Parameters.Select(p => $"parameter {p.Definition.Name}"));
+            }
+            lines.AddRange(elements.Values.Select(e => $"# element {e.Id} {e.GetType().Name} {e.Category?.Name} {e.Name}"));
+            File.WriteAllLines(path, lines);
+        }
 
         public Element GetElement(ElementId id)
         {

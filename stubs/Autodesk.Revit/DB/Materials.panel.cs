@@ -12,6 +12,18 @@ namespace Autodesk.Revit.DB
         private ElementId thermalAssetId = ElementId.InvalidElementId;
         private readonly Dictionary<string, object> graphics = new();
 
+        /// <summary>As in the host, two materials of a document cannot share a name: a taken name is refused.</summary>
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document != null && Document.Elements.OfType<Material>().Any(m => m != this && m.Name == value))
+                    throw new Autodesk.Revit.Exceptions.ArgumentException($"A material named {value} already exists.");
+                base.Name = value;
+            }
+        }
+
         public string MaterialClass
         {
             get => materialClass;

@@ -191,9 +191,9 @@ public sealed class ValnoTecSolreLioConverter : IValnoTecToSolreLioConverter
                     // A failure here leaves _isolatedConverterType null, so the next call tries
                     // the isolated load again.
                     var converterAssembly = context.LoadFromAssemblyPath(
-                        Path.Combine(baseDir, "Trimble.Technology.SolreLioConverter.dll"));
+                        Path.Combine(baseDir, "Brimeto.Technology.SolreLioConverter.dll"));
                     _isolatedConverterType = converterAssembly.GetType(
-                        "Trimble.Technology.SolreLioConverter.SolreLioConverter", throwOnError: true)!;
+                        "Brimeto.Technology.SolreLioConverter.SolreLioConverter", throwOnError: true)!;
                     Log.Info($"SolreLioConverter loaded in isolated context from '{converterAssembly.Location}'.");
                 }
             }
@@ -257,7 +257,7 @@ public sealed class ValnoTecSolreLioConverter : IValnoTecToSolreLioConverter
     {
         private static readonly string[] IsolatedAssemblies =
         [
-            "Trimble.Technology.SolreLioConverter",
+            "Brimeto.Technology.SolreLioConverter",
             "SolreLioConverter.Interop.Core",
         ];
 

@@ -834,7 +834,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
 
         private bool IsDoubleClickToImportFile(string fileId, WorkspaceApiEventMessage evt)
         {
-            if (IsOpenLikeEmbedAction(evt))
+            if (EmbedOpenAction.IsOpenLikeEmbedAction(evt))
             {
                 return true;
             }
@@ -851,30 +851,6 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
                 _lastEmbedFileIdForClick = fileId;
                 _lastEmbedFileClickUtc = now;
                 return dc;
-            }
-        }
-
-        private static bool IsOpenLikeEmbedAction(WorkspaceApiEventMessage evt)
-        {
-            try
-            {
-                var data = JToken.FromObject(evt.Data);
-                // Both "action" and "Action" keys are accepted. Any failure to read evt.Data
-                // counts as not being an open action.
-                string action = data!["action"]?.Value<string>() ?? data["Action"]?.Value<string>();
-                if (string.IsNullOrEmpty(action))
-                {
-                    return false;
-                }
-
-                return action.Equals("open", StringComparison.OrdinalIgnoreCase) ||
-                       action.Equals("doubleClick", StringComparison.OrdinalIgnoreCase) ||
-                       action.Equals("fileOpen", StringComparison.OrdinalIgnoreCase) ||
-                       action.Equals("OPEN", StringComparison.OrdinalIgnoreCase);
-            }
-            catch
-            {
-                return false;
             }
         }
 
