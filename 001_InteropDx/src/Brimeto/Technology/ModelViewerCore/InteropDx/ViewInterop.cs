@@ -16,6 +16,21 @@ namespace Brimeto.Technology.ModelViewerCore.InteropDx
 {    
     public unsafe partial class ViewInterop : IDisposable
     {
+        /// <summary>
+        /// Sets up the managed tables only. The native engine, view and ID generator stay null and
+        /// IsInitialized stays false, so each member runs up to its first native call.
+        /// </summary>
+        public ViewInterop()
+        {
+            m_SolrelioFiles = new Dictionary<ReferenceFileSolreLio, SolreLioProperties>();
+            m_StateAlphas = new Dictionary<int, Tuple<double, double>>();
+            m_DrawableMapping = new Dictionary<ReferenceObject, ReferenceObjectInfo>();
+            m_PointsetMap = new Dictionary<PotreePointSetId, UInt32>();
+            // Nothing is queued: StartWorker reads a null list as no loads or removals to do.
+            m_Load = null;
+            m_Remove = null;
+        }
+
         public bool IsInitialized { get { return m_IsInitialized; } }    
         public Angle EdgeInterpolationAngleLimit
         {
