@@ -16,9 +16,14 @@ namespace Brimeto.Tests.Panel
         /// through a WPF Dispatcher, which the test host does not have.
         /// </summary>
         [Fact]
-        public void The_outliner_tree_groups_the_document_by_category_and_by_level()
+        public void The_outliner_tree_groups_the_document_by_category_and_by_level_and_searches_it()
         {
             var model = new PanelModel();
+            WallType wallType = model.Document.Add(new WallType { Name = "Generic - 200mm", FamilyName = "Basic Wall" });
+            FloorType floorType = model.Document.Add(new FloorType { Name = "Slab 250", FamilyName = "Floor" });
+            foreach (Level level in new[] { model.Level1, model.Level1, model.Level2 })
+                model.Document.Add(new Wall { Category = model.Category(BuiltInCategory.OST_Walls), TypeId = wallType.Id, LevelId = level.Id });
+            model.Document.Add(new Floor { Category = model.Category(BuiltInCategory.OST_Floors), TypeId = floorType.Id, LevelId = model.Level1.Id });
             List<OutlinerItemModel> rows = OutlinerHandler.BuildOutlinerData(model.Document, model.View);
             var outliner = new OutlinerViewModel { GroupingMode = OutlinerGroupingMode.Category };
 
@@ -27,9 +32,15 @@ namespace Brimeto.Tests.Panel
             outliner.GroupingMode = OutlinerGroupingMode.Level;
             outliner.OnOutlinerLoaded(rows, isDocumentSwitch: false);
             var byLevel = outliner.Nodes.OfType<OutlinerGroupViewModel>().ToDictionary(g => g.GroupName, g => g.TotalInstances);
+            outliner.SearchText = "200mm";
+            var found = outliner.Nodes.OfType<OutlinerGroupViewModel>().SelectMany(g => g.Instances).ToList();
 
-            Assert.Equal(new Dictionary<string, int> { ["Doors"] = 1, ["Furniture"] = 2 }, byCategory);
-            Assert.Equal(new Dictionary<string, int> { ["Level 1"] = 2, ["Level 2"] = 1 }, byLevel);
+            Assert.Equal(rows.Count, rows.Select(r => r.ElementId).Distinct().Count());
+            Assert.Contains(rows, r => (r.Category, r.FamilyName, r.TypeName) == ("Floors", "Floor", "Slab 250"));
+            Assert.Equal(new Dictionary<string, int> { ["Doors"] = 1, ["Floors"] = 1, ["Furniture"] = 2, ["Walls"] = 3 }, byCategory);
+            Assert.Equal(new Dictionary<string, int> { ["Level 1"] = 5, ["Level 2"] = 2 }, byLevel);
+            Assert.Equal(3, found.Count);
+            Assert.All(found, i => Assert.Equal(("Basic Wall", "Generic - 200mm"), (i.FamilyName, i.TypeName)));
         }
 
         [Fact]

@@ -26,9 +26,7 @@ namespace Brimeto.Technology.ModelViewerCore.InteropDx
             m_StateAlphas = new Dictionary<int, Tuple<double, double>>();
             m_DrawableMapping = new Dictionary<ReferenceObject, ReferenceObjectInfo>();
             m_PointsetMap = new Dictionary<PotreePointSetId, UInt32>();
-            // Nothing is queued: StartWorker reads a null list as no loads or removals to do.
-            m_Load = null;
-            m_Remove = null;
+            // m_Load and m_Remove stay null: StartWorker reads a null list as nothing queued.
         }
 
         public bool IsInitialized { get { return m_IsInitialized; } }    

@@ -80,13 +80,14 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Outliner.Servic
             // RevitElementUtils.SystemFamilyTypes, hosted or not.
             foreach (System.Type systemType in RevitElementUtils.SystemFamilyTypes)
             {
-                // Types are excluded, so only placed instances of each system-family class are
-                // listed.
+                // Types are excluded, so only placed elements whose type element is of this
+                // class are listed; family instances and ids already yielded keep their phase.
                 using var systemCollector = new FilteredElementCollector(doc)
-                    .OfClass(systemType)
                     .WhereElementIsNotElementType();
                 foreach (Element element in systemCollector)
                 {
+                    if (element is FamilyInstance || yieldedIds.Contains(element.Id)
+                        || !systemType.IsInstanceOfType(RevitElementUtils.GetOrAdd(element.GetTypeId(), elementCache, doc.GetElement))) continue;
                     string familyName = UiStrings.OutlinerUnknownName;
                     string typeName = UiStrings.OutlinerUnknownName;
                     ElementId typeId = element.GetTypeId();
