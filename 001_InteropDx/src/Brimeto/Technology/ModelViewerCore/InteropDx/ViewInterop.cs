@@ -285,9 +285,11 @@ namespace Brimeto.Technology.ModelViewerCore.InteropDx
             trimeshIDs->resize(count);
             cylinderIDs->resize(count);
             graphicIDS->resize(count);
+            long index = -1;
 
             foreach (var referenceObject in referenceObjects)
             {
+                index++;
                 referenceObjectInfo = null;
                 // Objects with no mapping, or whose file is no longer registered, are skipped and
                 // leave their slots untouched.
@@ -301,10 +303,10 @@ namespace Brimeto.Technology.ModelViewerCore.InteropDx
                         // sizeof(EntityProperties). For example, index 3 is base + 3 *
                         // sizeof(EntityProperties).
                         var entityProperty = (EntityProperties*)(*(long*)solrelioProperties.GetEntityProperties() + (long)(referenceObjectInfo.EntityIndex * sizeof(EntityProperties)));
-                        // Each ID is written at the position equal to its own value.
-                        trimeshIDs->set((long)entityProperty->TrimeshID, entityProperty->TrimeshID);
-                        cylinderIDs->set((long)entityProperty->CylinderID, entityProperty->CylinderID);
-                        graphicIDS->set((long)entityProperty->GraphicsID, entityProperty->GraphicsID);
+                        // Each ID is written at the position of its object in the requested list.
+                        trimeshIDs->set(index, entityProperty->TrimeshID);
+                        cylinderIDs->set(index, entityProperty->CylinderID);
+                        graphicIDS->set(index, entityProperty->GraphicsID);
                     }
                 }
             }
