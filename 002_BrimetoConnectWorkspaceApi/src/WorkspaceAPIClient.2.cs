@@ -144,7 +144,12 @@ namespace Brimeto.Connect.WorkspaceApi
             EmbedApiCompletionSource = new TaskCompletionSource<WorkspaceAPI>();
 
             // send connect message to intermidiary, try the request until the response is received
-            SendConnectRequestAsync(dispatchConnectRequest, timeoutMs);
+            var completionSource = EmbedApiCompletionSource;
+            SendConnectRequestAsync(dispatchConnectRequest, timeoutMs).ContinueWith(t =>
+            {
+                IsConnectResponseReceived = null;
+                completionSource.TrySetException(t.Exception.InnerExceptions);
+            }, TaskContinuationOptions.OnlyOnFaulted);
 
             return EmbedApiCompletionSource.Task;
         }
@@ -155,6 +160,11 @@ namespace Brimeto.Connect.WorkspaceApi
         /// </summary>
         protected override void ConstructApiProxy(string messageJson)
         {
+            if (IsConnectResponseReceived != false)
+            {
+                return;
+            }
+
             // Setting the flag first makes the retry loop stop on its next check instead of
             // sending another connect request.
             IsConnectResponseReceived = true;
