@@ -319,8 +319,7 @@ namespace WelleVia.Utils
         }
 
         /// <summary>
-        /// Takes no logLock, since a lock cannot span an await. It can therefore overlap timer
-        /// flushes and synchronous writes.
+        /// Flushes under logLock, like FlushBuffer, so it cannot overlap timer flushes and writes.
         /// </summary>
         public async Task FlushBufferAsync()
         {
@@ -330,7 +329,10 @@ namespace WelleVia.Utils
             }
             try
             {
-                await textWriter.FlushAsync();
+                lock (logLock)
+                {
+                    textWriter.Flush();
+                }
             }
             catch (ObjectDisposedException)
             {
@@ -424,7 +426,10 @@ namespace WelleVia.Utils
                 {
                     return default;
                 }
-                await textWriter.WriteLineAsync(FormatLogMessage(msgType, msg));
+                lock (logLock)
+                {
+                    textWriter.WriteLine(FormatLogMessage(msgType, msg));
+                }
                 return true;
             }
             catch (Exception)
