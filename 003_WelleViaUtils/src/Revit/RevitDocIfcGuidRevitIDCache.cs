@@ -70,8 +70,11 @@ namespace WelleVia.Utils.Revit
             Guid DocGuid = StoredProjectInfo.GetDocumentGuid(RevitDocument, createIfMissing: true);
 
             string MseGuid = IfcGuid.Format(RevitGuid);
-            // Throws KeyNotFoundException unless AddDocument or a list or string Add has created
-            // this document's entry first.
+            // Creates this document's entry if it is missing.
+            if (!cache.ContainsKey(DocGuid))
+            {
+                cache[DocGuid] = new IfcGuidRevitIdCache();
+            }
             cache[DocGuid].AddCache(RevitId, MseGuid);
         }
 
@@ -89,7 +92,11 @@ namespace WelleVia.Utils.Revit
             }
 
             var MseGuid = IfcGuid.Format(RevitGuid);
-            // Throws KeyNotFoundException if no cache entry exists yet for this document GUID.
+            // Creates the cache entry if none exists yet for this document GUID.
+            if (!cache.ContainsKey(RevitDocumentGuid))
+            {
+                cache[RevitDocumentGuid] = new IfcGuidRevitIdCache();
+            }
             cache[RevitDocumentGuid].AddCache(RevitId, MseGuid);
         }
 
@@ -107,7 +114,7 @@ namespace WelleVia.Utils.Revit
                 throw new ArgumentException("Invalid IFC Guid format. Expected a 22-character string.", nameof(ifcGuid));
             }
 
-            // Unlike the Guid overloads, this one creates the document's entry if it is missing.
+            // Like the Guid overloads, this one creates the document's entry if it is missing.
             if (!cache.ContainsKey(RevitDocumentGuid))
             {
                 cache[RevitDocumentGuid] = new IfcGuidRevitIdCache();
