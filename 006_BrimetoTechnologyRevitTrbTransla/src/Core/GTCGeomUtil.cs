@@ -357,7 +357,7 @@ namespace Brimeto.Technology.RevitTrbTranslator.Core
 
                     if (null != geomInst)
                     {
-                        GeometryElement subGeomElem = geomInst.GetInstanceGeometry(geomInst.Transform);
+                        GeometryElement subGeomElem = geomInst.GetInstanceGeometry();
 
                         GetMesh(subGeomElem, ref meshes);
                     }
@@ -399,7 +399,7 @@ namespace Brimeto.Technology.RevitTrbTranslator.Core
 
                     if (null != geomInst)
                     {
-                        GeometryElement subGeomElem = geomInst.GetInstanceGeometry(geomInst.Transform);
+                        GeometryElement subGeomElem = geomInst.GetInstanceGeometry();
                         GetSolids(subGeomElem, ref solids);
                     }
                 }
