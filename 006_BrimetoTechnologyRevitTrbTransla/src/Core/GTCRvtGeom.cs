@@ -73,17 +73,17 @@ namespace Brimeto.Technology.RevitTrbTranslator.Core
                 mHash.Append(type);
                 // The counts sit before each list so that different splits of the same digits give
                 // different text.
-                mHash.Append(points.Count);
+                mHash.Append(points.Count).Append(';');
                 foreach (var point in points)
                 {
                     // Doubles are appended in the current culture's format, so the hash text
                     // depends on that culture.
-                    mHash.Append(point);
+                    mHash.Append(point).Append(';');
                 }
-                mHash.Append(indices.Count);
+                mHash.Append(indices.Count).Append(';');
                 foreach (var index in indices)
                 {
-                    mHash.Append(index);
+                    mHash.Append(index).Append(';');
                 }
 
                 // MD5 only shortens the key for matching shapes here. The result is 16 bytes,
