@@ -258,10 +258,10 @@ namespace Brimeto.Technology.RevitTrbTranslator.Core
                 if (documentChanges != null)
                 {
                     var addedBics = documentChanges.Value.AddedElements.Values
-                        .ToList().Select(e => e.Category.BuiltInCategory);
+                        .ToList().Where(e => e.Category != null).Select(e => e.Category.BuiltInCategory);
 
                     var updatedBics = documentChanges.Value.UpdatedElements.Values
-                        .ToList().Select(e => e.Category.BuiltInCategory);
+                        .ToList().Where(e => e.Category != null).Select(e => e.Category.BuiltInCategory);
 
                     var allChangedBics = addedBics.Union(updatedBics);
 
@@ -317,12 +317,12 @@ namespace Brimeto.Technology.RevitTrbTranslator.Core
                     .ToList();
                 }
                 // Imports are translated before any category, under "Imported Data" and
-                // "IfcProxy". Here the two strings are passed in the reverse order from the
-                // category loop, which passes the IFC type first and the Revit type second.
+                // "IfcProxy". Here the two strings are passed in the same order as the
+                // category loop, the IFC type first and the Revit type second.
                 if (elementsImports.Count > 0)
                 {
                     TranslationManager.Logger().LogInfo("Start translating category  Imported Data");
-                    int numBytes = ElementsTranslateByType(view3d, "Imported Data", "IfcProxy", elementsImports);
+                    int numBytes = ElementsTranslateByType(view3d, "IfcProxy", "Imported Data", elementsImports);
                     // A 0 from ElementsTranslateByType means cancellation, so the whole export
                     // stops instead of moving on to the next category.
                     if (numBytes == 0) return 0;
@@ -1054,13 +1054,15 @@ namespace Brimeto.Technology.RevitTrbTranslator.Core
                     {
                         GeometryElement symbolInstance = geomInstance.GetSymbolGeometry();
 
-                        int ret = RetrievGeometryfromGeomSymbol(elem, symbolInstance, ref geoms);
+                        List<GTCRvtGeom> symbolGeoms = new List<GTCRvtGeom>();
+                        int ret = RetrievGeometryfromGeomSymbol(elem, symbolInstance, ref symbolGeoms);
                         // Results are empty or skipped when the list stays empty.
                         // SaveSymbolDataToGeoms runs before the cancellation check, so partial
                         // results still get a transform.
-                        if (ret == -1 || geoms.Count == 0) continue;
+                        if (ret == -1 || symbolGeoms.Count == 0) continue;
 
-                        SaveSymbolDataToGeoms(ref geomInstance, ref geoms);
+                        SaveSymbolDataToGeoms(ref geomInstance, ref symbolGeoms);
+                        geoms.AddRange(symbolGeoms);
 
                         if (ret == 0) return 0;
 
