@@ -795,9 +795,9 @@ namespace Brimeto.Technology.RevitTrbTranslator.Exporters
 
                     GTCRvtGeom geom = geoms[i];
                     string geomguid = geomids[i];
-                    // Empty geometries are skipped, but the index still advances. In the
-                    // first-time branch empty ones are not recorded, so positions can drift when
-                    // empties occur.
+                    // Empty geometries are skipped, but the index still advances. The
+                    // first-time branch also records an id for empty ones, so positions stay
+                    // aligned.
                     if (geom.points.Count < 1) continue;
 
                     System.Drawing.Color parColor = System.Drawing.Color.LightGray;
@@ -811,7 +811,11 @@ namespace Brimeto.Technology.RevitTrbTranslator.Exporters
                 for (int i = 0; i < geoms.Count; i++)
                 {
                     GTCRvtGeom geom = geoms[i];
-                    if (geom.points.Count < 1) continue;
+                    if (geom.points.Count < 1)
+                    {
+                        guids.Add(GTCTranslator.CreateGuid());
+                        continue;
+                    }
 
                     System.Drawing.Color parColor = System.Drawing.Color.LightGray;
                     Translator.GetColor(ifctype, ref elem, ref geom, ref parColor);
@@ -821,7 +825,7 @@ namespace Brimeto.Technology.RevitTrbTranslator.Exporters
                     guids.Add(geomguid);
                 }
 
-                // This records ids only for geometries that had points.
+                // This records one id per geometry, including empty ones, to keep positions aligned.
                 map_symbolid_geomids[symbolid] = guids;
             }
 
