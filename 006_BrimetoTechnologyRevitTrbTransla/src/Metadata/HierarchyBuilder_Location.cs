@@ -70,7 +70,7 @@ namespace Brimeto.Technology.RevitTrbTranslator.Metadata
             {
                 // Storey GUIDs come from the level's unique id, so a level keeps the same identity
                 // across exports.
-                EntityHandle lvlEntityHandle = ExporterObject.CreateSolreLioEntity(buildingNameStr, IFC_BLDGSTOREY, GTCTranslator.GetGuidFromUniqueId(lvl.UniqueId).ToString());
+                EntityHandle lvlEntityHandle = ExporterObject.CreateSolreLioEntity(lvl.Name, IFC_BLDGSTOREY, GTCTranslator.GetGuidFromUniqueId(lvl.UniqueId).ToString());
                 bim.EntityBuilder.AddHierarchyNode(SpatialBuildingEntityHandle, lvlEntityHandle, SolreLio.HierarchyType.Spatial);
 
                 mLevelHandleDict[lvl.Id] = lvlEntityHandle;
