@@ -82,7 +82,8 @@ namespace Brimeto.Technology.RevitTrbTranslator.Metadata
         //-------------------------------------------------------------------------------------------------
         ~PropertySetWriter_SolreLio()
         {
-            SavePropertySet();
+            // Property sets are exported only by an explicit SavePropertySet call, never from the finalizer thread.
+            Debug.WriteLineIf(PSetHashElemDict.Count > 0, "PropertySetWriter_SolreLio finalized with unsaved property sets.");
         }
 
         //-------------------------------------------------------------------------------------------------
