@@ -62,9 +62,8 @@ namespace Brimeto.Technology.RevitTrbTranslator.PsetInterpreter
             switch (desiredType)
             {
               case PROPERTYSTRING: return new PropertyString(gtcProperty.property_name, gtcProperty.rank, gtcProperty.parent_propertyset, "") { string_value = integerValue.ToString() };
-              // bool.Parse accepts only "True"/"False" text, so an integer such as 1 throws here
-              // and is logged, not converted.
-              case PROPERTYBOOLEAN: return new PropertyBoolean(gtcProperty.property_name, gtcProperty.rank, gtcProperty.parent_propertyset, false) { boolean_value = bool.Parse(integerValue.ToString()) };
+              // A non-zero integer converts to true and zero converts to false.
+              case PROPERTYBOOLEAN: return new PropertyBoolean(gtcProperty.property_name, gtcProperty.rank, gtcProperty.parent_propertyset, false) { boolean_value = integerValue != 0 };
               case PROPERTYREAL: return new PropertyReal(gtcProperty.property_name, gtcProperty.property_type, gtcProperty.rank, gtcProperty.parent_propertyset, 0) { real_value = double.Parse(integerValue.ToString()) };
             }
             return null;
@@ -73,7 +72,7 @@ namespace Brimeto.Technology.RevitTrbTranslator.PsetInterpreter
             switch (desiredType)
             {
               case PROPERTYSTRING: return new PropertyString(gtcProperty.property_name, gtcProperty.rank, gtcProperty.parent_propertyset, "") { string_value = doubleValue.ToString() };
-              case PROPERTYBOOLEAN: return new PropertyBoolean(gtcProperty.property_name, gtcProperty.rank, gtcProperty.parent_propertyset, false) { boolean_value = bool.Parse(doubleValue.ToString())};
+              case PROPERTYBOOLEAN: return new PropertyBoolean(gtcProperty.property_name, gtcProperty.rank, gtcProperty.parent_propertyset, false) { boolean_value = doubleValue != 0 };
               // int.Parse on a real's text only succeeds for whole numbers written without a
               // decimal point; for example 3 parses but 3.5 throws.
               case PROPERTYINTEGER: return new PropertyInteger(gtcProperty.property_name, gtcProperty.property_type, gtcProperty.rank, gtcProperty.parent_propertyset, 0) { integer_value = int.Parse(doubleValue.ToString()) };
@@ -84,10 +83,9 @@ namespace Brimeto.Technology.RevitTrbTranslator.PsetInterpreter
             switch (desiredType)
             {
               case PROPERTYSTRING: return new PropertyString(gtcProperty.property_name, gtcProperty.rank, gtcProperty.parent_propertyset, "") { string_value = booleanValue.ToString() };
-              case PROPERTYREAL: return new PropertyReal(gtcProperty.property_name, gtcProperty.property_type, gtcProperty.rank, gtcProperty.parent_propertyset, 0) { real_value = double.Parse(booleanValue.ToString()) };
-              // booleanValue.ToString() gives "True" or "False", which neither int.Parse nor
-              // double.Parse accepts, so this path always ends in the catch.
-              case PROPERTYINTEGER: return new PropertyInteger(gtcProperty.property_name, gtcProperty.property_type, gtcProperty.rank, gtcProperty.parent_propertyset, 0) { integer_value = int.Parse(booleanValue.ToString()) };
+              case PROPERTYREAL: return new PropertyReal(gtcProperty.property_name, gtcProperty.property_type, gtcProperty.rank, gtcProperty.parent_propertyset, 0) { real_value = booleanValue ? 1 : 0 };
+              // True converts to 1 and false converts to 0.
+              case PROPERTYINTEGER: return new PropertyInteger(gtcProperty.property_name, gtcProperty.property_type, gtcProperty.rank, gtcProperty.parent_propertyset, 0) { integer_value = booleanValue ? 1 : 0 };
             }
             return null;
           default:
