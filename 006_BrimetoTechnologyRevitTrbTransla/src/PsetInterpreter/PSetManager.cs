@@ -61,9 +61,10 @@ namespace Brimeto.Technology.RevitTrbTranslator.PsetInterpreter
               definition.Properties = new List<CustomPSetProperty>();
             }
             // A line with fewer than two or more than three fields gives null (or throws if there
-            // are more than three), and that null is still added to the list.
+            // are more than three), and that null is skipped.
             var prop = CreateProperty(lines[i]);
-            definition.Properties.Add(prop);
+            if (prop != null)
+              definition.Properties.Add(prop);
           }
         }
       }
