@@ -175,6 +175,6 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Application
             bw.Write(Round(v.Z));
         }
 
-        private static double Round(double d) => Math.Round(d, RoundingDigits);
+        private static double Round(double d) => Math.Round(d, RoundingDigits) + 0.0;
     }
 }
