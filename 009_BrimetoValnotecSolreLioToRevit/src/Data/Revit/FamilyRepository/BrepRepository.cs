@@ -526,7 +526,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
             {
                 // For most curves, we can use the derivative at the start parameter
                 var startParam = curve.GetEndParameter(0);
-                var derivatives = curve.ComputeDerivatives(startParam, normalized: true);
+                var derivatives = curve.ComputeDerivatives(startParam, normalized: false);
                 return derivatives.BasisX.Normalize();
             }
             catch
@@ -702,9 +702,10 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
             foreach (var arc in arcs)
             {
                 var center = arc.CenterAsXYZ();
-                var normal = arc.NormalAsXYZ();
+                var unitU = transform.OfVector(arc.Circle.UnitU.AsXYZ()).Normalize();
+                var unitV = transform.OfVector(arc.Circle.UnitV.AsXYZ()).Normalize();
                 center = transform.OfPoint(center);
-                var plane = Plane.CreateByNormalAndOrigin(normal, center);
+                var plane = Plane.CreateByOriginAndBasis(center, unitU, unitV);
                 var modelArc = Arc.Create(plane, arc.GetRadius(), arc.GetStartAngle(), arc.GetEndAngle());
                 var modelPlane = SketchPlane.Create(familyDoc, plane);
                 familyDoc.Create.NewModelCurve(modelArc, modelPlane);
@@ -739,9 +740,10 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
                 try
                 {
                     var center = arc.CenterAsXYZ();
-                    var normal = arc.NormalAsXYZ();
+                    var unitU = transform.OfVector(arc.Circle.UnitU.AsXYZ()).Normalize();
+                    var unitV = transform.OfVector(arc.Circle.UnitV.AsXYZ()).Normalize();
                     center = transform.OfPoint(center);
-                    var plane = Plane.CreateByNormalAndOrigin(normal, center);
+                    var plane = Plane.CreateByOriginAndBasis(center, unitU, unitV);
                     var modelArc = Arc.Create(plane, arc.GetRadius(), arc.GetStartAngle(), arc.GetEndAngle());
                     curves.Add(modelArc);
                 }
