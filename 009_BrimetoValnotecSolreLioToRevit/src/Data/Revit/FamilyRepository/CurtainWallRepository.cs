@@ -1001,7 +1001,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
                 frame is not null && !hasFrameMullions ? " - No Mullions" : string.Empty,
                 ownsEndBorder ? " - End" : string.Empty));
             // The signature also carries the rail height when there are no frame mullions. Without
-            // it, two layouts that differ only in rail size would look alike under a component
+            // it, two layouts that differ only in rail size would look alike under either kind of
             // name.
             var signature = !hasFrameMullions && horizontalHeight.HasValue
                 ? $"{autoName} - Rail {horizontalHeight.Value * MillimetresPerFoot:F0}mm"
@@ -1009,7 +1009,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
 
             var (wallType, isNew) = baseName is not null
                 ? FindOrDuplicateByComponentName(templateType, baseName, signature)
-                : FindOrDuplicateByAutoName(templateType, autoName);
+                : FindOrDuplicateByAutoName(templateType, signature);
             if (wallType is null)
                 return null;
 
