@@ -49,10 +49,10 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
       var axesAfterHand = handFlipped ? ReadAxes(instance) : initialAxes;
 
       bool facingFlipped = false;
-      // Facing is flipped when either the measured facing or Revit's own flag says it is reversed,
-      // so an instance reporting FacingFlipped is flipped even if its axes look right.
+      // Facing is flipped when the measured facing says it is reversed; Revit's own flag is not
+      // consulted, so an instance whose axes look right is left as it is.
       if (axesAfterHand.HasValue &&
-          (frame.FacingIsReversed(axesAfterHand.Value.Facing) || IsFacingFlipped(instance)))
+          frame.FacingIsReversed(axesAfterHand.Value.Facing))
         facingFlipped = TryFlip(instance, hand: false);
 
       if (facingFlipped) document.Regenerate();
