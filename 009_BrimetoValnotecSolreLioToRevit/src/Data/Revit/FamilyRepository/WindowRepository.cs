@@ -250,13 +250,13 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
       // changed.
       try
       {
-        // Use boundary centroid Z as the height for the horizontal plane
+        // Use boundary centroid Z as the height for the plane's defining line
         double anchorZ = boundaryCentroid.Z;
         var boundaryPlane2Start = new XYZ(boundaryCentroid.X - 5.0, boundaryCentroid.Y, anchorZ);
         var boundaryPlane2End = new XYZ(boundaryCentroid.X + 5.0, boundaryCentroid.Y, anchorZ);
-        // The line runs along X at the centroid's Y and Z and is extruded along BasisY, which
-        // gives the horizontal plane Z = centroid Z.
-        boundaryPlane2 = familyDoc.FamilyCreate.NewReferencePlane(boundaryPlane2Start, boundaryPlane2End, XYZ.BasisY, exteriorView);
+        // The line runs along X at the centroid's Y and Z and is extruded along BasisZ, which
+        // gives the vertical plane Y = centroid Y.
+        boundaryPlane2 = familyDoc.FamilyCreate.NewReferencePlane(boundaryPlane2Start, boundaryPlane2End, XYZ.BasisZ, exteriorView);
         boundaryPlane2.Name = "B2 Center";
       }
       catch (Exception ex)
