@@ -1658,17 +1658,24 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
             {
                 var geometry = model.GetGeometryDefinition(instance);
                 var placement = model.GetLocalPlacement(instance);
-                var bbMin = placement.Transform(geometry.BoundingBox.Min).ToRevitLength();
-                var bbMax = placement.Transform(geometry.BoundingBox.Max).ToRevitLength();
+                var bbMin = geometry.BoundingBox.Min;
+                var bbMax = geometry.BoundingBox.Max;
 
-                // Min and max are taken over both transformed corners, because a placement can
-                // swap their order on an axis.
-                minX = Math.Min(minX, Math.Min(bbMin.X, bbMax.X));
-				minY = Math.Min(minY, Math.Min(bbMin.Y, bbMax.Y));
-				minZ = Math.Min(minZ, Math.Min(bbMin.Z, bbMax.Z));
-                maxX = Math.Max(maxX, Math.Max(bbMin.X, bbMax.X));
-				maxY = Math.Max(maxY, Math.Max(bbMin.Y, bbMax.Y));
-				maxZ = Math.Max(maxZ, Math.Max(bbMin.Z, bbMax.Z));
+                // Min and max are taken over all eight transformed corners, because a placement
+                // can rotate the box and swap the order of its corners on an axis.
+                for (int corner = 0; corner < 8; corner++)
+                {
+                    var point = placement.Transform(new Vector3(
+                        (corner & 1) == 0 ? bbMin.X : bbMax.X,
+                        (corner & 2) == 0 ? bbMin.Y : bbMax.Y,
+                        (corner & 4) == 0 ? bbMin.Z : bbMax.Z)).ToRevitLength();
+                    minX = Math.Min(minX, point.X);
+                    minY = Math.Min(minY, point.Y);
+                    minZ = Math.Min(minZ, point.Z);
+                    maxX = Math.Max(maxX, point.X);
+                    maxY = Math.Max(maxY, point.Y);
+                    maxZ = Math.Max(maxZ, point.Z);
+                }
 			}
 
             return new AxisAlignedBox3(new Vector3(minX, minY, minZ), new Vector3(maxX, maxY, maxZ));
