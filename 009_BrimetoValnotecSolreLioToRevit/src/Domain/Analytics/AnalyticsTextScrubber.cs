@@ -101,7 +101,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Analytics
             // Only the first word is tested, so "type: 12 doors" is kept and "type: Door 12" is
             // redacted.
             var firstWord = trimmed.Split(' ', 2, StringSplitOptions.None)[0];
-            return trimmed.StartsWith(Redacted, StringComparison.Ordinal)
+            return string.Equals(trimmed.TrimEnd(), Redacted, StringComparison.Ordinal)
                 || (firstWord.Length > 0 && IsPlainNumber(firstWord));
         }
 
