@@ -338,7 +338,7 @@ public static class HostWallMatcher
         foreach (OpeningFootprint opening in openingsOnWall)
         {
             // Without corners, the footprint's min and max stand in as two opposite corners.
-            IReadOnlyList<Vector3> corners = opening.Corners ?? [opening.Min, opening.Max];
+            IReadOnlyList<Vector3> corners = opening.Corners is { Count: > 0 } ? opening.Corners : [opening.Min, opening.Max];
             
             List<double> along = corners.Select(p => (p - wall.Start).Dot(direction)).ToList();
 
