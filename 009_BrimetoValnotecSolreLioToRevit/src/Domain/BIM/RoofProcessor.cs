@@ -346,8 +346,8 @@ internal static class RoofProcessor
         var pattern = slopingEaves == 0
             ? RoofShape.Flat
             : slopingEaves == edges.Count
-                ? RoofShape.Shed
-                : slopingEaves == 1 ? RoofShape.Gable : RoofShape.Hip;
+                ? RoofShape.Hip
+                : slopingEaves == 1 ? RoofShape.Shed : RoofShape.Gable;
 
         var slabOutlines = openingRings.Select(loop => (IReadOnlyList<Vector3>)loop.Select(
             v => new Vector3(v.X, v.Y, eaveElevation)).ToList()).ToList();
