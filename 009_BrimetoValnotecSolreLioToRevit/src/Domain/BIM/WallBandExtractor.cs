@@ -615,7 +615,7 @@ public static class WallBandExtractor
             double den = dirX * sy - dirY * sx;
             // The threshold scales with the run length, because the run's direction is not
             // normalised here.
-            if (Math.Abs(den) < 1.0e-12 * run.Length)
+            if (Math.Abs(den) <= 1.0e-12 * run.Length)
             {
                 continue;
             }
