@@ -448,16 +448,16 @@ public static class WallProfileOutline
 		// the side of the span.
 		var curve = new List<Vector2> { new(from, LevelAtEnd(line, from)) };
 		curve.AddRange(inside);
-		curve.Add(new(to, LevelAtEnd(line, to)));
+		curve.Add(new(to, LevelAtEnd(line, to, upper: true)));
 		return curve;
 	}
 
 	/// <summary>
 	/// The height of <c>line</c> at <c>x</c>, read off the segment around it: the higher end
-	/// of a vertical one, the end <c>x</c> is past on one no wider than
-	/// <see cref="StepWidth"/>, and interpolated otherwise.
+	/// of a vertical one, on one no wider than <see cref="StepWidth"/> the end <c>x</c> is past
+	/// (or, at an <c>upper</c> bound, the end before it), and interpolated otherwise.
 	/// </summary>
-	static double LevelAtEnd(List<Vector2> line, double x)
+	static double LevelAtEnd(List<Vector2> line, double x, bool upper = false)
 	{
 		int i = 0;
 		// Stopping at i + 2 < Count keeps i + 1 in range, so this needs at least two points.
@@ -470,7 +470,7 @@ public static class WallProfileOutline
 		if (run < SameAlong)
 			return Math.Max(a.Y, b.Y);
 		if (run <= StepWidth)
-			return x > a.X ? b.Y : a.Y;
+			return upper ? (x < b.X ? a.Y : b.Y) : (x > a.X ? b.Y : a.Y);
 		return a.Y + (b.Y - a.Y) * (x - a.X) / run;
 	}
 
