@@ -207,9 +207,14 @@ public static class ArcFitting
         double sxx = 0, syy = 0, sxy = 0, sx = 0, sy = 0;
         double sxz = 0, syz = 0, sz = 0;
 
+        // The sums are taken about the centroid, so distant coordinates do not cancel.
+        double mx = 0, my = 0;
+        foreach (var p in points) { mx += p.X; my += p.Y; }
+        mx /= n; my /= n;
+
         foreach (var p in points)
         {
-            double x = p.X, y = p.Y;
+            double x = p.X - mx, y = p.Y - my;
             double z = x * x + y * y;
             sxx += x * x; syy += y * y; sxy += x * y;
             sx += x; sy += y;
@@ -242,9 +247,9 @@ public static class ArcFitting
         // A non-positive squared radius means no real circle; it is reported as a NaN radius, not
         // an exception.
         if (rSquared <= 0)
-            return (new Vector2(cx, cy), double.NaN);
+            return (new Vector2(cx + mx, cy + my), double.NaN);
 
-        return (new Vector2(cx, cy), Math.Sqrt(rSquared));
+        return (new Vector2(cx + mx, cy + my), Math.Sqrt(rSquared));
     }
 
     // Signed turn at `current`, radians, in [-π, π].
