@@ -1401,8 +1401,8 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.Geometry
             // Check if plane distances are equal.
             bool sameDistance = Math.Abs(face1.PlaneDistance - face2.PlaneDistance) <= CoplanarityTolerance;
 
-            // Only merge faces on the same plane if they have the same texture.
-            bool sameTexture = HaveSameTexture(face1, face2);
+            // Only merge faces on the same plane if they have the same texture and surface material.
+            bool sameTexture = HaveSameTexture(face1, face2) && Equals(face1.SurfaceMaterial, face2.SurfaceMaterial);
 
             // Faces are coplanar if they're parallel and have the same distance from origin.
             return sameDistance && sameTexture;
