@@ -211,20 +211,23 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Commands
                     }
                 }
 
+                bool nativeApplied = true;
                 if (nativeParamChanges.Any())
                 {
-                    return ApplyNativeParameterShadows(projectDoc, familyInstance, family, nativeParamChanges);
+                    nativeApplied = ApplyNativeParameterShadows(projectDoc, familyInstance, family, nativeParamChanges);
+                    if (partToNewMaterial.Count == 0)
+                        return nativeApplied;
                 }
 
                 // Fast path: when every part already has a parameter of the requested kind,
                 // avoid editing/loading the family entirely.
                 if (TryApplyMaterialsUsingParameters(projectDoc, familyInstance, partToNewMaterial, partToIsInstance))
                 {
-                    return true;
+                    return nativeApplied;
                 }
 
                 // Fallback: patch the editable family document.
-                return ApplyMaterialsUsingEditFamily(projectDoc, familyInstance, family, partToNewMaterial, partToIsInstance);
+                return ApplyMaterialsUsingEditFamily(projectDoc, familyInstance, family, partToNewMaterial, partToIsInstance) && nativeApplied;
             }
             catch (Exception ex)
             {
@@ -287,20 +290,13 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Commands
                         if (preConvertTypeMaterial.ContainsKey(paramName))
                             typeDefault = preConvertTypeMaterial[paramName];
 
-                        // Remove Type param
-                        familyMgr.RemoveParameter(familyParam);
-
-                        // Re-add as Instance param
-                        var newFamilyParam = familyMgr.AddParameter(
-                            paramName,
-                            GroupTypeId.Materials,
-                            SpecTypeId.Reference.Material,
-                            true); // isInstance = true
+                        // Convert Type param to Instance param, keeping its element associations
+                        familyMgr.MakeInstance(familyParam);
 
                         // Restore default material if we had one
                         if (typeDefault != null && typeDefault != ElementId.InvalidElementId)
                         {
-                            try { familyMgr.Set(newFamilyParam, typeDefault); }
+                            try { familyMgr.Set(familyParam, typeDefault); }
                             catch (Exception ex) { Log.Warning($"[ApplyNativeParameterShadows] Could not set default value: {ex.Message}"); }
                         }
                     }
@@ -363,7 +359,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Commands
             try
             {
                 var familySymbol = familyInstance.Symbol;
-                bool allPartsHaveParams = false;
+                bool allPartsHaveParams = partToNewMaterial.Count > 0;
 
                 var parameterValues = new Dictionary<string, ElementId>();
 
@@ -384,8 +380,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Commands
                     
                     if (param != null && param.StorageType == StorageType.ElementId)
                     {
-                        allPartsHaveParams = true;
-                        
+
                         // If user switched from Instance to Type (or vice versa), we cannot use the fast path
                         // Because we cannot mutate family definitions while in the project document.
                         if ((familySymbol.LookupParameter(paramName) == null) != isInstance)
@@ -409,6 +404,10 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Commands
                         }
 
                         parameterValues[paramName] = material != null ? material.Id : ElementId.InvalidElementId;
+                    }
+                    else
+                    {
+                        allPartsHaveParams = false;
                     }
                 }
 
