@@ -76,6 +76,8 @@ namespace Autodesk.Revit.DB
 
         public ElementId GetMaterialId(int layerIndex) => layers[layerIndex].MaterialId;
 
+        public void SetMaterialId(int layerIdx, ElementId materialId) => layers[layerIdx].MaterialId = materialId;
+
         public int GetNumberOfShellLayers(ShellLayerType shellLayerType) => shellLayers[shellLayerType];
 
         public void SetNumberOfShellLayers(ShellLayerType shellLayerType, int numLayers) => shellLayers[shellLayerType] = numLayers;

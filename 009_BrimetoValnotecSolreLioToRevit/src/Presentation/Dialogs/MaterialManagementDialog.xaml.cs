@@ -1186,30 +1186,9 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dialogs
                     return;
                 }
 
-                // Create new layer with the new material
-                var newLayers = new List<CompoundStructureLayer>();
-                for (int i = 0; i < layers.Count; i++)
-                {
-                    var layer = layers[i];
-                    if (i == layerIndex)
-                    {
-                        // Create a new layer with updated material
-                        var newLayer = new CompoundStructureLayer(
-                            layer.Width,
-                            layer.Function,
-                            materialId
-                        );
-                        newLayers.Add(newLayer);
-                    }
-                    else
-                    {
-                        // Keep other layers as is
-                        newLayers.Add(layer);
-                    }
-                }
-
-                // Set the new layers back
-                compoundStructure.SetLayers(newLayers);
+                // Set the new material on the layer; the layer's other settings and the structure's
+                // shell layers stay as they are
+                compoundStructure.SetMaterialId(layerIndex, materialId);
 
                 // Apply the updated compound structure back to the type
                 hostAttrs.SetCompoundStructure(compoundStructure);
