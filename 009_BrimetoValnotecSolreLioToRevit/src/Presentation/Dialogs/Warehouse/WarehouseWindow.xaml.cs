@@ -241,12 +241,21 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dialogs.Warehouse
         }
 
         /// <summary>
-        /// Exceptions thrown by InitializeWebViewAsync surface through this async void handler;
-        /// only a missing runtime is turned into the in-window error.
+        /// Exceptions thrown by InitializeWebViewAsync are caught in this async void handler
+        /// and turned into the in-window error.
         /// </summary>
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
-            await InitializeWebViewAsync();
+            try
+            {
+                await InitializeWebViewAsync();
+            }
+            catch (Exception ex)
+            {
+                Log.Error("3D Warehouse window could not initialize WebView2.", ex);
+                if (_open == this)
+                    ShowError(BuildFailureMessage(ex));
+            }
         }
 
         private async Task InitializeWebViewAsync()
