@@ -379,7 +379,7 @@ public class ColorPickerViewModel : Mvvm.ViewModelBase
         // Greys skip the sector maths; the hue has no effect.
         if (s < 0.0001)
         {
-            byte gray = (byte)(v * 255.0);
+            byte gray = (byte)Math.Round(v * 255.0);
             return (gray, gray, gray);
         }
 
@@ -404,8 +404,8 @@ public class ColorPickerViewModel : Mvvm.ViewModelBase
             _ => (v, p, q)
         };
 
-        // Casts truncate: 0.5 × 255 = 127.5 becomes 127.
-        return ((byte)(rf * 255.0), (byte)(gf * 255.0), (byte)(bf * 255.0));
+        // Channels are rounded to the nearest whole number before the cast.
+        return ((byte)Math.Round(rf * 255.0), (byte)Math.Round(gf * 255.0), (byte)Math.Round(bf * 255.0));
     }
 
     #endregion
