@@ -113,7 +113,7 @@ namespace Brimeto.Tests.Panel
         public void Keywords_are_shown_comma_separated_and_stored_colon_prefixed()
         {
             Assert.Equal("brick,red", KeywordsFormatter.ToDisplay(":brick: :red:"));
-            Assert.Equal(":brick:red", KeywordsFormatter.ToStorage(" brick , red ,"));
+            Assert.Equal(":brick:red:", KeywordsFormatter.ToStorage(" brick , red ,"));
             Assert.Equal(string.Empty, KeywordsFormatter.ToStorage(",,"));
         }
 

@@ -19,8 +19,8 @@ internal static class KeywordsFormatter
             return string.Empty;
         var parts = Split(display, ',');
         // A string of only commas leaves no parts and gives an empty string, not ":". With tags,
-        // "a, b" becomes ":a:b" with no closing colon.
-        return parts.Length == 0 ? string.Empty : ":" + string.Join(":", parts);
+        // "a, b" becomes ":a:b:".
+        return parts.Length == 0 ? string.Empty : ":" + string.Join(":", parts) + ":";
     }
 
     private static string[] Split(string value, char separator) =>
