@@ -18,6 +18,7 @@ public sealed class MaterialSwatchViewModel : ViewModelBase
     private Brush? _textureBrush;
     private bool   _isSelected;
     private int    _transparency;
+    private int    _textureLoadVersion;
 
 
     private string _materialClass = string.Empty;
@@ -80,6 +81,7 @@ public sealed class MaterialSwatchViewModel : ViewModelBase
     /// </summary>
     public void BeginLoadTexture(string? imagePath)
     {
+        _textureLoadVersion++;
         if (string.IsNullOrEmpty(imagePath))
         {
             ClearTexture();
@@ -101,11 +103,13 @@ public sealed class MaterialSwatchViewModel : ViewModelBase
 
     private async Task LoadTextureAsync(string imagePath)
     {
+        var version = _textureLoadVersion;
         try
         {
             // Runs the disk search and decode on the thread pool; the continuation resumes on the
             // calling context.
             var source = await TextureImageCache.GetOrLoadAsync(imagePath);
+            if (version != _textureLoadVersion) return;
             if (source == null)
             {
                 ClearTexture();
