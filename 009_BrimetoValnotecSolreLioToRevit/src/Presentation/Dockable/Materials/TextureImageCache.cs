@@ -59,6 +59,9 @@ public static class TextureImageCache
     {
         // Only successes are cached, so a path that fails to load is resolved and retried on every
         // call.
+        if (path == null)
+            return null;
+
         if (s_cache.TryGet(path, out var cached))
             return cached;
 
