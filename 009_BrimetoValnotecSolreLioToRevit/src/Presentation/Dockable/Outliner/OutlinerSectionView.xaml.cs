@@ -28,6 +28,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Outliner
             InitializeComponent();
             DataContextChanged += OnDataContextChanged;
             Unloaded += OnUnloaded;
+            Loaded += OnLoaded;
         }
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -45,6 +46,19 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Outliner
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e) => DetachViewModel();
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            if (_wiredVm != null)
+                return;
+            _wiredVm = DataContext as OutlinerViewModel;
+            if (_wiredVm == null)
+                return;
+
+            _wiredVm.InputDialogRequested += OnViewModelInputDialogRequested;
+            _wiredVm.FileDialogRequested += OnViewModelFileDialogRequested;
+            _wiredVm.PropertyChanged += OnViewModelPropertyChanged;
+        }
 
         private void DetachViewModel()
         {
