@@ -13,6 +13,10 @@ namespace Autodesk.Revit.UI
         /// <summary>Stand-in setup: the document the user works in.</summary>
         public UIDocument ActiveUIDocument { get; set; }
 
+        /// <summary>Opens the file and makes it the document the user works in.</summary>
+        public UIDocument OpenAndActivateDocument(string fileName) =>
+            ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(fileName));
+
         /// <summary>The host shows no dialogs here, so the event is never raised.</summary>
         public event EventHandler<Autodesk.Revit.UI.Events.DialogBoxShowingEventArgs> DialogBoxShowing;
     }

@@ -476,9 +476,24 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Outliner.Servic
                     TaskDialog.Show(UiStrings.OutlinerEditFamilyTitle, UiStrings.OutlinerEditFamilyNotFound);
                     return;
                 }
-                // The opened family document is left open for the user. EditFamily must be called
-                // with no transaction open on the project.
-                doc.EditFamily(target);
+                // The family document is saved under its own name in a temporary folder and
+                // opened in the editor for the user. EditFamily must be called with no transaction
+                // open on the project.
+                Document familyDoc = doc.EditFamily(target);
+                if (familyDoc == null)
+                    return;
+                string editDir = Path.Combine(Path.GetTempPath(), $"_edit_{Guid.NewGuid():N}");
+                Directory.CreateDirectory(editDir);
+                string editPath = Path.Combine(editDir, target.Name + ".rfa");
+                try
+                {
+                    familyDoc.SaveAs(editPath, new SaveAsOptions { OverwriteExistingFile = true });
+                }
+                finally
+                {
+                    familyDoc.Close(false);
+                }
+                app.OpenAndActivateDocument(editPath);
                 return;
             }
 
@@ -582,9 +597,12 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Outliner.Servic
                     opened?.Close(false);
                     return null;
                 }
-                // A GUID-based name keeps concurrent or repeated fallbacks from sharing a file.
+                // A GUID-based folder keeps concurrent or repeated fallbacks from sharing a file,
+                // and the copy keeps the source file name, which sets the loaded family name.
                 // OverwriteExistingFile only matters if the name ever collides.
-                tempPath = Path.Combine(Path.GetTempPath(), $"_replace_{Guid.NewGuid():N}.rfa");
+                string tempDir = Path.Combine(Path.GetTempPath(), $"_replace_{Guid.NewGuid():N}");
+                Directory.CreateDirectory(tempDir);
+                tempPath = Path.Combine(tempDir, Path.GetFileName(filePath));
                 try
                 {
                     opened.SaveAs(tempPath, new SaveAsOptions { OverwriteExistingFile = true });
@@ -610,6 +628,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Outliner.Servic
                     try
                     {
                         File.Delete(tempPath);
+                        Directory.Delete(Path.GetDirectoryName(tempPath));
                     }
                     catch (Exception delEx)
                     {
