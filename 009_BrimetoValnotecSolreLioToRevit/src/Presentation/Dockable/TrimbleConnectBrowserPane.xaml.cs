@@ -42,7 +42,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
         /// <summary>
         /// Click-pair window for detecting a double-click from two separate selection events.
         /// </summary>
-        private const int EmbedFileDoubleClickMilliseconds = 100;
+        private const int EmbedFileDoubleClickMilliseconds = 500;
         private string _lastEmbedFileIdForClick;
         private bool _handlersAttached;
 
