@@ -652,8 +652,8 @@ public static class Geometry3D
         {
             boundary = boundary.Transform((AffineTransform3)placement);
         }
-        // Round vertices to avoid floating point comparison issues
-        var rounded = boundary.Select(v => $"{Math.Round(v.X, 4)},{Math.Round(v.Y, 4)},{Math.Round(v.Z, 4)}").ToList();
+        // Round vertices to avoid floating point comparison issues; adding 0.0 turns -0 into 0
+        var rounded = boundary.Select(v => $"{Math.Round(v.X, 4) + 0.0},{Math.Round(v.Y, 4) + 0.0},{Math.Round(v.Z, 4) + 0.0}").ToList();
 
         // Compute hash from the canonical rotation (making comparison start-vertex agnostic)
         // Try both forward and reverse winding, pick the consistent one
