@@ -49,36 +49,9 @@ namespace Brimeto.Tests.Translator
                 new Autodesk.Revit.DB.GeometryInstance(doorType.Id, new GeometryElement(new[] { Box(0, 0, 0, 3, 0.66, 7) }), doorPlacement));
             View3D view = document.Add(new View3D { Name = "{3D}" });
 
-            string outputDirectory = Path.Combine(Path.GetTempPath(), "RevitTrbTranslatorTests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(outputDirectory);
-            var configuration = new TranslationConfiguration
-            {
-                Document = document,
-                SelectedView = view,
-                Application = new Autodesk.Revit.ApplicationServices.Application(),
-                LodConfiguration = new LodConfiguration(),
-                OwnerInfo = new OwnerInfo { TcUserId = string.Empty, FirstName = string.Empty, LastName = string.Empty },
-                OutputPath = outputDirectory,
-                UploadFileName = "office.trb",
-                ApplicationInfo = new ApplicationInfo { Name = "Tests", Version = "1.0" },
-                PSetInclusionLevel = TranslationPsetLevel.DescribingOnly,
-                ProgressReporter = new TrbTranslatorProgressReporter(p => { }),
-            };
-            var translator = new GTCTranslator(configuration, new IfcTypeMapper(MappingFile));
-            var exporter = new Exporter_SolreLio(translator);
-
-            int result;
-            using (var transaction = new Transaction(document, "Publish"))
-            {
-                transaction.Start();
-                result = await translator.Process();
-                transaction.Commit();
-            }
-            byte[] trb = exporter.GetByteRepresentation();
-            Directory.Delete(outputDirectory, true);
+            (int result, IModel model) = await Publish(document, view);
 
             Assert.Equal(1, result);
-            Assert.True(Model.TryParse(trb, out IModel model));
             IReadOnlyList<EntityInformation> entities = model.Entities.EntityInformations;
             int IndexOf(Element element) =>
                 entities.ToList().FindIndex(e => e.Identifier.Guid == GTCTranslator.GetGuidFromUniqueId(element.UniqueId));
@@ -109,11 +82,69 @@ namespace Brimeto.Tests.Translator
         }
 
         [Fact]
+        public async Task A_change_publish_skips_elements_without_category_and_exports_imports_as_proxies()
+        {
+            var document = new Document("Office.rvt");
+            Categories categories = document.Settings.Categories;
+            Element wall = document.Add(new Element { Name = "Generic - 200mm", Category = categories[BuiltInCategory.OST_Walls] });
+            wall.SetGeometry(Box(0, 0, 0, 10, 0.66, 10));
+            Element import = document.Add(new ImportInstance { Name = "site.dwg" });
+            import.SetGeometry(Box(20, 0, 0, 30, 10, 1));
+            Element uncategorized = document.Add(new Element { Name = "Sketch" });
+            View3D view = document.Add(new View3D { Name = "{3D}" });
+            var added = new[] { wall, import, uncategorized }.ToDictionary(e => e.Id);
+            var changes = new RvtDocumentChange { AddedElements = added, UpdatedElements = new Dictionary<ElementId, Element>(), DeletedElements = new List<string>() };
+
+            (int result, IModel model) = await Publish(document, view, changes);
+
+            Assert.Equal(1, result);
+            IReadOnlyList<EntityInformation> entities = model.Entities.EntityInformations;
+            Assert.Contains(entities, e => e.Identifier.Guid == GTCTranslator.GetGuidFromUniqueId(wall.UniqueId) && e.ClassName == "IFCWALL");
+            Assert.Contains(entities, e => e.Identifier.Guid == GTCTranslator.GetGuidFromUniqueId(import.UniqueId) && e.ClassName == "IFCPROXY");
+        }
+
+        [Fact]
         public void A_missing_mapping_file_stops_the_translator_before_it_starts()
         {
             string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "-IfcTypeMapping.txt");
 
             Assert.Throws<FileNotFoundException>(() => new IfcTypeMapper(missing));
+        }
+
+        /// <summary>Translates the document's view as the publish does and reads the .trb back.</summary>
+        private static async Task<(int, IModel)> Publish(Document document, View3D view, RvtDocumentChange? changes = null)
+        {
+            string outputDirectory = Path.Combine(Path.GetTempPath(), "RevitTrbTranslatorTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(outputDirectory);
+            var configuration = new TranslationConfiguration
+            {
+                Document = document,
+                DocumentChanges = changes,
+                SelectedView = view,
+                Application = new Autodesk.Revit.ApplicationServices.Application(),
+                LodConfiguration = new LodConfiguration(),
+                OwnerInfo = new OwnerInfo { TcUserId = string.Empty, FirstName = string.Empty, LastName = string.Empty },
+                OutputPath = outputDirectory,
+                UploadFileName = "office.trb",
+                ApplicationInfo = new ApplicationInfo { Name = "Tests", Version = "1.0" },
+                PSetInclusionLevel = TranslationPsetLevel.DescribingOnly,
+                ProgressReporter = new TrbTranslatorProgressReporter(p => { }),
+            };
+            var translator = new GTCTranslator(configuration, new IfcTypeMapper(MappingFile));
+            var exporter = new Exporter_SolreLio(translator);
+
+            int result;
+            using (var transaction = new Transaction(document, "Publish"))
+            {
+                transaction.Start();
+                result = await translator.Process();
+                transaction.Commit();
+            }
+            byte[] trb = exporter.GetByteRepresentation();
+            Directory.Delete(outputDirectory, true);
+
+            Assert.True(Model.TryParse(trb, out IModel model));
+            return (result, model);
         }
 
         /// <summary>A closed box of six faces, two outward triangles each.</summary>
