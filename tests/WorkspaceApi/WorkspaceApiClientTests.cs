@@ -131,5 +131,18 @@ namespace Brimeto.Tests.WorkspaceApi
             Assert.Null(await client.FromPage(new { type = "event" }));
             Assert.Equal(2, handler.Seen.Count);
         }
+
+        [Fact]
+        public async Task A_connect_whose_request_cannot_be_posted_fails_and_can_be_tried_again()
+        {
+            var page = new PageWindow { Fails = true };
+            var client = new PageClient();
+
+            await Assert.ThrowsAsync<IOException>(() => client.Connect(page, _ => { }).WaitAsync(TimeSpan.FromSeconds(5)));
+
+            page.Fails = false;
+            _ = client.Connect(page, _ => { });
+            Assert.Equal(".connect_api_client_v1", (string)page.Received.Single()["api"]);
+        }
     }
 }
