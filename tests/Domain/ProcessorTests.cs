@@ -156,5 +156,29 @@ namespace Brimeto.Tests.Domain
             Assert.Equal(level1, decision.Level);
             Assert.Equal(3000 / 304.8, decision.Storey.ElevationFeet, 9);
         }
+
+        [Fact]
+        public void An_arc_faceted_far_from_the_model_origin_fits_its_own_circle()
+        {
+            var points = Enumerable.Range(0, 8).Select(i => 0.1 * i)
+                .Select(a => new Vector2(503 + 4 * Math.Cos(a), 498 + 4 * Math.Sin(a))).ToList();
+
+            (Vector2 center, double radius) = Brimeto.Valnotec.SolreLioToRevit.Domain.Geometry.ArcFitting.FitCircleLeastSquares(points);
+
+            Assert.Equal(4, radius, 3);
+            Assert.Equal(503, center.X, 3);
+            Assert.Equal(498, center.Y, 3);
+        }
+
+        [Fact]
+        public void A_wall_head_stepping_up_just_past_its_end_keeps_the_height_inside_the_span()
+        {
+            var head = new[] { new Vector2(0, 3), new Vector2(3.998, 3), new Vector2(4.002, 5), new Vector2(6, 5) };
+
+            var shape = WallProfileOutline.Build(head, null, 0, 4, 0, 5);
+
+            Assert.NotNull(shape);
+            Assert.Equal(3, shape.Corners.Where(c => Math.Abs(c.X - 4) < 1e-9).Max(c => c.Y), 9);
+        }
     }
 }
