@@ -94,6 +94,28 @@ namespace Brimeto.Tests.Panel
             Assert.NotNull(model.Document.GetElement(model.DoorOnLevel1.Id));
         }
 
+        [Fact]
+        public void Edit_family_from_the_context_menu_opens_the_family_in_the_editor()
+        {
+            var model = new PanelModel();
+            string familyFile = Path.Combine(Path.GetTempPath(), $"stool-{Guid.NewGuid():N}.rfa");
+            File.WriteAllText(familyFile, "category OST_Furniture\ntype Standard\n");
+            Family family;
+            using (var transaction = new Transaction(model.Document, "Load"))
+            {
+                transaction.Start();
+                model.Document.LoadFamily(familyFile, new Brimeto.Valnotec.SolreLioToRevit.Presentation.RevitApi.OverwriteFamilyLoadOptions(), out family);
+                transaction.Commit();
+            }
+            File.Delete(familyFile);
+
+            ContextOperation("ExecuteEditFamily", model.Ui, model.Document, family.Name, null, false, 0L);
+
+            Document editor = model.Ui.ActiveUIDocument.Document;
+            Assert.True(editor.IsFamilyDocument);
+            Assert.Equal(family.Name, editor.OwnerFamily.Name);
+        }
+
         /// <summary>
         /// Starts at the context-menu operation itself: the handler's ExecuteOne, which picks the
         /// operation, also shows its failure message through WPF (Dispatcher, MessageBox), so it cannot be
