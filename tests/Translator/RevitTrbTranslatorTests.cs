@@ -57,6 +57,9 @@ namespace Brimeto.Tests.Translator
                 entities.ToList().FindIndex(e => e.Identifier.Guid == GTCTranslator.GetGuidFromUniqueId(element.UniqueId));
             int storey = IndexOf(level);
             Assert.Equal("IFCBUILDINGSTOREY", entities[storey].ClassName);
+            IProductInformation products = model.Properties.ProductInformation;
+            Product storeyProduct = products.Products[(int)products.Bindings.Single(b => b.EntityId == storey).ProductInformationId];
+            Assert.Equal("Level 1", products.Names[(int)storeyProduct.NameId]);
             Assert.Contains(model.Entities.HierarchyNodes, n => n.ChildId == storey && n.Type == HierarchyType.Spatial
                 && entities[(int)n.ParentId].ClassName == "IFCBUILDING");
 
