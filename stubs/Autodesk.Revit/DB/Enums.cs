@@ -99,7 +99,7 @@ namespace Autodesk.Revit.DB
         WALL_KEY_REF_PARAM,
         WALL_SINGLE_SLANT_ANGLE_FROM_VERTICAL,
         WALL_USER_HEIGHT_PARAM,
-        // panel (issue 7): the three numbers the panel also reads raw (ElementInspector), then the rest from -2200.
+        // panel: the three numbers the panel also reads raw (ElementInspector), then the rest from -2200.
         FAMILY_BASE_LEVEL_OFFSET_PARAM = -1001108,
         FAMILY_TOP_LEVEL_OFFSET_PARAM = -1001105,
         IFC_EXPORT_ELEMENT_AS = -1019014,
@@ -173,7 +173,7 @@ namespace Autodesk.Revit.DB
         STAIRS_BASE_LEVEL_PARAM,
         STAIRS_RAILING_BASE_LEVEL_PARAM,
         WALL_BASE_CONSTRAINT,
-        // ribbon (issue 6): from -2400.
+        // ribbon: from -2400.
         FAMILY_ALWAYS_VERTICAL = -2400,
         FAMILY_WORK_PLANE_BASED,
     }

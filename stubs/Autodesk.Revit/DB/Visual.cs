@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB.Visual
 {
     public enum AssetType { Appearance, Structural, Thermal }
 
-    public enum AssetPropertyType { Unknown, Boolean, Double1, Double4, String, Distance, Asset, Integer /* panel (issue 7) */ }
+    public enum AssetPropertyType { Unknown, Boolean, Double1, Double4, String, Distance, Asset, Integer }
 
     public class AssetProperty
     {

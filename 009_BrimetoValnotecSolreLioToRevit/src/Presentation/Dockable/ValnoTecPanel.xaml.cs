@@ -40,11 +40,11 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
         /// <summary>
         /// Set while a whole section list change is being applied programmatically, so the
         /// expander/layout notifications it causes do not each persist; the caller saves
-        /// once at the end (FR-033).
+        /// once at the end.
         /// </summary>
         private bool _suspendExpansionSave;
 
-        /// <summary>The user-configured stacking order of the sections (FR-020).</summary>
+        /// <summary>The user-configured stacking order of the sections.</summary>
         private List<string> _configuredOrder = new List<string>();
 
         /// <summary>Lookup of the sections by their settings tag, built lazily.</summary>
@@ -97,7 +97,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
             }
 
             // Entity Info's selection state changes which sections split the panel; refit
-            // when it flips (FR-040).
+            // when it flips.
             this.EntityInfo.PropertyChanged += OnEntityInfoPropertyChanged;
 
             // Entity Info tells the Materials section which element is selected and it
@@ -155,13 +155,13 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
             _sizeRatios = ValnoTecPanelLayout.ResolveSizeRatios(settings.SectionSizeRatios, ValnoTecPanelSectionIds.DefaultOrder);
             RebuildDockerLayout();
 
-            // A refresh that was deferred while a section was not shown is applied now
-            // (FR-040); no-op when nothing was deferred.
+            // A refresh that was deferred while a section was not shown is applied now;
+            // no-op when nothing was deferred.
             ValnoTecPanelController.FlushPendingRefresh();
         }
 
         /// <summary>
-        /// Restores the persisted expanded state of each section (FR-020), without
+        /// Restores the persisted expanded state of each section, without
         /// writing it back.
         /// </summary>
         public void RestoreExpandedState(ValnoTecPanelSettings settings)
@@ -180,8 +180,8 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
         }
 
         /// <summary>
-        /// Persists the expanded state of the sections still docked in the panel
-        /// (FR-020). Popped-out sections are skipped.
+        /// Persists the expanded state of the sections still docked in the panel.
+        /// Popped-out sections are skipped.
         /// </summary>
         private void SaveExpandedState()
         {
@@ -253,8 +253,8 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
 
         /// <summary>
         /// Rebuilds the panel grid for the current section set and order. Expanded
-        /// sections claim star-sized rows proportional to their effective size ratio
-        /// (FR-020); adjacent star-sized sections get a splitter between them.
+        /// sections claim star-sized rows proportional to their effective size ratio;
+        /// adjacent star-sized sections get a splitter between them.
         /// </summary>
         private void RebuildDockerLayout()
         {
@@ -336,7 +336,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
 
         /// <summary>
         /// Sizes a section's host row: star-sized by its effective ratio while the
-        /// section is star-sized (FR-040), or Auto so it sizes to its header alone.
+        /// section is star-sized, or Auto so it sizes to its header alone.
         /// MinHeight is reset as well, so a collapsed row claims no minimum.
         /// </summary>
         private void UpdateSectionRow(ValnoTecPanelSectionUserControl section)
@@ -386,7 +386,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
             return SectionsById().FirstOrDefault(pair => ReferenceEquals(pair.Value, section)).Key ?? section.GetType().Name;
         }
 
-        /// <summary>Expanding or collapsing a section re-weights the split (FR-020).</summary>
+        /// <summary>Expanding or collapsing a section re-weights the split.</summary>
         private void OnSectionExpanderToggled(object sender, EventArgs e)
         {
             if (sender is not Expander expander)
@@ -406,7 +406,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
             RebuildDockerLayout();
             if (expander.IsExpanded)
             {
-                // Apply any refresh deferred while the section was collapsed (FR-040).
+                // Apply any refresh deferred while the section was collapsed.
                 ValnoTecPanelController.FlushPendingRefresh();
             }
 
@@ -418,7 +418,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
 
         /// <summary>
         /// Entity Info's selection state changes how many sections the split divides
-        /// among; refit the host (FR-040).
+        /// among; refit the host.
         /// </summary>
         private void OnEntityInfoPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
@@ -430,7 +430,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
 
         /// <summary>
         /// After a splitter drag, records every star-sized section's height, rebalances
-        /// the share ratios and persists them (FR-039, FR-040).
+        /// the share ratios and persists them.
         /// </summary>
         private void OnSectionSplitterDragCompleted(object sender, DragCompletedEventArgs e)
         {
@@ -499,7 +499,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
         /// <summary>
         /// Routes the mouse wheel to the nearest scroll viewer under the pointer that can
         /// still scroll in that direction, so the wheel never goes dead. Each tick scrolls
-        /// a third of its delta (FR-074).
+        /// a third of its delta.
         /// </summary>
         private void Panel_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
@@ -619,7 +619,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
 
         // --- Options menu ---
 
-        /// <summary>Expands or collapses every section, as one settings save (FR-020).</summary>
+        /// <summary>Expands or collapses every section, as one settings save.</summary>
         public void SetAllSectionsExpanded(bool expanded)
         {
             WithoutSavingExpansion(() =>
@@ -665,7 +665,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
 
         /// <summary>
         /// Shows <paramref name="dialog"/> as a modal child of the panel's window, or of
-        /// Revit's main window when no WPF window hosts the panel (FR-042).
+        /// Revit's main window when no WPF window hosts the panel.
         /// </summary>
         public bool ShowDialogWithOwner(Window dialog)
         {
@@ -746,7 +746,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable
             }
 
             // No WPF window backs the panel, so fall back to the Revit main-window HWND
-            // the panel was given (FR-042).
+            // the panel was given.
             try
             {
                 // A zero handle leaves the window unowned.
