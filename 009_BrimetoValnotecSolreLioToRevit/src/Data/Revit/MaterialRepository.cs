@@ -58,7 +58,7 @@ public class MaterialRepository
             // to the same generic_diffuse property.
             if (hasTexture)
             {
-                ApplyTextureRoughnessMetalnessToAppearanceAsset(document, appearanceAsset, material.TexturePath, material.CutoutPath, material.Glossiness,
+                ApplyTextureRoughnessMetalnessToAppearanceAsset(document, appearanceAsset, material.TexturePath, material.CutoutPath, material.Roughness,
                     material.Metalness, material.TextureSize, material.Transform, material.Color.A);
             }
             else
@@ -154,7 +154,7 @@ public class MaterialRepository
     }
 
     private void ApplyTextureRoughnessMetalnessToAppearanceAsset(Document document, AppearanceAssetElement appearanceAsset, string texturePath,
-        string? alphaPath, double glossinessValue, double metalnessValue, Domain.Model.TextureSize? textureSize, Domain.Model.TextureTransform? transform, int colorAlpha)
+        string? alphaPath, double roughnessValue, double metalnessValue, Domain.Model.TextureSize? textureSize, Domain.Model.TextureTransform? transform, int colorAlpha)
     {
         try
         {
@@ -190,15 +190,15 @@ public class MaterialRepository
                 SetTextureSize(editableAsset.FindByName("generic_cutout_opacity"), size, transform);
             }
 
-            // Glossiness - Roughness
-            AssetProperty? roughnessProperty = editableAsset.FindByName("generic_glossiness");
-            if (roughnessProperty is not null && roughnessProperty.Type == AssetPropertyType.Double1)
+            // Roughness - Glossiness
+            AssetProperty? glossinessProperty = editableAsset.FindByName("generic_glossiness");
+            if (glossinessProperty is not null && glossinessProperty.Type == AssetPropertyType.Double1)
             {
-                if (roughnessProperty is AssetPropertyDouble roughnessDoubleProp)
+                if (glossinessProperty is AssetPropertyDouble glossinessDoubleProp)
                 {
-                    // Glossiness is turned into roughness, for example glossiness 0.8 stored as
-                    // 0.2; this assumes glossiness is in the range 0 to 1.
-                    roughnessDoubleProp.Value = 1.0 - glossinessValue;
+                    // Roughness is turned into glossiness, for example roughness 0.8 stored as
+                    // 0.2; this assumes roughness is in the range 0 to 1.
+                    glossinessDoubleProp.Value = 1.0 - roughnessValue;
                 }
             }
 

@@ -331,7 +331,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.SolreLio
                     Color: material.Color,
                     TexturePath: texturePath,
                     CutoutPath: textureFileName,
-                    Glossiness: roughness,
+                    Roughness: roughness,
                     Metalness: metallic,
                     TextureSize: textureSize));
             }

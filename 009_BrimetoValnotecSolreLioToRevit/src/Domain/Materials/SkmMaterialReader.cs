@@ -127,10 +127,10 @@ public static class SkmMaterialReader
             }
         }
 
-        // Glossiness and metalness are zero; the texture size carries the scale.
+        // Roughness and metalness are zero; the texture size carries the scale.
         return new Material(
             0, name, color, channelsPath, frameExportPath,
-            Glossiness: 0d, Metalness: 0d, TextureSize: size);
+            Roughness: 0d, Metalness: 0d, TextureSize: size);
     }
 
     private static int ReadAlpha(XElement material)

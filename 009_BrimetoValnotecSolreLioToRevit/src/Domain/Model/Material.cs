@@ -12,7 +12,7 @@ public record Material(
     Color Color,
     string? TexturePath,
     string? CutoutPath,
-    double Glossiness,
+    double Roughness,
     double Metalness,
     TextureSize? TextureSize = null,
     TextureTransform? Transform = null)
