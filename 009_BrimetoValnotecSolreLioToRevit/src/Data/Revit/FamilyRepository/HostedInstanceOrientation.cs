@@ -127,24 +127,6 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
               new Vector3(basisY.X, basisY.Y, basisY.Z));
     }
 
-    /// <summary>
-    /// Whether the instance already faces against the wall, read through Revit's own flag.
-    /// </summary>
-    private static bool IsFacingFlipped(FamilyInstance instance)
-    {
-      try
-      {
-        return instance.FacingFlipped;
-      }
-      catch (Exception e)
-      {
-        Log.Warning(
-            $"[HOST] Could not read the facing flag of instance {instance.Id}: {e.Message}");
-        // An unreadable flag counts as not flipped, so it alone never triggers a facing flip.
-        return false;
-      }
-    }
-
     private static bool TryFlip(FamilyInstance instance, bool hand)
     {
       string axis = hand ? "hand" : "facing";
