@@ -1199,7 +1199,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit
             {
                 // The feet value is multiplied by 304.8 to log millimetres. For example, 3 ft is
                 // logged as 914mm.
-                Log.Warning($"[SILL] Window '{window.Name}': the source gives a Sill Height of {freeformSill * 304.8:F0}mm, but the window is placed freeform at its source position, so the value is not applied");
+                Log.Warning($"[SILL] Window '{window.Name}': the source gives a Sill Height of {freeformSill * UnitConversion.MillimetresPerFoot:F0}mm, but the window is placed freeform at its source position, so the value is not applied");
             }
 
             progressReporter.SetProgressMessage(UiStrings.ProgressStepCreatingFreeformWindow(progressMessage));
@@ -1999,7 +1999,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit
             if (sill.FallbackReason != null)
             {
                 Log.Warning($"[SILL] Window '{audit?.Name ?? "?"}': {sill.FallbackReason}; the sill is taken from the geometry " +
-                    $"({sill.Feet * 304.8:F0}mm above the wall base)");
+                    $"({sill.Feet * UnitConversion.MillimetresPerFoot:F0}mm above the wall base)");
             }
         }
 
@@ -2078,7 +2078,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit
                     }
                     catch (Exception ex) when (sill.Source == SillHeightSource.Property)
                     {
-                        Log.Warning($"[SILL] Window '{audit?.Name ?? "?"}': Revit refused {sill.DefaultFeet * 304.8:F0}mm as the " +
+                        Log.Warning($"[SILL] Window '{audit?.Name ?? "?"}': Revit refused {sill.DefaultFeet * UnitConversion.MillimetresPerFoot:F0}mm as the " +
                             $"family's default Sill Height ({ex.GetType().Name}: {ex.Message})");
                     }
                 }

@@ -310,7 +310,7 @@ public sealed class ImportDiagnostics
 
             // 304.8 is the number of millimetres in one international foot. For example, a minimum
             // of 0.5 ft reads as 152.4 mm.
-            var millimetres = minimumFeet * 304.8;
+            var millimetres = minimumFeet * UnitConversion.MillimetresPerFoot;
             return FormattableString.Invariant($"[WALL] {count} wall segment(s) were not created because they are shorter than the minimum length Revit allows for a wall ({millimetres:0.##} mm / {minimumFeet:0.####} ft){objectList}. Review and correct these elements in your Valnotec model before re-importing.");
         }
     }
@@ -355,7 +355,7 @@ public sealed class ImportDiagnostics
 
             var withoutThickness = Volatile.Read(ref _floorsWithoutThickness);
             var minimumFeet = Volatile.Read(ref _floorMinimumThicknessFeet);
-            var millimetres = minimumFeet * 304.8;
+            var millimetres = minimumFeet * UnitConversion.MillimetresPerFoot;
             var objects = _floorMinimumThicknessObjects.Items;
             var objectList = string.Empty;
             if (objects.Count > 0)

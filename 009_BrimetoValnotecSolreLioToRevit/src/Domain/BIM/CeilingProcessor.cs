@@ -18,7 +18,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM
         /// <summary>
         /// 304.8 millimeters per foot, so 50 mm is about 0.164 feet.
         /// </summary>
-        private const double DetailToleranceFeet = DetailToleranceMillimeters / 304.8;
+        private const double DetailToleranceFeet = DetailToleranceMillimeters / UnitConversion.MillimetresPerFoot;
 
         public static List<FloorSegment> ExtractCeilingSegments(List<Face> faces, out int mergedPlates)
         {

@@ -17,7 +17,7 @@ public sealed class OpeningAudit
     /// There are exactly 304.8 mm in one international foot. The Mm helper multiplies feet by this
     /// value, so 1 ft logs as 304.8 mm.
     /// </summary>
-    private const double FeetToMm = 304.8;
+    private const double FeetToMm = UnitConversion.MillimetresPerFoot;
 
     /// <param name="kind"><c>WINDOW</c> or <c>DOOR</c>.</param>
     /// <param name="entityId">The TrBIM entity id of the window/door.</param>

@@ -119,7 +119,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM
                       $"vertical={(pair.Vertical.HasValue ? Num(pair.Vertical.Value) : "n/a")} " +
                       // Revit feet are fixed: 1 International foot
                       // = 304.8 mm exactly.
-                      $"perpendicularMm={Num(pair.Perpendicular.Value * 304.8)}";
+                      $"perpendicularMm={Num(pair.Perpendicular.Value * UnitConversion.MillimetresPerFoot)}";
                 lines.Add($"{Prefix}  thickness top slope=" +
                     $"{Num(top.SlopeDegrees)} az=" +
                     $"{(top.AzimuthDegrees.HasValue ? Num(top.AzimuthDegrees.Value) : "n/a")} " +

@@ -302,7 +302,7 @@ internal static class RoofSource
         var best = closed is not null ? shell! : analysis;
         string detail = closed is null
             ? best.Detail
-            : $"as a surface given {Math.Round(tol.SurfaceThickness * 304.8)} mm: {best.Detail}";
+            : $"as a surface given {Math.Round(tol.SurfaceThickness * UnitConversion.MillimetresPerFoot)} mm: {best.Detail}";
         return RoofAnalysis.Unsupported(best.Rejection ?? RoofRejection.NotAnExtrusion,
             $"{detail}; as an extrusion roof: {extrusion.Rejection}: {extrusion.Detail}");
     }

@@ -241,7 +241,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM
             "cm" => 10.0,
             "m" => 1000.0,
             "in" or "\"" => MillimetresPerInch,
-            "ft" or "'" => 304.8,
+            "ft" or "'" => UnitConversion.MillimetresPerFoot,
             _ => 1.0,
         };
 
@@ -257,7 +257,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Domain.BIM
             }
 
             // 304.8 mm per foot: 1219.2 mm becomes exactly 4 ft.
-            feet = millimetres / 304.8;
+            feet = millimetres / UnitConversion.MillimetresPerFoot;
             why = string.Empty;
             return true;
         }

@@ -401,7 +401,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dialogs
         {
             // This converts feet to millimetres; for example, 0.1 ft × 304.8 = 30.48 mm, shown as
             // "30.48".
-            return UiFormat.Number(feet * 304.8, LimitFormat);
+            return UiFormat.Number(feet * UnitConversion.MillimetresPerFoot, LimitFormat);
         }
 
         /// <summary>
@@ -450,7 +450,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dialogs
             }
 
             // This converts millimetres to feet; for example, 30 mm / 304.8 ≈ 0.0984 ft.
-            feet = millimetres / 304.8;
+            feet = millimetres / UnitConversion.MillimetresPerFoot;
             return true;
         }
 

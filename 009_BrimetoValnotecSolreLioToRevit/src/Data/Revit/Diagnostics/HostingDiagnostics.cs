@@ -55,7 +55,7 @@ internal static class HostingDiagnostics
 
     // Millimetres per foot: Revit measures in imperial feet while everything
     // else in this file is reasoned about in millimetres.
-    private const double FeetToMm = 304.8;
+    private const double FeetToMm = UnitConversion.MillimetresPerFoot;
 
     private const int MaxNearestHolesLogged = 5;
 

@@ -182,7 +182,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
                 var name = string.IsNullOrWhiteSpace(entityInformation?.Name) ? "unnamed" : entityInformation!.Name;
                 // The factor 304.8 turns feet into millimetres, so 0.5 ft is logged as 152.4 mm.
                 Log.Info(raisedFrom > 0
-                    ? System.FormattableString.Invariant($"[FLOOR-THICKNESS] Floor {createdId.Value} '{name}': {raisedFrom * 304.8:0.##} mm in the ValnoTec model.")
+                    ? System.FormattableString.Invariant($"[FLOOR-THICKNESS] Floor {createdId.Value} '{name}': {raisedFrom * UnitConversion.MillimetresPerFoot:0.##} mm in the ValnoTec model.")
                     : System.FormattableString.Invariant($"[FLOOR-THICKNESS] Floor {createdId.Value} '{name}': no thickness in the ValnoTec model."));
                 // A value of zero or less is recorded as a floor that had no thickness in the
                 // source model.
@@ -197,7 +197,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository
         {
             // The type the user picked on the floor-selection page, or the generated "<material> - <mm>mm" name when
             // none was picked.
-            var floorName = preferredTypeName ?? $"{material.Name} - {thickness * 304.8:0}mm Floor";
+            var floorName = preferredTypeName ?? $"{material.Name} - {thickness * UnitConversion.MillimetresPerFoot:0}mm Floor";
 
             List<FloorType> floorTypes;
             using (var collector = new FilteredElementCollector(_activeDocument).OfClass(typeof(FloorType)))

@@ -97,7 +97,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     EnabledPropertyName = "opaque_translucency",
                     Properties = new[]
                     {
-                        new SchemaPropertyDescriptor("opaque_mfp",          () => UiStrings.AppearancePropDepth,  AppearancePropertyKind.Double, AppearanceSection.Translucency, 0, 0, 1000, null, ZeroedWhenSectionDisabled: false, DisplayScale: 304.8, NumberFormat: "F3"),
+                        new SchemaPropertyDescriptor("opaque_mfp",          () => UiStrings.AppearancePropDepth,  AppearancePropertyKind.Double, AppearanceSection.Translucency, 0, 0, 1000, null, ZeroedWhenSectionDisabled: false, DisplayScale: Domain.UnitConversion.MillimetresPerFoot, NumberFormat: "F3"),
                         new SchemaPropertyDescriptor("opaque_mfp_modifier", () => UiStrings.AppearancePropWeight, AppearancePropertyKind.Color4, AppearanceSection.Translucency, 1, 0, 100, "opaque_mfp_modifier", ZeroedWhenSectionDisabled: false, DisplayScale: 1.0)
                     }
                 },
@@ -229,7 +229,7 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     {
                         new SchemaPropertyDescriptor("transparent_color",     () => UiStrings.AppearancePropColor,     AppearancePropertyKind.Color4, AppearanceSection.Surface, 0, 0, 100, "transparent_color", ZeroedWhenSectionDisabled: false, DisplayScale: 1.0),
                         new SchemaPropertyDescriptor("transparent_ior",       () => UiStrings.AppearancePropIor,       AppearancePropertyKind.Double, AppearanceSection.Surface, 1, 1, 3,   null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2"),
-                        new SchemaPropertyDescriptor("transparent_distance",  () => UiStrings.AppearancePropDistance,  AppearancePropertyKind.Double, AppearanceSection.Surface, 2, 0, 1000, null, ZeroedWhenSectionDisabled: false, DisplayScale: 304.8, NumberFormat: "F3"),
+                        new SchemaPropertyDescriptor("transparent_distance",  () => UiStrings.AppearancePropDistance,  AppearancePropertyKind.Double, AppearanceSection.Surface, 2, 0, 1000, null, ZeroedWhenSectionDisabled: false, DisplayScale: Domain.UnitConversion.MillimetresPerFoot, NumberFormat: "F3"),
                         new SchemaPropertyDescriptor("surface_roughness",     () => UiStrings.AppearancePropRoughness, AppearancePropertyKind.Double, AppearanceSection.Surface, 3, 0, 1,   null, ZeroedWhenSectionDisabled: false, DisplayScale: 1.0, NumberFormat: "F2")
                     }
                 },
