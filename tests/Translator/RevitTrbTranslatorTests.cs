@@ -107,6 +107,26 @@ namespace Brimeto.Tests.Translator
         }
 
         [Fact]
+        public async Task A_user_property_set_turns_an_integer_parameter_into_a_boolean_and_passes_over_a_blank_line()
+        {
+            var document = new Document("Office.rvt");
+            Element wall = document.Add(new Element { Name = "Generic - 200mm", Category = document.Settings.Categories[BuiltInCategory.OST_Walls] });
+            wall.SetGeometry(Box(0, 0, 0, 10, 0.66, 10));
+            wall.AddParameter("Fire Exit", StorageType.Integer, 1, SpecTypeId.Int.Integer, GroupTypeId.IdentityData);
+            View3D view = document.Add(new View3D { Name = "{3D}" });
+            string propertySetFile = Path.GetTempFileName();
+            File.WriteAllText(propertySetFile, "PropertySet:\tChecks\tI\tIfcWall\n\tFireExit\tBoolean\tFire Exit\n \n");
+
+            (int result, IModel model) = await Publish(document, view, propertySetFile: propertySetFile);
+            File.Delete(propertySetFile);
+
+            Assert.Equal(1, result);
+            int entity = model.Entities.EntityInformations.ToList().FindIndex(e => e.Identifier.Guid == GTCTranslator.GetGuidFromUniqueId(wall.UniqueId));
+            IPropertySet checks = Assert.Single(new AttributeStorageSolreLio(model).GetPropertySets((uint)entity), p => p.Name == "Checks");
+            Assert.True(Assert.IsType<PropertyBooleanValue>(Assert.Single(checks.Properties)).BooleanValue);
+        }
+
+        [Fact]
         public void A_missing_mapping_file_stops_the_translator_before_it_starts()
         {
             string missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "-IfcTypeMapping.txt");
@@ -115,7 +135,7 @@ namespace Brimeto.Tests.Translator
         }
 
         /// <summary>Translates the document's view as the publish does and reads the .trb back.</summary>
-        private static async Task<(int, IModel)> Publish(Document document, View3D view, RvtDocumentChange? changes = null)
+        private static async Task<(int, IModel)> Publish(Document document, View3D view, RvtDocumentChange? changes = null, string propertySetFile = null)
         {
             string outputDirectory = Path.Combine(Path.GetTempPath(), "RevitTrbTranslatorTests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(outputDirectory);
@@ -123,6 +143,7 @@ namespace Brimeto.Tests.Translator
             {
                 Document = document,
                 DocumentChanges = changes,
+                UserDefinedPropertySetFiles = propertySetFile == null ? null : new List<string> { propertySetFile },
                 SelectedView = view,
                 Application = new Autodesk.Revit.ApplicationServices.Application(),
                 LodConfiguration = new LodConfiguration(),
@@ -130,7 +151,7 @@ namespace Brimeto.Tests.Translator
                 OutputPath = outputDirectory,
                 UploadFileName = "office.trb",
                 ApplicationInfo = new ApplicationInfo { Name = "Tests", Version = "1.0" },
-                PSetInclusionLevel = TranslationPsetLevel.DescribingOnly,
+                PSetInclusionLevel = propertySetFile == null ? TranslationPsetLevel.DescribingOnly : TranslationPsetLevel.All,
                 ProgressReporter = new TrbTranslatorProgressReporter(p => { }),
             };
             var translator = new GTCTranslator(configuration, new IfcTypeMapper(MappingFile));
