@@ -163,5 +163,29 @@ namespace Brimeto.Tests.Import
 
             public IEnumerable<Property> Properties => new Property[] { new PropertyLengthMeasure("Elevation", 3000) };
         }
+
+        [Fact]
+        public void A_hosted_instance_whose_axes_already_face_along_the_opening_keeps_its_facing()
+        {
+            var document = new Document("Office.rvt");
+            using var transaction = new Transaction(document, "Place");
+            transaction.Start();
+            Level level = document.Add(new Level { Name = "Level 1" });
+            WallType wallType = document.Add(new WallType { Name = "Generic" });
+            Autodesk.Revit.DB.Wall wall = Autodesk.Revit.DB.Wall.Create(document, Line.CreateBound(new XYZ(10, 0, 0), XYZ.Zero), wallType.Id, level.Id, 10, 0, false, false);
+            FamilySymbol symbol = document.Add(new FamilySymbol { Name = "Door" });
+            symbol.Activate();
+            FamilyInstance door = document.Create.NewFamilyInstance(new XYZ(5, 0, 0), symbol, wall, level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            // The host runs the other way, so the door faces -Y; flipped, it faces +Y and reports FacingFlipped.
+            door.flipFacing();
+
+            var orientation = Brimeto.Valnotec.SolreLioToRevit.Data.Revit.FamilyRepository.HostedInstanceOrientation.Normalize(
+                document, door, Brimeto.Valnotec.SolreLioToRevit.Domain.BIM.HostedOpeningFrame.For(Vector3.Zero, new Vector3(10, 0, 0)));
+            transaction.Commit();
+
+            Assert.True(orientation.Keep);
+            Assert.Equal(1, door.FacingOrientation.Y, 9);
+            Assert.Equal(1, door.HandOrientation.X, 9);
+        }
     }
 }
