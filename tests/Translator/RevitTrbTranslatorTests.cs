@@ -45,7 +45,7 @@ namespace Brimeto.Tests.Translator
             Element floor = Place(new Element { Name = "Concrete 300" }, BuiltInCategory.OST_Floors, ElementId.InvalidElementId, Box(0, 0, -1, 10, 10, 0));
             Transform doorPlacement = Transform.Identity;
             doorPlacement.Origin = new XYZ(4, 0, 0);
-            Element door = Place(new FamilyInstance { Name = "0915 x 2134mm" }, BuiltInCategory.OST_Doors, doorType.Id,
+            Element door = Place(new FamilyInstance { Name = "0915 x 2134mm" }, BuiltInCategory.OST_Doors, doorType.Id, Box(4, 0, 7, 7, 0.66, 7.5),
                 new Autodesk.Revit.DB.GeometryInstance(doorType.Id, new GeometryElement(new[] { Box(0, 0, 0, 3, 0.66, 7) }), doorPlacement));
             View3D view = document.Add(new View3D { Name = "{3D}" });
 
@@ -81,7 +81,9 @@ namespace Brimeto.Tests.Translator
                 Assert.Equal(familyName, values["Family Name"]);
                 Assert.Equal(element.Id.ToString(), values["Revit ID"]);
             }
-            Assert.Contains(model.Geometry.Instances, i => i.EntityId == IndexOf(door));
+            // The door's own lintel stands where it is; only the symbol's leaf takes the door's placement.
+            Assert.Equal(new[] { 0.0, 4 * 0.3048 }, model.Geometry.Instances.Where(i => i.EntityId == IndexOf(door))
+                .Select(i => Math.Round(model.Geometry.LocalPlacements[(int)i.LocalPlacementId].Origin.X, 6)).OrderBy(x => x));
         }
 
         [Fact]
