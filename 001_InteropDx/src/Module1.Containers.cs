@@ -183,7 +183,7 @@ internal partial class Module1
     /// <summary>
     /// Empty body: the arguments are accepted and no elements are exchanged.
     /// </summary>
-    internal unsafe static void SwapTextures(global::std.oi* c, global::RenderInterface.Texture* A_0, global::RenderInterface.Texture* A_1)
+    internal unsafe static void SwapTextures(global::std.oi* c, global::RenderInterface.Texture* left, global::RenderInterface.Texture* right)
     {
     }
 
@@ -216,7 +216,7 @@ internal partial class Module1
         return (global::RenderInterface.Texture*)_Ptr;
     }
 
-    internal unsafe static void SwapTriangleMeshes(global::std.ol* c, global::RenderInterface.TriangleMesh* A_0, global::RenderInterface.TriangleMesh* A_1)
+    internal unsafe static void SwapTriangleMeshes(global::std.ol* c, global::RenderInterface.TriangleMesh* left, global::RenderInterface.TriangleMesh* right)
     {
     }
 
@@ -225,7 +225,7 @@ internal partial class Module1
         return 2305843009213693951UL;
     }
 
-    internal unsafe static void SwapPointSets(global::std.pa* c, global::RenderInterface.PointSet* A_0, global::RenderInterface.PointSet* A_1)
+    internal unsafe static void SwapPointSets(global::std.pa* c, global::RenderInterface.PointSet* left, global::RenderInterface.PointSet* right)
     {
     }
 
@@ -254,7 +254,7 @@ internal partial class Module1
         return (global::RenderInterface.PointSet*)_Ptr;
     }
 
-    internal unsafe static void SwapLines3D(global::std.dz* c, global::RenderInterface.Lines3D* A_0, global::RenderInterface.Lines3D* A_1)
+    internal unsafe static void SwapLines3D(global::std.dz* c, global::RenderInterface.Lines3D* left, global::RenderInterface.Lines3D* right)
     {
     }
 
@@ -283,7 +283,7 @@ internal partial class Module1
         return (global::RenderInterface.Lines3D*)_Ptr;
     }
 
-    internal unsafe static void SwapLines25D(global::std.oy* c, global::RenderInterface.Lines25D* A_0, global::RenderInterface.Lines25D* A_1)
+    internal unsafe static void SwapLines25D(global::std.oy* c, global::RenderInterface.Lines25D* left, global::RenderInterface.Lines25D* right)
     {
     }
 
@@ -312,7 +312,7 @@ internal partial class Module1
         return (global::RenderInterface.Lines25D*)_Ptr;
     }
 
-    internal unsafe static void SwapBillboards(global::std.ea* c, global::RenderInterface.Billboards* A_0, global::RenderInterface.Billboards* A_1)
+    internal unsafe static void SwapBillboards(global::std.ea* c, global::RenderInterface.Billboards* left, global::RenderInterface.Billboards* right)
     {
     }
 
@@ -349,7 +349,7 @@ internal partial class Module1
         return 192153584101141162UL;
     }
 
-    internal unsafe static void SwapBillboard(global::std.ow* c, global::RenderInterface.Billboard* A_0, global::RenderInterface.Billboard* A_1)
+    internal unsafe static void SwapBillboard(global::std.ow* c, global::RenderInterface.Billboard* left, global::RenderInterface.Billboard* right)
     {
     }
 
@@ -362,7 +362,7 @@ internal partial class Module1
         return 164703072086692425UL;
     }
 
-    internal unsafe static void SwapQz(global::std.oz* c, global::std.qz* A_0, global::std.qz* A_1)
+    internal unsafe static void SwapQz(global::std.oz* c, global::std.qz* left, global::std.qz* right)
     {
     }
 
@@ -391,7 +391,7 @@ internal partial class Module1
         return (global::std.qz*)_Ptr;
     }
 
-    internal unsafe static void SwapQy(global::std.ox* c, global::std.qy* A_0, global::std.qy* A_1)
+    internal unsafe static void SwapQy(global::std.ox* c, global::std.qy* left, global::std.qy* right)
     {
     }
 
@@ -424,7 +424,7 @@ internal partial class Module1
         return (global::std.qy*)_Ptr;
     }
 
-    internal unsafe static void SwapVertex3(global::std.oj* c, global::RenderInterface.vertex3_t* A_0, global::RenderInterface.vertex3_t* A_1)
+    internal unsafe static void SwapVertex3(global::std.oj* c, global::RenderInterface.vertex3_t* left, global::RenderInterface.vertex3_t* right)
     {
     }
 
@@ -469,7 +469,7 @@ internal partial class Module1
         return 9223372036854775807UL;
     }
 
-    internal unsafe static void SwapUintPointers(global::std.bw* c, uint* A_0, uint* A_1)
+    internal unsafe static void SwapUintPointers(global::std.bw* c, uint* left, uint* right)
     {
     }
 
@@ -525,14 +525,14 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Runs htp on the object first and releases its memory only when bit 0 of A_0 is set. Without
+    /// Runs htp on the object first and releases its memory only when bit 0 of deleteFlags is set. Without
     /// that bit the object is torn down but its storage stays with the caller. The teardown must
     /// come before delete because c is not usable after delete.
     /// </summary>
-    internal unsafe static void* DestroyTexture(global::RenderInterface.Texture* c, uint A_0)
+    internal unsafe static void* DestroyTexture(global::RenderInterface.Texture* c, uint deleteFlags)
     {
         htp(c);
-        if ((A_0 & 1u) != 0u)
+        if ((deleteFlags & 1u) != 0u)
         {
             // The 8 passed to delete is the size handed over with the release. It matches the
             // 8-byte slot size used by AllocateTextureArray.
@@ -544,13 +544,13 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Same pattern as DestroyTexture: teardown through hrh, then delete only when bit 0 of A_0 is
+    /// Same pattern as DestroyTexture: teardown through hrh, then delete only when bit 0 of deleteFlags is
     /// set.
     /// </summary>
-    internal unsafe static void* DestroyTriangleMesh(global::RenderInterface.TriangleMesh* c, uint A_0)
+    internal unsafe static void* DestroyTriangleMesh(global::RenderInterface.TriangleMesh* c, uint deleteFlags)
     {
         hrh(c);
-        if ((A_0 & 1u) != 0u)
+        if ((deleteFlags & 1u) != 0u)
         {
             delete(c, 8UL);
         }
@@ -561,10 +561,10 @@ internal partial class Module1
     /// <summary>
     /// Same pattern, with hrg doing the teardown.
     /// </summary>
-    internal unsafe static void* DestroyPointSet(global::RenderInterface.PointSet* c, uint A_0)
+    internal unsafe static void* DestroyPointSet(global::RenderInterface.PointSet* c, uint deleteFlags)
     {
         hrg(c);
-        if ((A_0 & 1u) != 0u)
+        if ((deleteFlags & 1u) != 0u)
         {
             delete(c, 8UL);
         }
@@ -575,10 +575,10 @@ internal partial class Module1
     /// <summary>
     /// Same pattern, with hrf doing the teardown.
     /// </summary>
-    internal unsafe static void* DestroyLines3D(global::RenderInterface.Lines3D* c, uint A_0)
+    internal unsafe static void* DestroyLines3D(global::RenderInterface.Lines3D* c, uint deleteFlags)
     {
         hrf(c);
-        if ((A_0 & 1u) != 0u)
+        if ((deleteFlags & 1u) != 0u)
         {
             delete(c, 8UL);
         }
@@ -589,10 +589,10 @@ internal partial class Module1
     /// <summary>
     /// Same pattern, with hre doing the teardown.
     /// </summary>
-    internal unsafe static void* DestroyLines25D(global::RenderInterface.Lines25D* c, uint A_0)
+    internal unsafe static void* DestroyLines25D(global::RenderInterface.Lines25D* c, uint deleteFlags)
     {
         hre(c);
-        if ((A_0 & 1u) != 0u)
+        if ((deleteFlags & 1u) != 0u)
         {
             delete(c, 8UL);
         }
@@ -603,10 +603,10 @@ internal partial class Module1
     /// <summary>
     /// Same pattern, with hrd doing the teardown.
     /// </summary>
-    internal unsafe static void* DestroyBillboards(global::RenderInterface.Billboards* c, uint A_0)
+    internal unsafe static void* DestroyBillboards(global::RenderInterface.Billboards* c, uint deleteFlags)
     {
         hrd(c);
-        if ((A_0 & 1u) != 0u)
+        if ((deleteFlags & 1u) != 0u)
         {
             delete(c, 8UL);
         }
@@ -615,66 +615,66 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Stores only the address of A_0 into the first 8 bytes of c. The third argument is ignored.
+    /// Stores only the address of pointer into the first 8 bytes of c. The third argument is ignored.
     /// </summary>
-    internal unsafe static global::std.nr* InitNrFromPointer(global::std.nr* c, global::std.tt* A_0, global::std.wc* A_1)
+    internal unsafe static global::std.nr* InitNrFromPointer(global::std.nr* c, global::std.tt* pointer, global::std.wc* ignored)
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
 
-    internal unsafe static global::std.ns* InitNsFromPointer(global::std.ns* c, global::std.tu* A_0, global::std.wd* A_1)
+    internal unsafe static global::std.ns* InitNsFromPointer(global::std.ns* c, global::std.tu* pointer, global::std.wd* ignored)
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
 
-    internal unsafe static global::std.ya* InitYaFromPointer(global::std.ya* c, global::std.xh* A_0, global::std.yi* A_1)
+    internal unsafe static global::std.ya* InitYaFromPointer(global::std.ya* c, global::std.xh* pointer, global::std.yi* ignored)
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
 
-    internal unsafe static global::std.nu* InitNuFromPointer(global::std.nu* c, global::std.xj* A_0, global::std.yj* A_1)
+    internal unsafe static global::std.nu* InitNuFromPointer(global::std.nu* c, global::std.xj* pointer, global::std.yj* ignored)
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
 
     /// <summary>
     /// Returns c unchanged. The second argument only takes part in overload selection.
     /// </summary>
-    internal unsafe static global::std.tx* ForwardTx(global::std.tx* c, global::std.qv* A_0)
+    internal unsafe static global::std.tx* ForwardTx(global::std.tx* c, global::std.qv* ignored)
     {
         return c;
     }
 
-    internal unsafe static global::std.vh* ForwardVh(global::std.vh* c, global::std.se* A_0)
+    internal unsafe static global::std.vh* ForwardVh(global::std.vh* c, global::std.se* ignored)
     {
         return c;
     }
 
-    internal unsafe static global::std.vk* ForwardVk(global::std.vk* c, global::std.sf* A_0)
+    internal unsafe static global::std.vk* ForwardVk(global::std.vk* c, global::std.sf* ignored)
     {
         return c;
     }
 
-    internal unsafe static global::std.tx* ForwardTxSw(global::std.tx* c, global::std.sw* A_0)
+    internal unsafe static global::std.tx* ForwardTxSw(global::std.tx* c, global::std.sw* ignored)
     {
         return c;
     }
 
-    internal unsafe static global::std.tq* ForwardTq(global::std.tq* c, global::std.se* A_0)
+    internal unsafe static global::std.tq* ForwardTq(global::std.tq* c, global::std.se* ignored)
     {
         return c;
     }
 
-    internal unsafe static global::std.ts* ForwardTs(global::std.ts* c, global::std.sf* A_0)
+    internal unsafe static global::std.ts* ForwardTs(global::std.ts* c, global::std.sf* ignored)
     {
         return c;
     }
 
-    internal unsafe static global::std.qv* ForwardQv(global::std.qv* c, global::std.sw* A_0)
+    internal unsafe static global::std.qv* ForwardQv(global::std.qv* c, global::std.sw* ignored)
     {
         return c;
     }

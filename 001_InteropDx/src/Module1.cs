@@ -1,10 +1,10 @@
 internal partial class Module1
 {
     /// <summary>
-    /// Returns the first argument unchanged and ignores A_0.
+    /// Returns the first argument unchanged and ignores ignored.
     /// </summary>
     [System.Runtime.CompilerServices.SpecialName]
-    internal static unsafe std.gl* ReturnFirstGlPointer(std.gl* c, std.gl* A_0) 
+    internal static unsafe std.gl* ReturnFirstGlPointer(std.gl* c, std.gl* ignored) 
     {
         return c;
     }
@@ -242,14 +242,14 @@ internal partial class Module1
     }
     
     /// <summary>
-    /// Runs htx on the camera first, then frees its 968 bytes only when bit 0 of A_0 is set. When
+    /// Runs htx on the camera first, then frees its 968 bytes only when bit 0 of deleteFlags is set. When
     /// that bit is clear, the memory stays allocated and the caller still owns it. The pointer is
     /// returned either way, so after a delete the returned value is no longer usable.
     /// </summary>
-    internal static unsafe void* DestroyViewCamera(Brimeto.Technology.ModelViewerCore.InteropDx.Native.ViewCamera* c, uint A_0) 
+    internal static unsafe void* DestroyViewCamera(Brimeto.Technology.ModelViewerCore.InteropDx.Native.ViewCamera* c, uint deleteFlags) 
     {
         htx(c);
-        if ((A_0 & 1U) != 0U)
+        if ((deleteFlags & 1U) != 0U)
         {
             delete((void*)c, 968UL);
         }
@@ -258,13 +258,13 @@ internal partial class Module1
     
     /// <summary>
     /// Follows the same teardown order as DestroyViewCamera: evc runs first, and the 480-byte block
-    /// is freed only when bit 0 of A_0 is set. The size passed to delete must match the allocation
+    /// is freed only when bit 0 of deleteFlags is set. The size passed to delete must match the allocation
     /// size.
     /// </summary>
-    internal static unsafe void* DestroyGraphicsManager(Brimeto.Technology.ModelViewerCore.InteropDx.Native.GraphicsManager* c, uint A_0) 
+    internal static unsafe void* DestroyGraphicsManager(Brimeto.Technology.ModelViewerCore.InteropDx.Native.GraphicsManager* c, uint deleteFlags) 
     {
         evc(c);
-        if ((A_0 & 1U) != 0U)
+        if ((deleteFlags & 1U) != 0U)
         {
             delete((void*)c, 480UL);
         }
@@ -964,48 +964,48 @@ internal partial class Module1
     }
     
     /// <summary>
-    /// Only the first pointer is stored, and A_1 is ignored. The other Initialize... iterator
-    /// helpers that take A_0 and A_1 do the same.
+    /// Only the first pointer is stored, and ignored is ignored. The other Initialize... iterator
+    /// helpers that take pointer and ignored do the same.
     /// </summary>
-    internal static unsafe std.ni* InitializeNi(std.ni* c, std.qd* A_0, std.qe* A_1) 
+    internal static unsafe std.ni* InitializeNi(std.ni* c, std.qd* pointer, std.qe* ignored) 
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
     
-    internal static unsafe std.pe* InitializePe(std.pe* c, std.qf* A_0, std.qg* A_1) 
+    internal static unsafe std.pe* InitializePe(std.pe* c, std.qf* pointer, std.qg* ignored) 
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
     
-    internal static unsafe std.pk* InitializePk(std.pk* c, std.ql* A_0, std.qm* A_1) 
+    internal static unsafe std.pk* InitializePk(std.pk* c, std.ql* pointer, std.qm* ignored) 
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
     
-    internal static unsafe std.ed* InitializeEd(std.ed* c, std.fk* A_0, std.fl* A_1) 
+    internal static unsafe std.ed* InitializeEd(std.ed* c, std.fk* pointer, std.fl* ignored) 
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
     
-    internal static unsafe std.pn* InitializePn(std.pn* c, std.oc* A_0, std._Container_base0* A_1) 
+    internal static unsafe std.pn* InitializePn(std.pn* c, std.oc* pointer, std._Container_base0* ignored) 
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
     
-    internal static unsafe std.ng* InitializeNg(std.ng* c, byte* A_0, std._Container_base0* A_1) 
+    internal static unsafe std.ng* InitializeNg(std.ng* c, byte* pointer, std._Container_base0* ignored) 
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
     
-    internal static unsafe std.qb* InitializeQb(std.qb* c, uint* A_0, std._Container_base0* A_1) 
+    internal static unsafe std.qb* InitializeQb(std.qb* c, uint* pointer, std._Container_base0* ignored) 
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
     
@@ -1013,21 +1013,21 @@ internal partial class Module1
     {
     }
     
-    internal static unsafe std.pr* InitializePr(std.pr* c, std.qd* A_0, std.qe* A_1) 
+    internal static unsafe std.pr* InitializePr(std.pr* c, std.qd* pointer, std.qe* ignored) 
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
     
-    internal static unsafe std.pf* InitializePf(std.pf* c, std.qf* A_0, std.qg* A_1) 
+    internal static unsafe std.pf* InitializePf(std.pf* c, std.qf* pointer, std.qg* ignored) 
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
     
-    internal static unsafe std.pj* InitializePj(std.pj* c, std.ql* A_0, std.qm* A_1) 
+    internal static unsafe std.pj* InitializePj(std.pj* c, std.ql* pointer, std.qm* ignored) 
     {
-        *(long*)c = (long)A_0;
+        *(long*)c = (long)pointer;
         return c;
     }
     
