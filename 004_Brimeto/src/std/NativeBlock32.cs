@@ -15,12 +15,12 @@ namespace std
       private long _storage;
 
       [SpecialName]
-      public static unsafe void CopyAssign(NativeBlock32* A_0, NativeBlock32* A_1)
+      public static unsafe void CopyAssign(NativeBlock32* destination, NativeBlock32* source)
       {
         // A null destination makes the copy a no-op; the source is not checked.
-        if (A_0 == null)
+        if (destination == null)
           return;
-        NativeMethods.AssignNativeBlock32(A_0, A_1);
+        NativeMethods.AssignNativeBlock32(destination, source);
       }
     }
 }

@@ -10,7 +10,7 @@ namespace std
     internal struct NativeHandleValue
     {
         [SpecialName]
-        public static unsafe void CopyAssign(NativeHandleValue* A_0, NativeHandleValue* A_1)
+        public static unsafe void CopyAssign(NativeHandleValue* destination, NativeHandleValue* source)
         {
         }
     }

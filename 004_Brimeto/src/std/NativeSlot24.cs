@@ -14,18 +14,18 @@ namespace std
         private long _storage;
 
         [SpecialName]
-        public static unsafe void CopyAssign(NativeSlot24* A_0, NativeSlot24* A_1)
+        public static unsafe void CopyAssign(NativeSlot24* destination, NativeSlot24* source)
         {
             // A null destination makes the copy a no-op; the source is not checked.
-            if (A_0 == null)
+            if (destination == null)
                 return;
-            NativeMethods.AssignNativeSlot24(A_0, A_1);
+            NativeMethods.AssignNativeSlot24(destination, source);
         }
 
         [SpecialName]
-        public static unsafe void Destroy(NativeSlot24* A_0)
+        public static unsafe void Destroy(NativeSlot24* slot)
         {
-            NativeMethods.DestroyNativeSlot24(A_0);
+            NativeMethods.DestroyNativeSlot24(slot);
         }
 
         /// <summary>

@@ -14,9 +14,9 @@ namespace std
         private long _storage;
 
         [SpecialName]
-        public static unsafe void Destroy(exception_ptr* A_0)
+        public static unsafe void Destroy(exception_ptr* exceptionPtr)
         {
-            NativeMethods.__ExceptionPtrDestroy((void*)A_0);
+            NativeMethods.__ExceptionPtrDestroy((void*)exceptionPtr);
         }
     }
 }

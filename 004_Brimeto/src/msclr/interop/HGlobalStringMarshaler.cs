@@ -23,9 +23,9 @@ namespace msclr.interop
         /// <summary>
         /// The string is freed on both paths, so the handed-out pointer dangles after disposal.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 this.FreeString();
             }

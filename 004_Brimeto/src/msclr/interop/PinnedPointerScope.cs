@@ -21,9 +21,9 @@ namespace msclr.interop
         /// <summary>
         /// Both branches free the same pointer, so it must not also be freed elsewhere.
         /// </summary>
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 NativeMethods.free((void*)_ptr);
                 GC.KeepAlive((object)this);

@@ -19,9 +19,9 @@ namespace Brimeto.Technology.ModelViewerCore.Data.Interop
 
         public AxisAlignedBox3[] GetBoundingBoxes() => this._boundingBoxes;
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 // Only the reference is dropped; callers still holding the array keep it.
                 this._boundingBoxes = (AxisAlignedBox3[])null;

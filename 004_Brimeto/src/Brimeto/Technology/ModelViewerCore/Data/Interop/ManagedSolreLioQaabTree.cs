@@ -30,9 +30,9 @@ namespace Brimeto.Technology.ModelViewerCore.Data.Interop
 
         public QuantizedAxisAlignedBox3TreeNode[] GetNodes() => this._nodes;
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 // Only the tree reference is cleared; origin, quantization and nodes keep their
                 // values after Dispose.

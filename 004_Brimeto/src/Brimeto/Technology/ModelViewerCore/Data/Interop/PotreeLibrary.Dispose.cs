@@ -10,7 +10,7 @@ namespace Brimeto.Technology.ModelViewerCore.Data.Interop
         /// <summary>
         /// The native view handle is freed on both the dispose and the finalizer path.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             this.DestroyViewHandle();
         }
