@@ -1,7 +1,7 @@
 internal partial class Module1
 {
     /// <summary>
-    /// Returns the first argument unchanged and ignores ignored.
+    /// Returns the first argument unchanged; the second is ignored.
     /// </summary>
     [System.Runtime.CompilerServices.SpecialName]
     internal static unsafe std.gl* ReturnFirstGlPointer(std.gl* c, std.gl* ignored) 
@@ -964,7 +964,7 @@ internal partial class Module1
     }
     
     /// <summary>
-    /// Only the first pointer is stored, and ignored is ignored. The other Initialize... iterator
+    /// Only the first pointer is stored; the second is ignored. The other Initialize... iterator
     /// helpers that take pointer and ignored do the same.
     /// </summary>
     internal static unsafe std.ni* InitializeNi(std.ni* c, std.qd* pointer, std.qe* ignored) 
