@@ -69,13 +69,8 @@ namespace WelleVia.Utils.Revit
             // createIfMissing can give the document a new GUID.
             Guid DocGuid = StoredProjectInfo.GetDocumentGuid(RevitDocument, createIfMissing: true);
 
-            string MseGuid = IfcGuid.Format(RevitGuid);
-            // Creates this document's entry if it is missing.
-            if (!cache.ContainsKey(DocGuid))
-            {
-                cache[DocGuid] = new IfcGuidRevitIdCache();
-            }
-            cache[DocGuid].AddCache(RevitId, MseGuid);
+            // The string overload creates this document's entry if it is missing.
+            Add(DocGuid, IfcGuid.Format(RevitGuid), RevitId);
         }
 
         /// <summary>
@@ -91,13 +86,8 @@ namespace WelleVia.Utils.Revit
                 throw new ArgumentNullException(nameof(RevitDocumentGuid), "Cannot add cache for an empty RevitDocumentGuid  or empty RevitGuid.");
             }
 
-            var MseGuid = IfcGuid.Format(RevitGuid);
-            // Creates the cache entry if none exists yet for this document GUID.
-            if (!cache.ContainsKey(RevitDocumentGuid))
-            {
-                cache[RevitDocumentGuid] = new IfcGuidRevitIdCache();
-            }
-            cache[RevitDocumentGuid].AddCache(RevitId, MseGuid);
+            // The string overload creates the cache entry if none exists yet for this document GUID.
+            Add(RevitDocumentGuid, IfcGuid.Format(RevitGuid), RevitId);
         }
 
         /// <summary>
