@@ -36,22 +36,21 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Outliner
             // The old view model is unhooked before the new one is wired, so a view model is never
             // subscribed twice and a replaced one can no longer open dialogs here.
             DetachViewModel();
-            _wiredVm = e.NewValue as OutlinerViewModel;
-            if (_wiredVm == null)
-                return;
-
-            _wiredVm.InputDialogRequested += OnViewModelInputDialogRequested;
-            _wiredVm.FileDialogRequested += OnViewModelFileDialogRequested;
-            _wiredVm.PropertyChanged += OnViewModelPropertyChanged;
+            AttachViewModel(e.NewValue);
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e) => DetachViewModel();
 
+        // Unloaded detached the view model; shown again with the same DataContext, it is wired again.
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            if (_wiredVm != null)
-                return;
-            _wiredVm = DataContext as OutlinerViewModel;
+            if (_wiredVm == null)
+                AttachViewModel(DataContext);
+        }
+
+        private void AttachViewModel(object dataContext)
+        {
+            _wiredVm = dataContext as OutlinerViewModel;
             if (_wiredVm == null)
                 return;
 
