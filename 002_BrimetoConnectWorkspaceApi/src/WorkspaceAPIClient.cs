@@ -134,6 +134,13 @@ namespace Brimeto.Connect.WorkspaceApi
             // frame, so frame 1 stays the API method even when the JIT could inline it.
             MethodBase method = new StackTrace().GetFrame(1).GetMethod();
             Type parentType = method.ReflectedType;
+            string methodName = method.Name;
+            // An async API method runs in the compiler's state machine "<Method>d__N", nested in its class.
+            if (typeof(IAsyncStateMachine).IsAssignableFrom(parentType))
+            {
+                methodName = parentType.Name.Substring(1, parentType.Name.IndexOf('>') - 1);
+                parentType = parentType.DeclaringType;
+            }
             List<Type> interfaces = parentType.GetInterfaces().ToList();
             // The controller name is the WorkspaceAPI property whose type name matches one of the
             // caller class's interfaces. If no property matches, Find returns null and reading
@@ -145,7 +152,7 @@ namespace Brimeto.Connect.WorkspaceApi
                 return false;
             }
                 ).Name);
-            String controllerFunctionName = CaseConverter.PascalToCamelCase(method.Name);
+            String controllerFunctionName = CaseConverter.PascalToCamelCase(methodName);
             var signature = $"{controllerClassName}.{controllerFunctionName}";
             // This throws KeyNotFoundException unless a request for this exact
             // "controller.function" path was handled first. HandleRequestMessage records the raw
@@ -286,8 +293,8 @@ namespace Brimeto.Connect.WorkspaceApi
                 if (IsNullableEnum(argType))
                 {
                     var underlyingEnumType = Nullable.GetUnderlyingType(argType);
-                    // A nullable enum that matches no member yields null without being flagged
-                    // invalid, while the non-nullable branch below flags it.
+                    // A nullable StringEnumConverter enum that matches no member yields null without
+                    // being flagged invalid, while the non-nullable branch below flags it.
                     argAsObject = ParseEnum(arg, underlyingEnumType);
                 }
                 else if (argType.IsEnum)
@@ -323,9 +330,9 @@ namespace Brimeto.Connect.WorkspaceApi
                     // then figure out if all Token objects map directly to type argType, and if not then throw as non parseable
                     // last pass the arg object (not token) through the parser, this allows us to circumvent any custom serializer (e.g. StringEnumConverter for enums) 
                     JToken jsonToken = JsonConvert.DeserializeObject<JToken>(arg);
-                    // This requires a public parameterless constructor. Types without one make
-                    // Activator throw MissingMethodException, which the catch below rethrows
-                    // instead of treating it as a mismatch.
+                    // This requires a public parameterless constructor. Types without one, and
+                    // arrays, make Activator throw MissingMethodException, which the catch below
+                    // treats as a mismatch.
                     argAsObject = Activator.CreateInstance(argType);
 
                     if (!InstanceCanBePopulatedFromJson(jsonToken, argAsObject))
@@ -342,8 +349,9 @@ namespace Brimeto.Connect.WorkspaceApi
             }
             catch (Exception e)
             {
-                // only accept invalid json exceptions
-                if (e is JsonReaderException || e is JsonSerializationException)
+                // invalid json, a type that cannot be created and a name that no enum member has
+                // mark this overload as not matching
+                if (e is JsonReaderException || e is JsonSerializationException || e is MissingMethodException || e is ArgumentException)
                 {
                     invalidConversion = true;
                     return null;
@@ -488,7 +496,7 @@ namespace Brimeto.Connect.WorkspaceApi
                         matchingArgs = parsedParameters;
 
                         // if we already have all possible arguments, or we've reach end of list, stop
-                        if (matchingArgs.Count() >= parameters.Length || iteration >= methods.Count() - 1)
+                        if (matchingArgs.Count() >= parameters.Length || iteration >= methods.Count())
                         {
                             break;
 

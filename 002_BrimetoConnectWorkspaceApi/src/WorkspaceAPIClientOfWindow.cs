@@ -193,8 +193,9 @@ namespace Brimeto.Connect.WorkspaceApi
         private Dictionary<int, PendingRequestMessage> PendingRequestMessages { get; set; } = new Dictionary<int, PendingRequestMessage>();
 
         /// <summary>
-        /// Completes the caller's pending task for the response id and removes the entry. An
-        /// unknown id makes the indexer throw KeyNotFoundException.
+        /// Completes the caller's pending task for the response id and removes the entry: an error
+        /// fails the task, and a result that is no boolean completes it with true. An unknown id
+        /// makes the indexer throw KeyNotFoundException.
         /// </summary>
         protected override void HandleFunctionResponse(string messageJson)
         {
@@ -204,7 +205,14 @@ namespace Brimeto.Connect.WorkspaceApi
 
             var pendingReqMsg = PendingRequestMessages[requestId];
 
-            pendingReqMsg.TaskSource.SetResult((dynamic)response);
+            if (responseMessage.Error != null)
+            {
+                pendingReqMsg.TaskSource.SetException(new ApiExecutionFailedException(responseMessage.Api, new Exception(responseMessage.Error.ToString())));
+            }
+            else
+            {
+                pendingReqMsg.TaskSource.SetResult(response as bool? ?? true);
+            }
 
             PendingRequestMessages.Remove(requestId);
         }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Tekla.Common.Geometry;
+using Tekla.Common.Geometry.Topology;
 using Brimeto.Technology.SolreLio.Tools.AttributeStorage;
+using Brimeto.Valnotec.SolreLioToRevit.Data.Converters;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.BIM;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Model;
 using Xunit;
@@ -179,6 +181,24 @@ namespace Brimeto.Tests.Domain
 
             Assert.NotNull(shape);
             Assert.Equal(3, shape.Corners.Where(c => Math.Abs(c.X - 4) < 1e-9).Max(c => c.Y), 9);
+        }
+
+        [Fact]
+        public void A_swept_disk_takes_its_wire_to_feet_with_its_radius()
+        {
+            var wire = new Wire(new Edge[]
+            {
+                new EdgeLineSegment3(new Segment3(new Vector3(0, 0, 0), new Vector3(2, 0, 0))),
+                new EdgePolyLineSegment3(new[] { new Vector3(2, 0, 0), new Vector3(2, 1, 0) }),
+            });
+
+            var disk = Assert.Single(new[] { new Tekla.Common.Geometry.Shapes.SweptDiskSolid(wire, 0.05) }.SweptDiskSolidsToRevitLength());
+
+            Assert.Equal(0.05 / 0.3048, disk.Radius, 9);
+            var line = Assert.IsType<EdgeLineSegment3>(disk.Wire.Edges[0]);
+            Assert.Equal(2 / 0.3048, line.Segment.PositiveEnd.X, 9);
+            var polyLine = Assert.IsType<EdgePolyLineSegment3>(disk.Wire.Edges[1]);
+            Assert.Equal(1 / 0.3048, polyLine.Vertices[1].Y, 9);
         }
     }
 }

@@ -11,6 +11,7 @@ using Brimeto.Technology.SolreLio;
 using Brimeto.Technology.SolreLio.Components.Properties;
 using Brimeto.Technology.SolreLio.Tools.AttributeStorage;
 using WelleVia.Localizations.Resources;
+using WelleVia.Utils.Enums;
 using Xunit;
 
 namespace Brimeto.Tests.Translator
@@ -109,15 +110,17 @@ namespace Brimeto.Tests.Translator
         }
 
         [Fact]
-        public async Task A_user_property_set_turns_an_integer_parameter_into_a_boolean_and_passes_over_a_blank_line()
+        public async Task A_user_property_set_converts_parameters_to_its_declared_types_and_passes_over_a_blank_line()
         {
             var document = new Document("Office.rvt");
             Element wall = document.Add(new Element { Name = "Generic - 200mm", Category = document.Settings.Categories[BuiltInCategory.OST_Walls] });
             wall.SetGeometry(Box(0, 0, 0, 10, 0.66, 10));
             wall.AddParameter("Fire Exit", StorageType.Integer, 1, SpecTypeId.Int.Integer, GroupTypeId.IdentityData);
+            wall.AddParameter("Width", StorageType.Double, 10.0, SpecTypeId.Length, GroupTypeId.IdentityData);
+            wall.AddParameter("Rating", StorageType.Double, 3.7, SpecTypeId.Number, GroupTypeId.IdentityData);
             View3D view = document.Add(new View3D { Name = "{3D}" });
             string propertySetFile = Path.GetTempFileName();
-            File.WriteAllText(propertySetFile, "PropertySet:\tChecks\tI\tIfcWall\n\tFireExit\tBoolean\tFire Exit\n \n");
+            File.WriteAllText(propertySetFile, "PropertySet:\tChecks\tI\tIfcWall\n\tFireExit\tBoolean\tFire Exit\n \n\tWidth\tReal\tWidth\n\tRating\tInteger\tRating\n");
 
             (int result, IModel model) = await Publish(document, view, propertySetFile: propertySetFile);
             File.Delete(propertySetFile);
@@ -125,7 +128,29 @@ namespace Brimeto.Tests.Translator
             Assert.Equal(1, result);
             int entity = model.Entities.EntityInformations.ToList().FindIndex(e => e.Identifier.Guid == GTCTranslator.GetGuidFromUniqueId(wall.UniqueId));
             IPropertySet checks = Assert.Single(new AttributeStorageSolreLio(model).GetPropertySets((uint)entity), p => p.Name == "Checks");
-            Assert.True(Assert.IsType<PropertyBooleanValue>(Assert.Single(checks.Properties)).BooleanValue);
+            Dictionary<string, Property> properties = checks.Properties.ToDictionary(p => p.Name);
+            Assert.Equal(3, properties.Count);
+            Assert.True(Assert.IsType<PropertyBooleanValue>(properties["Fire Exit"]).BooleanValue);
+            // a length declared REAL keeps its value; a real number declared INTEGER is rounded
+            Assert.Equal(3048, Assert.IsType<PropertyLengthMeasure>(properties["Width"]).LengthAsMillimeters.Value, 6);
+            Assert.Equal(4, Assert.IsType<PropertyIntValue>(properties["Rating"]).IntValue);
+        }
+
+        [Fact]
+        public async Task Shared_coordinates_place_the_model_at_its_survey_point()
+        {
+            var document = new Document("Office.rvt");
+            BasePoint.GetSurveyPoint(document).SharedPosition = new XYZ(100, 0, 0);
+            Element wall = document.Add(new Element { Name = "Generic - 200mm", Category = document.Settings.Categories[BuiltInCategory.OST_Walls] });
+            wall.SetGeometry(Box(0, 0, 0, 10, 0.66, 10));
+            View3D view = document.Add(new View3D { Name = "{3D}" });
+
+            (int result, IModel model) = await Publish(document, view, alignment: ModelUploadAlignmentMode.SharedCoordinates);
+
+            Assert.Equal(1, result);
+            int entity = model.Entities.EntityInformations.ToList().FindIndex(e => e.Identifier.Guid == GTCTranslator.GetGuidFromUniqueId(wall.UniqueId));
+            var instance = model.Geometry.Instances.Single(i => i.EntityId == entity);
+            Assert.Equal(100 * 0.3048, model.Geometry.LocalPlacements[(int)instance.LocalPlacementId].Origin.X, 6);
         }
 
         [Fact]
@@ -137,7 +162,8 @@ namespace Brimeto.Tests.Translator
         }
 
         /// <summary>Translates the document's view as the publish does and reads the .trb back.</summary>
-        private static async Task<(int, IModel)> Publish(Document document, View3D view, RvtDocumentChange? changes = null, string propertySetFile = null)
+        private static async Task<(int, IModel)> Publish(Document document, View3D view, RvtDocumentChange? changes = null, string propertySetFile = null,
+            ModelUploadAlignmentMode alignment = default)
         {
             string outputDirectory = Path.Combine(Path.GetTempPath(), "RevitTrbTranslatorTests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(outputDirectory);
@@ -155,6 +181,7 @@ namespace Brimeto.Tests.Translator
                 ApplicationInfo = new ApplicationInfo { Name = "Tests", Version = "1.0" },
                 PSetInclusionLevel = propertySetFile == null ? TranslationPsetLevel.DescribingOnly : TranslationPsetLevel.All,
                 ProgressReporter = new TrbTranslatorProgressReporter(p => { }),
+                ModelUploadAlignmentMode = alignment,
             };
             var translator = new GTCTranslator(configuration, new IfcTypeMapper(MappingFile));
             var exporter = new Exporter_SolreLio(translator);

@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Brimeto.Connect.WorkspaceApi;
 using Brimeto.Connect.WorkspaceApi.APIs;
+using Brimeto.Connect.WorkspaceApi.EmbedAPIs;
 using Brimeto.Connect.WorkspaceApi.Exceptions;
 using Brimeto.Connect.WorkspaceApi.Interfaces;
 using Brimeto.Connect.WorkspaceApi.Models;
@@ -56,6 +57,36 @@ namespace Brimeto.Tests.WorkspaceApi
         public override void SendEvent<T>(EventCallback<T> callback, Guid originWindowId) { }
     }
 
+    public enum Storey { Ground, First }
+
+    public record Spot(double X, double Y);
+
+    /// <summary>The host's embed functions as the page calls them, with overloads the call is resolved among.</summary>
+    public class HostEmbed : IEmbedApi
+    {
+        public PageClient Client;
+        public Guid Caller;
+
+        public Task<bool> ConfigFileExplorer(ExplorerEmbedProperties config) => Task.FromResult(true);
+        public Task<bool> Init3DViewer(Viewer3DEmbedProperties config) => Task.FromResult(true);
+        public Task<bool> InitFileExplorer(ExplorerEmbedProperties config) => Task.FromResult(true);
+        public Task<bool> InitProjectList(ProjectEmbedProperties config) => Task.FromResult(true);
+
+        public async Task<bool> SetTokens(EmbedSession data)
+        {
+            Caller = Client.GetCallerWindow();
+            await Task.Yield();
+            return true;
+        }
+
+        public Task<string> Pick(int count, int extra) => Task.FromResult($"count {count} extra {extra}");
+        public Task<string> Pick(int count) => Task.FromResult($"count {count}");
+        public Task<string> Place(Spot spot) => Task.FromResult($"spot {spot}");
+        public Task<string> Place(string text) => Task.FromResult($"text {text}");
+        public Task<string> Level(Storey storey) => Task.FromResult($"storey {storey}");
+        public Task<string> Level(string name) => Task.FromResult($"name {name}");
+    }
+
     public class RecordingHandler : IWorkspaceApiExceptionHandler
     {
         public readonly List<Exception> Seen = new List<Exception>();
@@ -101,6 +132,43 @@ namespace Brimeto.Tests.WorkspaceApi
             Assert.Empty(handler.Seen);
             // a function the page did not declare is refused before anything is sent
             Assert.IsType<NotImplementedException>(Record.Exception(() => { api.Embed.InitProjectList(new ProjectEmbedProperties()); }));
+        }
+
+        [Fact]
+        public async Task An_error_answer_fails_the_call_and_an_answer_without_a_boolean_completes_it()
+        {
+            var (client, page, api, handler, _) = await ConnectAsync();
+
+            var refused = api.Embed.SetTokens(new EmbedSession());
+            await client.FromPage(new { type = "response", scope = Scope, id = (int)page.Received.Last()["id"], api = "embed.setTokens", error = "denied" });
+            var error = await Assert.ThrowsAsync<ApiExecutionFailedException>(() => refused.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.Equal("denied", error.InnerException.Message);
+
+            var done = api.Embed.SetTokens(new EmbedSession());
+            await client.FromPage(new { type = "response", scope = Scope, id = (int)page.Received.Last()["id"], api = "embed.setTokens", result = new { tokens = 2 } });
+            Assert.True(await done.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.Empty(handler.Seen);
+        }
+
+        [Fact]
+        public async Task A_call_from_the_page_runs_the_overload_that_fits_it_and_knows_its_window()
+        {
+            var (client, page, _, handler, _) = await ConnectAsync();
+            var host = new HostEmbed { Client = client };
+            client.Api = new WorkspaceAPI { Embed = host };
+            int id = 100;
+            async Task<WorkspaceApiResponseMessage> Call(string api, params object[] args) =>
+                (await client.FromPage(new { type = "request", scope = Scope, id = ++id, api, args })).Value.Response;
+
+            Assert.Null((await Call("embed.setTokens", new { accessToken = "t" })).Error);
+            Assert.Equal(page.WindowId, host.Caller);
+            Assert.Equal("count 3", (await Call("embed.pick", 3)).Result);
+            Assert.Equal("count 3 extra 4", (await Call("embed.pick", 3, 4)).Result);
+            // a type without a parameterless constructor, or a name no enum member has, passes the call to the next overload
+            Assert.Equal("text {\"x\":1,\"y\":2}", (await Call("embed.place", new { x = 1, y = 2 })).Result);
+            Assert.Equal("name Roof", (await Call("embed.level", "Roof")).Result);
+            Assert.Equal("storey First", (await Call("embed.level", "First")).Result);
+            Assert.Empty(handler.Seen);
         }
 
         [Fact]

@@ -3,7 +3,7 @@ namespace WelleVia.Utils.Enums
     /// <summary>
     /// Where the published model is placed. The translator's exporter names the modes a second way
     /// (None, SharedCoordinates, ProjectBasePoint, OriginalCoordinates); each of those points at
-    /// the mode that gives the same matrix in the exporter's switch, so geometry and ports agree.
+    /// the mode it names.
     /// </summary>
     public enum ModelUploadAlignmentMode
     {
@@ -22,8 +22,8 @@ namespace WelleVia.Utils.Enums
         /// </summary>
         RELATIVE_TO_PROJECT_COORDINATES,
 
-        None = RELATIVE_TO_SHARED_COORDINATES,
-        SharedCoordinates = GLOBAL_COORDINATES,
+        None = GLOBAL_COORDINATES,
+        SharedCoordinates = RELATIVE_TO_SHARED_COORDINATES,
         OriginalCoordinates = GLOBAL_COORDINATES,
         ProjectBasePoint = RELATIVE_TO_PROJECT_COORDINATES,
     }

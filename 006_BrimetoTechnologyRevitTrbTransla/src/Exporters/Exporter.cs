@@ -153,14 +153,13 @@ namespace Brimeto.Technology.RevitTrbTranslator.Exporters
             // translations are scaled from feet to metres.
             switch (TranslationManager.GetAlignmentMode())
             {
-                // Shared coordinates need no extra transform here, only the unit scaling.
-                case ModelUploadAlignmentMode.SharedCoordinates:
+                // No alignment needs no extra transform here, only the unit scaling.
+                case ModelUploadAlignmentMode.None:
                     out_matrix = ConversionUtilities.MatrixMultiply(scaleM,
                         localM);
                     break;
-                // None falls back to the shared-point matrix, so it produces the same alignment as
-                // shared coordinates with the extra transform made explicit.
-                case ModelUploadAlignmentMode.None:
+                // Shared coordinates move the model by the shared-point matrix.
+                case ModelUploadAlignmentMode.SharedCoordinates:
                     List<double> tempMatrix = ConversionUtilities.MatrixMultiply(sharedM, localM);
                     out_matrix = ConversionUtilities.MatrixMultiply(scaleM, tempMatrix);
                     break;

@@ -73,9 +73,8 @@ namespace Brimeto.Technology.RevitTrbTranslator.PsetInterpreter
             {
               case PROPERTYSTRING: return new PropertyString(gtcProperty.property_name, gtcProperty.rank, gtcProperty.parent_propertyset, "") { string_value = doubleValue.ToString() };
               case PROPERTYBOOLEAN: return new PropertyBoolean(gtcProperty.property_name, gtcProperty.rank, gtcProperty.parent_propertyset, false) { boolean_value = doubleValue != 0 };
-              // int.Parse on a real's text only succeeds for whole numbers written without a
-              // decimal point; for example 3 parses but 3.5 throws.
-              case PROPERTYINTEGER: return new PropertyInteger(gtcProperty.property_name, gtcProperty.property_type, gtcProperty.rank, gtcProperty.parent_propertyset, 0) { integer_value = int.Parse(doubleValue.ToString()) };
+              // A real is rounded to the nearest integer; for example 3.7 becomes 4.
+              case PROPERTYINTEGER: return new PropertyInteger(gtcProperty.property_name, gtcProperty.property_type, gtcProperty.rank, gtcProperty.parent_propertyset, 0) { integer_value = (int)Math.Round(doubleValue) };
             }
             return null;
           case PROPERTYBOOLEAN:

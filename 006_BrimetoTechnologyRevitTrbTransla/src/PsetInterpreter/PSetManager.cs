@@ -242,9 +242,11 @@ namespace Brimeto.Technology.RevitTrbTranslator.PsetInterpreter
               //Start by using original GTC property type and converting it to the one defined by the user
               var curType = gtcProperty.GetType().Name;
               var eachPropertySetType = eachPropertySet.Properties[propertyIndex].DataType; //Desired type
-              // Conversion runs only for a known type whose name differs from the requested one;
-              // comparison is case-insensitive on the requested side only.
-              if (currentDataTypeInfo.Key != null && eachPropertySetType.ToUpper() != currentDataTypeInfo.Key)
+              // Conversion runs only for a known type whose name differs from the requested one and
+              // whose property class differs too (a length is already a real); comparison is
+              // case-insensitive on the requested side only.
+              if (currentDataTypeInfo.Key != null && eachPropertySetType.ToUpper() != currentDataTypeInfo.Key
+                  && GetDesiredType(eachPropertySetType.ToUpper()) != curType)
               {
                 var toGtcDataType = eachPropertySetType.ToUpper();
                 curType = GetDesiredType(toGtcDataType);

@@ -1,8 +1,10 @@
 namespace Brimeto.Valnotec.SolreLioToRevit.Data.Converters;
 
 using System.Collections.Generic;
+using System.Linq;
 using Tekla.Common.Geometry;
 using Tekla.Common.Geometry.Shapes;
+using Tekla.Common.Geometry.Topology;
 using Brimeto.Valnotec.SolreLioToRevit.Domain.Convertors;
 
 /// <summary>
@@ -71,7 +73,7 @@ public sealed class SolreLioUnitsConvertor : ISolreLioUnitsConverter
     }
 
     /// <summary>
-    /// Scales the solid's radius from meters to feet; the wire is kept as is.
+    /// Scales the solid's radius and its wire's segments, arcs and polylines from meters to feet.
     /// </summary>
     public List<SweptDiskSolid> SweptDiskSolidsToRevitLength(IEnumerable<SweptDiskSolid> solids)
     {
@@ -79,9 +81,15 @@ public sealed class SolreLioUnitsConvertor : ISolreLioUnitsConverter
         var list = new List<SweptDiskSolid>();
         foreach (var s in solids)
         {
-            // Only the radius is scaled here, so the wire's coordinates stay in their incoming
-            // units.
-            list.Add(new SweptDiskSolid(s.Wire, s.Radius * MetersToRevitFeet));
+            // The wire is scaled edge by edge, so the path stays in the same units as the radius.
+            var wire = new Wire(s.Wire.Edges.Select<Edge, Edge>(e => e switch
+            {
+                EdgeLineSegment3 line => new EdgeLineSegment3(SegmentsToRevitLength([line.Segment])[0]),
+                EdgeArc3 arc => new EdgeArc3(ArcsToRevitLength([arc.Arc])[0]),
+                EdgePolyLineSegment3 polyLine => new EdgePolyLineSegment3(polyLine.Vertices.Select(ToRevitLength)),
+                _ => e,
+            }));
+            list.Add(new SweptDiskSolid(wire, s.Radius * MetersToRevitFeet));
         }
         return list;
     }

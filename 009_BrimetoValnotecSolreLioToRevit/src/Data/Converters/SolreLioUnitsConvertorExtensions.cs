@@ -32,6 +32,6 @@ public static class SolreLioUnitsConvertorExtensions
     /// <summary> Converts each arc in this sequence to internal units: center and radius from meters to feet; angles unchanged. </summary>
     public static List<Arc3> ArcsToRevitLength(this IEnumerable<Arc3> arcs) => s_default.ArcsToRevitLength(arcs);
 
-    /// <summary> Converts each solid in this sequence to internal units: radius from meters to feet. </summary>
+    /// <summary> Converts each solid in this sequence to internal units: radius and wire from meters to feet. </summary>
     public static List<SweptDiskSolid> SweptDiskSolidsToRevitLength(this IEnumerable<SweptDiskSolid> solids) => s_default.SweptDiskSolidsToRevitLength(solids);
 }

@@ -51,7 +51,8 @@ public class FillPatternPreviewConverter : IValueConverter
                 // of lines.
                 if (offset < 0.5) offset = 0.5;
 
-                double cos = Math.Cos(grid.Angle), sin = Math.Sin(grid.Angle);
+                // The pattern's angle turns counterclockwise with y up; the swatch's y runs down.
+                double cos = Math.Cos(grid.Angle), sin = -Math.Sin(grid.Angle);
                 double diag = Math.Sqrt(PreviewW * PreviewW + PreviewH * PreviewH);
                 // Enough lines each side of the centre to cover the diagonal; the two extra ones
                 // cover the corners.

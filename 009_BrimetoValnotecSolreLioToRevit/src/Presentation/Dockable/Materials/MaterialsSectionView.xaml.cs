@@ -342,10 +342,11 @@ namespace Brimeto.Valnotec.SolreLioToRevit.Presentation.Dockable.Materials
                     double y = sinPhi * Math.Sin(theta);
                     double z = cosPhi;
 
-                    // y and z are swapped so the poles lie on the WPF Y axis, which points up.
-                    mesh.Positions.Add(new Point3D(x * radius, z * radius, y * radius));
+                    // The sphere is turned so the poles lie on the WPF Y axis, which points up; a
+                    // turn, unlike swapping y and z, keeps the winding below facing out.
+                    mesh.Positions.Add(new Point3D(x * radius, z * radius, -y * radius));
                     // On a sphere centred at the origin, the unit position is also the normal.
-                    mesh.Normals.Add(new Vector3D(x, z, y));
+                    mesh.Normals.Add(new Vector3D(x, z, -y));
                     mesh.TextureCoordinates.Add(new Point((double)j / slices, (double)i / stacks));
                 }
             }
